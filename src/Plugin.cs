@@ -63,6 +63,7 @@ namespace Einherjar
             // any world loads.
             CatalogSync.Init();
             MarkPrefab.Init();
+            Bosses.Gates.GatePrefabs.Init(Config);
 
             CommandManager.Instance.AddConsoleCommand(new XpInfoCommand());
             CommandManager.Instance.AddConsoleCommand(new DebugCommand());
@@ -75,16 +76,20 @@ namespace Einherjar
             CommandManager.Instance.AddConsoleCommand(new SetAttrCommand());
             CommandManager.Instance.AddConsoleCommand(new EquipLoadCommand());
             CommandManager.Instance.AddConsoleCommand(new ShopCommand());
+            CommandManager.Instance.AddConsoleCommand(new FxCommand());
+            CommandManager.Instance.AddConsoleCommand(new GatesCommand());
+            CommandManager.Instance.AddConsoleCommand(new Bosses.WardenCommand());
 
             EchoHud.Attach();
             Banner.Attach();
             EchoShard.Init();
             MessagePrefab.Init();
+            Bosses.BossDump.Init();
             gameObject.AddComponent<FireRest>();
             gameObject.AddComponent<ShopHotkey>();
             gameObject.AddComponent<BiomeDiscovery>();
             gameObject.AddComponent<IncomeLog>();
-            gameObject.AddComponent<Flask>();
+            gameObject.AddComponent<Uses.Flask>();
 
             StatsTab.Register();
             LevelUpTab.Register();

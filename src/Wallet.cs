@@ -22,6 +22,11 @@ namespace Einherjar
         /// </summary>
         public static EinherjarState State => _state ?? (_state = new EinherjarState());
         public static int Tier => Balance.WorldTier(ZoneSystem.instance?.GetGlobalKeys());
+        /// <summary>The player's own shop tier: the bosses they helped put down or hold the trophy of.</summary>
+        public static int ShopTier => BossUnlocks.Tier(BossUnlocks.Parse(State.BossKeys), Player.m_localPlayer?.m_trophies);
+        /// <summary>Whether the player has beaten the boss of key; a key outside the boss table opens with the world's global key.</summary>
+        public static bool HasBoss(string key) => BossUnlocks.Has(key, BossUnlocks.Parse(State.BossKeys),
+            Player.m_localPlayer?.m_trophies, k => ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(k));
         public static event Action Changed;
 
         [HarmonyPatch(typeof(Player), "OnSpawned")]
@@ -56,6 +61,8 @@ namespace Einherjar
                 Save();
             }
             Changed?.Invoke();
+            // Boss unlocks that arrived before the wallet was ready.
+            Market.BossUnlockSync.ApplyPending();
         }
 
         /// <summary>Replace the state from a snapshot (for example a backup) and save it.</summary>

@@ -4,7 +4,7 @@ using System.Linq;
 using Einherjar.Core;
 using Einherjar.EchoLevel;
 using Einherjar.Integration;
-using Einherjar.Tombstones.RecipeBook;
+using static Einherjar.Tombstones.RecipeBook;
 using UnityEngine;
 using BepInEx;
 using Jotunn.Entities;

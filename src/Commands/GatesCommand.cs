@@ -9,7 +9,7 @@ namespace Einherjar.Commands;
 
 /// <summary>
 /// einherjar_gates                 list the boss barrows placed in this world
-/// einherjar_gates here            place one 15 m north of you
+/// einherjar_gates here            place one 15 m in front of you
 /// einherjar_gates reset           reset bosses and barrows
 /// einherjar_gates tp <index>      go to barrow n from the list
 /// The command is passed on to the server, which handles it.
@@ -18,7 +18,7 @@ public class GatesCommand : ConsoleCommand
 {
     public override string Name => "einherjar_gates";
     public override string Help =>
-        "Einherjar (admin): einherjar_gates [list|here|reset|tp n] - boss barrows: list them, place one 15 m north of you, reset bosses and barrows, or go to barrow n";
+        "Einherjar (admin): einherjar_gates [list|here|reset|tp n] - boss barrows: list them, place one 15 m in front of you, reset bosses and barrows, or go to barrow n";
 
     public override void Run(string[] args)
     {

@@ -34,13 +34,13 @@ public class ShopCommand : ConsoleCommand
         if (ShopCatalog.Hidden.Count > 0)
         {
             // Only the first 60 hidden names are printed; a trailing " ..." shows that more exist.
-            Console.instance.Print("Hidden (add to shop.yml materials or tiers): " + string.Join(", ", ShopCatalog.Hidden.Take(60))
+            Console.instance.Print("Hidden (add to shop.yaml materials or tiers): " + string.Join(", ", ShopCatalog.Hidden.Take(60))
                 + (ShopCatalog.Hidden.Count > 60 ? " ..." : ""));
         }
 
         if (ShopCatalog.UnknownMaterials.Count > 0)
         {
-            Console.instance.Print($"Unknown materials ({ShopCatalog.UnknownMaterials.Count}; give them a tier and minutes in shop.yml): "
+            Console.instance.Print($"Unknown materials ({ShopCatalog.UnknownMaterials.Count}; give them a tier and minutes in shop.yaml): "
                 + string.Join(", ", ShopCatalog.UnknownMaterials));
         }
 

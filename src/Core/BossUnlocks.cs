@@ -31,6 +31,8 @@ namespace Einherjar.Core
             ["GoblinKing"] = "defeated_goblinking",
             ["SeekerQueen"] = "defeated_queen",
             ["Fader"] = "defeated_fader",
+            // The first form never dies; its hitters carry over to the risen form.
+            ["Einherjar_BarrowWarden"] = "defeated_barrowwarden",
             ["Einherjar_BarrowWarden_Risen"] = "defeated_barrowwarden",
         };
 

@@ -44,6 +44,31 @@ namespace Einherjar.Core
             return Math.Max(1L, (long)Math.Round(unitPrice * Math.Max(1, amount), MidpointRounding.AwayFromZero));
         }
 
+        /// <summary>What one unit sells for: SellRate of its buy price, but of its marked-up craft value where that is lower
+        /// (a floor-priced or hour-priced item pays back only its crafting). A guessed tier has no craft value to trust.</summary>
+        public static double SellBasis(double unitPrice, double craftValue, bool guessed, BalanceSettings s)
+        {
+            return s.SellRate * (guessed ? unitPrice : Math.Min(unitPrice, Math.Max(0, craftValue) * s.ShopMarkup));
+        }
+
+        /// <summary>What one carried unit sells for: its basis plus its quality's upgrade value at the same rate, times its remaining durability share.</summary>
+        public static double SellUnit(double sellBasis, double upgradeValue, double health, BalanceSettings s)
+        {
+            return (sellBasis + s.SellRate * s.ShopMarkup * upgradeValue) * health;
+        }
+
+        /// <summary>What selling count units pays: whole Echoes only, rounded down, so it may be 0 (unlike Total).</summary>
+        public static long SellTotal(double unit, int count)
+        {
+            return Math.Max(0L, (long)Math.Floor(unit * Math.Max(0, count)));
+        }
+
+        /// <summary>Whether the second click of a sell-all "Sure?" counts: it must come at least 0.3 s after the first, so a double-click sells nothing.</summary>
+        public static bool ConfirmAccepted(double armedAt, double now)
+        {
+            return now - armedAt >= 0.3;
+        }
+
         /// <summary>The tier unlock rule: an item is buyable at world_tier >= its tier.</summary>
         public static bool Unlocked(int itemTier, int worldTier)
         {

@@ -98,6 +98,18 @@ namespace Einherjar.Core
         /// </summary>
         public string Messages = "";
 
+        /// <summary>Bosses this player helped put down, as comma-joined keys (BossUnlocks.Parse/Join).</summary>
+        public string BossKeys = "";
+
+        /// <summary>Records a boss key; true only when it was new.</summary>
+        public bool UnlockBoss(string key)
+        {
+            HashSet<string> keys = BossUnlocks.Parse(BossKeys);
+            if (!keys.Add(key)) return false;
+            BossKeys = BossUnlocks.Join(keys);
+            return true;
+        }
+
         /// <summary>Charge ceiling at the current charge purchases: the base charges plus bought extras.</summary>
         public int MaxCharges(BalanceSettings s)
         {
@@ -162,6 +174,7 @@ namespace Einherjar.Core
                 [P + "LastSacrificeUnix"] = LastSacrificeUnix.ToString(C),
                 [P + "NewestTomb"] = NewestTomb ?? "",
                 [P + "Messages"] = Messages ?? "",
+                [P + "BossKeys"] = BossKeys ?? "",
                 [P + "Migrated"] = Migrated ? "1" : "0",
                 [P + "AttrRespecs"] = AttrRespecs.ToString(C),
                 [P + "FreePoints"] = FreePoints.ToString(C)
@@ -233,6 +246,7 @@ namespace Einherjar.Core
             st.LastSacrificeUnix = Math.Max(0, L("LastSacrificeUnix", 0));
             st.NewestTomb = S("NewestTomb");
             st.Messages = S("Messages");
+            st.BossKeys = S("BossKeys");
             st.Migrated = L("Migrated", 0) == 1;
             st.AttrRespecs = I("AttrRespecs", 0, 0, System.Int32.MaxValue);
             // Free points can never exceed every ladder's full span. Example: AttrStart 5, AttrMax

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Einherjar.Core;
 using Einherjar.Reforging;
-using Einherjar.Tombstones.RecipeBook;
+using static Einherjar.Tombstones.RecipeBook;
 
 namespace Einherjar.EchoLevel
 {
@@ -155,7 +155,7 @@ namespace Einherjar.EchoLevel
             // its note is not logged until Reset.
             if (!CatalogSync.IsFinal) return;
             if (Reported.Add(prefab + "|" + what))
-                Plugin.Log.LogInfo($"Echo Level: '{prefab}' {what}. Fix it in Einherjar/scaling.yml (overrides) if this is wrong.");
+                Plugin.Log.LogInfo($"Echo Level: '{prefab}' {what}. Fix it in Einherjar/weapons.yaml (overrides) if this is wrong.");
         }
 
         private static Rule Classify(ItemDrop.ItemData item, string prefab)

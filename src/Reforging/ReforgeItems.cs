@@ -49,10 +49,10 @@ namespace Einherjar.Reforging
             var valuation = RecipeBook.Valuation;
             var tier = valuation.TierOf(prefab);
             if (!tier.HasValue && ReportedUnknown.Add(prefab))
-                Plugin.Log.LogInfo($"Reforge: no material of '{prefab}' has a tier; it is priced at the world tier. Add its materials to itemtiers.yml to fix.");
+                Plugin.Log.LogInfo($"Reforge: no material of '{prefab}' has a tier; it is priced at the world tier. Add its materials to items.yaml to fix.");
 
             var itemTier = Reforge.ItemTier(tier, Wallet.Tier);
-            long materials = valuation.Value(prefab, 1, 1);
+            double materials = valuation.Value(prefab, 1, 1);
             int level = LevelOf(item);
             int rarity = EpicLootBridge.RarityOf(item);
             return Reforge.Cost(materials, itemTier, level, rarity, s);

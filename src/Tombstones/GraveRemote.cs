@@ -1,4 +1,5 @@
 using HarmonyLib;
+using Einherjar.Core;
 using UnityEngine;
 
 namespace Einherjar.Tombstones

@@ -240,7 +240,7 @@ namespace Einherjar.UI.Tabs
             // attempt keeps it for another try.
             BuyResult r = Leveling.TryLevelUp(Wallet.State, (int[])Staged.Clone(), Wallet.Tier, EinherjarConfig.Settings);
             Player p = Player.m_localPlayer;
-            if (r != BuyResult.Success)
+            if (r != BuyResult.Ok)
             {
                 if (p != null) p.Message(MessageHud.MessageType.Center,
                     r == BuyResult.NotEnoughEchoes ? "Not enough Echoes" : "Not available");
@@ -266,7 +266,7 @@ namespace Einherjar.UI.Tabs
         {
             BuyResult r = Leveling.TryRespecAttributes(Wallet.State, Wallet.Tier, EinherjarConfig.Settings);
             Player p = Player.m_localPlayer;
-            if (r != BuyResult.Success)
+            if (r != BuyResult.Ok)
             {
                 if (p != null) p.Message(MessageHud.MessageType.Center,
                     r == BuyResult.NotEnoughEchoes ? "Not enough Echoes" : "Not available");

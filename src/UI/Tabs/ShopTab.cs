@@ -84,7 +84,7 @@ namespace Einherjar.UI.Tabs
             Theme.Hairline(content, 8f, 44f, 684f, Theme.LineSoft);
             InputField input = gui.CreateInputField(content, new Vector2(0f, 1f), new Vector2(0f, 1f), Vector2.zero,
                 InputField.ContentType.Standard, "Search all...", 16, 130f, RowH).GetComponent<InputField>();
-            Theme.Place(input.transform, 8f, 54f, 130f, RowH);
+            Theme.Place((RectTransform)input.transform, 8f, 54f, 130f, RowH);
             input.text = _query;
             // Typing only refills the rows, so the input field itself stays in place while the
             // list updates.
@@ -227,7 +227,7 @@ namespace Einherjar.UI.Tabs
                 bool afford = echoes >= cost;
                 RectTransform row = Theme.Row(_rows, i, 8f, RowsTop + i * RowStep, 684f, RowH);
                 AddTooltip(row.transform, entry);
-                Theme.Icon(row, entry.Icon, 12f, 2f);
+                Theme.Icon(row, entry.Icon, 12f, 2f, 26f);
                 string countPrefix = count > 1 ? "<color=#ffd173>" + count + "x</color> " : "";
                 Theme.Label(row, countPrefix + entry.Name, NameX, 0f, NameW, RowH, 16, afford ? Theme.Text : Theme.Dim);
 
@@ -309,7 +309,7 @@ namespace Einherjar.UI.Tabs
                 string body;
                 try { body = item.GetTooltip(); } catch { body = ""; }
                 AddTooltip(row.transform, name, body);
-                Theme.Icon(row, item.GetIcon(), 12f, 2f);
+                Theme.Icon(row, item.GetIcon(), 12f, 2f, 26f);
                 string countPrefix = count > 1 ? "<color=#ffd173>" + count + "x</color> " : "";
                 string star = item.m_quality > 1 ? " <color=#9fdcff>★" + item.m_quality + "</color>" : "";
                 Theme.Label(row, countPrefix + name + star, NameX, 0f, NameW, RowH, 16, worthIt ? Theme.Text : Theme.Dim);
