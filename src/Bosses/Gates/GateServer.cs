@@ -552,14 +552,18 @@ namespace Einherjar.Bosses.Gates
         public void RemoveAll()
         {
             // Each arena is removed with the bosses and props carrying its pair key; entrances are
-            // removed in a second pass.
+            // removed in a second pass, each with the crumble effect.
             foreach (var arena in GatePrefabs.AllWithPrefab("Einherjar_BarrowArena"))
             {
                 DestroyBosses(Pair(arena));
                 foreach (var p in ArenaProps.Of(Pair(arena))) Destroy(p);
                 Destroy(arena);
             }
-            foreach (var e in GatePrefabs.AllWithPrefab("Einherjar_BarrowEntrance")) Destroy(e);
+            foreach (var e in GatePrefabs.AllWithPrefab("Einherjar_BarrowEntrance"))
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcCrumble, e.GetPosition());
+                Destroy(e);
+            }
             m_fights.Clear();
             m_summonedAt.Clear();
             m_arenas.Clear();

@@ -14,13 +14,15 @@ namespace Einherjar.Tests
             Assert.Equal(15000, Balance.Price(0.5, 2, s));
             Assert.Equal(Balance.Price(1, 7, s), Balance.Price(1, 12, s));
             Assert.Equal(10000, Balance.Price(1, -1, s));
+            var one = new BalanceSettings { IncomePerHour = new[] { 1.0 }, EchoScale = 1 };
+            Assert.Equal(3, Balance.Price(2.5, 5, one));
         }
 
         [Fact]
         public void WorldTierCountsEachBossKeyOnceIgnoringCase()
         {
             Assert.Equal(2, Balance.WorldTier(new[]
-                { "DEFEATED_EIKTHYR", "defeated_eikthyr", "defeated_gdking", "defeated_barrowwarden", "other" }));
+                { "DEFEATED_EIKTHYR", "defeated_eikthyr", "Defeated_GDKing", "defeated_barrowwarden", "other" }));
             Assert.Equal(0, Balance.WorldTier(null));
         }
 

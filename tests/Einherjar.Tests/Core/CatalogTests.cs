@@ -34,6 +34,9 @@ namespace Einherjar.Tests
             Assert.Null(error);
             Assert.Equal(new[] { "Troll" }, b.Lords);
             Assert.Empty(b.MiniBosses);
+            b = Catalog.ParseBosses("miniBosses: [Skeleton]", out error);
+            Assert.Null(error);
+            Assert.Empty(b.Lords);
             foreach (var bad in new[] { "other: 1", "lords: [", "# only a comment", "  " })
             {
                 b = Catalog.ParseBosses(bad, out error);

@@ -23,11 +23,14 @@ namespace Einherjar.Tests
             Assert.Equal("1", d["Einherjar.Vigor"]);
             Assert.Equal("8", d["Einherjar.Attr.Might"]);
             var back = EinherjarState.FromDictionary(d, s);
-            Assert.Equal(d, back.ToDictionary());
-            Assert.Equal(0.1, back.EchoFrac);
+            Assert.Equal(
+                new object[] { 1234L, 0.1, 2, 3, 4, 1, 2, 3, 4, true, 4, 3, 2, 6, 900L, true, 1 | 8 | 512, "m-9", 70L, 80L, 15L, 1700000000L, "", "a,b" },
+                new object[] { back.Echoes, back.EchoFrac, back.ChargesBought, back.PotencySteps, back.FlaskLeft,
+                    back.LegacyVigor, back.LegacyEndurance, back.LegacyMight, back.LegacyInsight, back.Migrated,
+                    back.FreePoints, back.AttrRespecs, back.Rebirths, back.Respecs, back.LostXp, back.LostXpBuyable,
+                    back.DiscoveredBiomes, back.MarkId, back.MarkEchoes, back.MarkXp, back.Debt,
+                    back.LastSacrificeUnix, back.NewestTomb, back.Messages });
             Assert.Equal(new[] { 6, 7, 8, 9, 10 }, back.Attrs);
-            Assert.Equal("", back.NewestTomb);
-            Assert.True(back.Migrated && back.LostXpBuyable);
         }
 
         [Fact]
@@ -40,7 +43,7 @@ namespace Einherjar.Tests
             var st = EinherjarState.FromDictionary(new Dictionary<string, string>
             {
                 ["Einherjar.Echoes"] = "-5", ["Einherjar.EchoFrac"] = "1", ["Einherjar.Debt"] = "x",
-                ["Einherjar.ChargesBought"] = "99999999999", ["Einherjar.FlaskLeft"] = "99", ["Einherjar.PotencySteps"] = "-2",
+                ["Einherjar.ChargesBought"] = "4294967297", ["Einherjar.FlaskLeft"] = "99", ["Einherjar.PotencySteps"] = "-2",
                 ["Einherjar.Vigor"] = "25", ["Einherjar.Rebirths"] = "11", ["Einherjar.LostXpBuyable"] = "2",
                 ["Einherjar.LastSacrificeUnix"] = "-9", ["Einherjar.Attr.Vitality"] = "70", ["Einherjar.Attr.Might"] = "1",
                 ["Einherjar.FreePoints"] = "3",
@@ -75,9 +78,10 @@ namespace Einherjar.Tests
             st.AddEchoes(-4);
             Assert.Equal(3, st.Echoes);
             Assert.Equal(0.1, st.EchoFrac, 9);
-            for (int i = 0; i < 9; i++) st.AddEchoes(0.1);
-            Assert.Equal(4, st.Echoes);
-            Assert.InRange(st.EchoFrac, 0, 1e-6);
+            var dust = new EinherjarState();
+            for (int i = 0; i < 10; i++) dust.AddEchoes(0.1);
+            Assert.Equal(1, dust.Echoes);
+            Assert.InRange(dust.EchoFrac, 0, 1e-6);
         }
     }
 }

@@ -43,6 +43,9 @@ namespace Einherjar.Tests
             Assert.Equal(0, st.FreePoints);
             Assert.Equal(new[] { 6, 6, 5, 5, 5 }, st.Attrs);
             Assert.Equal(3, Leveling.EchoLevel(st, s));
+            var free = new EinherjarState { FreePoints = 3 };
+            Assert.Equal(BuyResult.Ok, Leveling.TryLevelUp(free, new[] { 0, 0, 1, 0, 0 }, 0, s));
+            Assert.Equal(2, free.FreePoints);
         }
 
         [Fact]
