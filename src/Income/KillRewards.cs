@@ -46,6 +46,21 @@ namespace Einherjar.Income
             private static void Postfix() { KillRewards.Register(); }
         }
 
+        // Sends a creature's death to everybody, once, from the machine that owns the creature.
+        [HarmonyPatch(typeof(Character), "OnDeath")]
+        private static class SendOnDeath
+        {
+            private static void Prefix(Character __instance)
+            {
+                ZNetView view = __instance.m_nview;
+                if (__instance is Player || view == null || !view.IsValid() || !view.IsOwner()) return;
+                string prefab = Utils.GetPrefabName(__instance.gameObject);
+                Vector3 pos = __instance.transform.position;
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, prefab, (int)WorldGenerator.instance.GetBiome(pos.x, pos.z),
+                    __instance.GetLevel() - 1, pos, (int)KindOf(__instance, prefab));
+            }
+        }
+
         /// <summary>
         /// The sender id is ignored; each receiving machine pays only its own local player.
         /// </summary>

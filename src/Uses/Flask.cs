@@ -65,6 +65,7 @@ namespace Einherjar.Uses
             // DrinkDelay.
             p.m_zanim.SetTrigger("eat");
             p.m_consumeItemEffects.Create(p.transform.position, Quaternion.identity);
+            Bosses.WardenBrain.MarkFlask(p);
             yield return new WaitForSeconds(DrinkDelay);
             // The player may have died or been destroyed during the wait, so this is checked again
             // before healing.

@@ -153,6 +153,8 @@ public static class GatePrefabs
             Build(EntranceName, bundle.LoadAsset<GameObject>("BarrowEntrance_Visual"), false, fire);
             Build(ArenaName, bundle.LoadAsset<GameObject>("BarrowArena_Visual"), true, fire);
             Loaded = true;
+            // The Warden's sounds, effects, music, rewards and prefabs come from the same bundle.
+            WardenPrefabs.Create(bundle);
         }
         catch (System.Exception e) { Plugin.Log.LogWarning($"Boss gates disabled: {e}"); }
         // Unloading with false frees the bundle but keeps the objects already loaded from it.
