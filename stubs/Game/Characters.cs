@@ -153,15 +153,11 @@ public class SEMan
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    private Dictionary<string, float> m_floats;
+    private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
     private string m_lastTrigger = "";
     private Animator m_animator;
 
-    protected virtual void Awake()
-    {
-        m_floats = new Dictionary<string, float>();
-        m_animator = GetComponentInChildren<Animator>();
-    }
+    protected virtual void Awake() => m_animator = GetComponentInChildren<Animator>();
 
     public void SetFloat(string name, float value) => m_floats[name] = value;
     public void SetTrigger(string name) => m_lastTrigger = name;
@@ -482,13 +478,12 @@ public class Humanoid : Character
     protected Inventory m_inventory;
     protected bool m_blocking;
     private float m_attackTimer;
-    private List<StatusEffect> m_setEffects;
+    private readonly List<StatusEffect> m_setEffects = new List<StatusEffect>();
 
-    /// <summary>Runtime state is made here, not in field initializers, so clones never share it.</summary>
+    /// <summary>The inventory is made here, so a copy of the prefab never shares it.</summary>
     protected override void Awake()
     {
         m_inventory = new Inventory("Inventory", null, m_inventoryWidth, m_inventoryHeight);
-        m_setEffects = new List<StatusEffect>();
         base.Awake();
         if (m_nview == null || !m_nview.IsOwner()) return;
         foreach (GameObject prefab in m_defaultItems.Concat(m_randomWeapon.Take(1)))
@@ -642,8 +637,6 @@ public class Player : Humanoid
 
     protected override void Awake()
     {
-        m_customData = new Dictionary<string, string>();
-        m_trophies = new HashSet<string>();
         base.Awake();
         s_players.Add(this);
         m_inventory.m_onChanged += OnInventoryChanged;
@@ -882,7 +875,6 @@ public class Player : Humanoid
         if (!m_nview.IsOwner()) return;
         bool hardDeath = HardDeath();
         m_dead = true;
-        m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         m_timeSinceDeath = 0f;
         if (!hardDeath) Message(MessageHud.MessageType.TopLeft, "$msg_softdeath");
         Message(MessageHud.MessageType.Center, "$msg_youdied");

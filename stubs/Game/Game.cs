@@ -87,6 +87,8 @@ public static class GameHost
         Make<InventoryGui>("_InventoryGui");
         Make<Menu>("_Menu");
         Make<GameCamera>("_GameCamera");
+        PrefabsReady?.Invoke();
+        // The music and the events wake after the prefabs, so what a mod adds to them is there.
         Make<MusicMan>("_MusicMan", m =>
         {
             foreach (string name in new[] { "menu", "morning", "evening", "combat", "boss_eikthyr", "boss_goblinking" })
@@ -97,7 +99,6 @@ public static class GameHost
             foreach (string name in new[] { "army_eikthyr", "boss_eikthyr", "boss_gdking", "boss_bonemass", "boss_goblinking" })
                 r.m_events.Add(new RandomEvent { m_name = name, m_forceMusic = name.StartsWith("boss_") ? name : "combat", m_random = !name.StartsWith("boss_") });
         });
-        PrefabsReady?.Invoke();
     }
 
     /// <summary>Creates the Game object; the engine's next frame calls its Start, as Unity does.</summary>

@@ -92,10 +92,9 @@ public class ItemDrop : MonoBehaviour
         {
             SharedData s = item.m_shared;
             int stack = stackOverride >= 0 ? stackOverride : item.m_stack;
-            var sb = new StringBuilder(s.m_description);
-            sb.Append('\n');
+            var sb = new StringBuilder(s.m_description.Length > 0 ? s.m_description + "\n\n" : "");
+            sb.Append("Weight: " + (s.m_weight * stack).ToString("0.0"));
             if (s.m_maxStackSize > 1) sb.Append("\nStack: " + stack + "/" + s.m_maxStackSize);
-            sb.Append("\nWeight: " + (s.m_weight * stack).ToString("0.0"));
             if (s.m_value > 0) sb.Append("\nValue: " + s.m_value * stack);
             if (s.m_maxQuality > 1) sb.Append("\nQuality: " + qualityLevel);
             if (s.m_useDurability) sb.Append("\nDurability: " + item.m_durability.ToString("0") + "/" + item.GetMaxDurability(qualityLevel).ToString("0"));

@@ -82,7 +82,6 @@ public class ZDOVars
     public static int s_ownerName = "ownerName".GetStableHashCode();
     public static int s_playerID = "playerID".GetStableHashCode();
     public static int s_playerName = "playerName".GetStableHashCode();
-    public static int s_dead = "dead".GetStableHashCode();
     public static int s_stack = "stack".GetStableHashCode();
     public static int s_quality = "quality".GetStableHashCode();
     public static int s_durability = "durability".GetStableHashCode();

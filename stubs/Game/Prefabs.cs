@@ -336,7 +336,6 @@ GoblinShaman_Hildir 800 atk=70
         ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
         bool gear = Weapon(type) || Armor(type) || type == ItemType.Shield;
         sh.m_name = Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ");
-        sh.m_description = "A " + sh.m_name.ToLowerInvariant() + ".";
         sh.m_itemType = type;
         sh.m_icons = new[] { Icon(name) };
         sh.m_weight = F(kv, "w", 1f);

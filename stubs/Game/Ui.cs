@@ -41,9 +41,8 @@ public class Console : MonoBehaviour
         Print(line);
         string[] args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
-        if (args[0] == "help")
-            foreach (var kv in s_commands.OrderBy(k => k.Key)) Print(kv.Key + " - " + kv.Value.help);
-        else if (s_commands.TryGetValue(args[0], out var command)) command.run(args.Skip(1).ToArray());
+        if (s_commands.TryGetValue(args[0], out var command)) command.run(args.Skip(1).ToArray());
+        else if (args[0] == "help") foreach (var kv in s_commands.OrderBy(k => k.Key)) Print(kv.Key + " - " + kv.Value.help);
         else Print("Unknown command " + args[0]);
     }
 }

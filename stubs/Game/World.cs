@@ -162,7 +162,6 @@ public class WearNTear : MonoBehaviour
 {
     public GameObject m_new, m_worn, m_broken;
     public EffectList m_hitEffect = new EffectList(), m_destroyedEffect = new EffectList();
-    public float m_health = 100f;
 }
 
 public class MineRock : MonoBehaviour { }
