@@ -1,7 +1,9 @@
 // Stand-in for Unity's assets: textures, sprites, shaders, materials, meshes (with real normal and
 // bounds math), fonts, and AssetBundle. The stand-in bundle is UTF-8 text, one asset a line:
-// "<Type> <name>" at column 0; lines under a GameObject indented two spaces a level name its empty
-// child objects; '#' lines are comments. Nothing is drawn.
+// "<Type> <name>" at column 0; lines under a GameObject indented two spaces a level name its child
+// objects; '#' lines are comments. After a GameObject's name, "x,y,z" is its local position,
+// "rot=x,y,z" its local euler angles, and other words name blank components to add (a MeshFilter
+// or MeshCollider gets an empty Mesh). Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -186,7 +188,9 @@ namespace UnityEngine
             {
                 if (type == null || type == typeof(GameObject))
                 {
-                    var go = new GameObject(name);
+                    string[] words = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    var go = new GameObject(words[0]);
+                    foreach (string word in words.Skip(1)) Describe(go, word);
                     Transform parent = type == null ? stack[level - 1] : bundle.m_container.transform;
                     go.transform.SetParent(parent, false);
                     stack.RemoveRange(level, stack.Count - level);
@@ -199,6 +203,25 @@ namespace UnityEngine
                 bundle.m_assets.Add(asset);
             }
             return bundle;
+        }
+
+        private static void Describe(GameObject go, string word)
+        {
+            bool rot = word.StartsWith("rot=");
+            float[] v = (rot ? word.Substring(4) : word).Split(',').Select(f => float.TryParse(f,
+                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float x) ? x : float.NaN).ToArray();
+            if (v.Length == 3 && !v.Any(float.IsNaN))
+            {
+                if (rot) go.transform.localRotation = Quaternion.Euler(v[0], v[1], v[2]);
+                else go.transform.localPosition = new Vector3(v[0], v[1], v[2]);
+                return;
+            }
+            Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(a == typeof(Object).Assembly ? "UnityEngine." + word : word))
+                .FirstOrDefault(t => t != null && typeof(Component).IsAssignableFrom(t))
+                ?? throw new FormatException("Unknown component in bundle: " + word);
+            Component c = go.AddComponent(type);
+            if (c is MeshFilter mf) mf.sharedMesh = new Mesh();
+            if (c is MeshCollider mc) mc.sharedMesh = new Mesh();
         }
 
         public T LoadAsset<T>(string name) where T : Object => m_assets.Find(a => a is T && a.name == name) as T;
