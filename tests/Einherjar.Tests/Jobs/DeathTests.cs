@@ -20,11 +20,10 @@ namespace Einherjar.Tests
             return World.Capture(() => Me.Damage(hit)) + World.Frames(1);
         }
 
-        /// <summary>Back on his feet, as the start left him (its Player follows the new body).</summary>
+        /// <summary>Back on his feet, as the start left him.</summary>
         internal static Player Respawn()
         {
             Player p = GameHost.SpawnPlayer();
-            typeof(Example.Boot).GetProperty("Player").SetValue(null, p);
             World.Frames(1);
             return p;
         }

@@ -20,7 +20,7 @@ namespace Einherjar.Tests
             if (Boot == null) Boot = Capture(() => Example.Boot.Start(Root));
         }
 
-        public static Player Player => Example.Boot.Player;
+        public static Player Player => global::Player.m_localPlayer;
 
         /// <summary>Runs a console line as the start does, returning what it printed and logged.</summary>
         public static string Run(string line) => Capture(() => Example.Boot.Run(line));
