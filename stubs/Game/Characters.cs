@@ -772,12 +772,13 @@ public class Player : Humanoid
         return true;
     }
 
-    /// <summary>A teleport lands after two seconds, once the target's zone is loaded.</summary>
+    /// <summary>A teleport lands after two seconds, once the target's zone is loaded and the objects around it are there.</summary>
     public void UpdateTeleport(float dt)
     {
         if (!m_teleporting) return;
         m_teleportTimer += dt;
-        if (m_teleportTimer < 2f || !ZoneSystem.instance.IsZoneLoaded(ZoneSystem.GetZone(m_teleportTargetPos))) return;
+        if (m_teleportTimer < 2f || !ZoneSystem.instance.IsZoneLoaded(ZoneSystem.GetZone(m_teleportTargetPos))
+            || !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
         transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
         if (m_body != null) { m_body.position = m_teleportTargetPos; m_body.linearVelocity = Vector3.zero; }
         m_maxAirAltitude = m_teleportTargetPos.y;

@@ -394,6 +394,14 @@ public class ZNetScene : MonoBehaviour
     public bool IsPrefabZDOValid(ZDO zdo) => GetPrefab(zdo.GetPrefab()) != null;
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView nv) ? nv : null;
 
+    /// <summary>True once every object of the zones around the point has its instance.</summary>
+    internal bool IsAreaReady(Vector3 point)
+    {
+        var near = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), new SimulationDistance(1, 0, false), near);
+        return near.All(z => !IsPrefabZDOValid(z) || FindInstance(z) != null);
+    }
+
     internal void AddInstance(ZDO zdo, ZNetView nv) { m_instances[zdo] = nv; nv.m_syncedPos = zdo.GetPosition(); }
     internal void RemoveInstance(ZDO zdo, ZNetView nv) { if (FindInstance(zdo) == nv) m_instances.Remove(zdo); }
 

@@ -3,7 +3,7 @@
 // "<Type> <name>" at column 0; lines under a GameObject indented two spaces a level name its child
 // objects; '#' lines are comments. After a GameObject's name, "x,y,z" is its local position,
 // "rot=x,y,z" its local euler angles, and other words name blank components to add (a MeshFilter
-// or MeshCollider gets an empty Mesh). Nothing is drawn.
+// or MeshCollider gets an empty Mesh, a renderer a blank Material). Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -222,6 +222,7 @@ namespace UnityEngine
             Component c = go.AddComponent(type);
             if (c is MeshFilter mf) mf.sharedMesh = new Mesh();
             if (c is MeshCollider mc) mc.sharedMesh = new Mesh();
+            if (c is Renderer r) r.sharedMaterial = new Material(Shader.Find("Standard")) { name = go.name };
         }
 
         public T LoadAsset<T>(string name) where T : Object => m_assets.Find(a => a is T && a.name == name) as T;

@@ -1,7 +1,8 @@
-// Stand-in for Unity's built-in components: renderers, colliders, physics queries (which hit
-// nothing: no physics world is simulated), Rigidbody, lights, particles, animation and audio (which
+// Stand-in for Unity's built-in components: renderers, colliders, physics queries (casts hit
+// nothing, overlaps find colliders by their object's position: no physics world is simulated), Rigidbody, lights, particles, animation and audio (which
 // plays nowhere). Each holds the values set on it.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Audio;
 using UnityEngine.Rendering;
 
@@ -94,7 +95,8 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
     }
 
-    /// <summary>No physics world: casts hit nothing, overlaps find nothing.</summary>
+    /// <summary>No physics world: casts hit nothing; an overlap finds the colliders whose object's
+    /// position lies within it (colliders have no shape here).</summary>
     public static class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
@@ -112,7 +114,10 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask) => false;
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
+                && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)
+                && Vector3.Distance(c.transform.position, position) <= radius).ToArray();
     }
 
     public enum LightType { Spot, Directional, Point }
