@@ -6,6 +6,7 @@
  * drives, swaps its look for the bundle's visual, adds the Warden's components and sounds, and
  * registers the clone.
  */
+using System.Linq;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
@@ -76,6 +77,9 @@ public static class WardenPrefabs
         if (risen)
         {
             h.m_defeatSetGlobalKey = "defeated_barrowwarden";
+            // Its death leaves the trophy and the soul the altar takes.
+            go.GetComponent<CharacterDrop>().m_drops = new[] { WardenRewards.TrophyPrefab, WardenRewards.SoulPrefab }
+                .Where(p => p != null).Select(p => new CharacterDrop.Drop { m_prefab = p }).ToList();
         }
 
         // m_risen is set before the prefab is ever instantiated, so every copy starts in its phase.

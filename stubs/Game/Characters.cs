@@ -1,5 +1,5 @@
 // Stand-in for the game's characters: Character (health in its ZDO, damage through the "Damage"
-// RPC, death), Humanoid (inventory, equipment, blocking, attacks), Player (stamina, food values,
+// RPC, death and its drops), Humanoid (inventory, equipment, blocking, attacks), Player (stamina, food values,
 // dodge, teleport, tombstone on death), the AI that moves creatures, hits and status effects.
 // There is no physics: characters move by their move direction, root motion and push.
 using System;
@@ -187,7 +187,26 @@ public class CharacterAnimEvent : MonoBehaviour
     }
 }
 
-public class CharacterDrop : MonoBehaviour { }
+/// <summary>What a creature leaves where it dies.</summary>
+public class CharacterDrop : MonoBehaviour
+{
+    [Serializable]
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1, m_amountMax = 1;
+        public float m_chance = 1f;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+
+    internal void OnDeath()
+    {
+        foreach (Drop d in m_drops)
+            if (d.m_prefab != null && Random.value <= d.m_chance)
+                Object.Instantiate(d.m_prefab, transform.position + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>()?.SetStack(Random.Range(d.m_amountMin, d.m_amountMax + 1));
+    }
+}
 public class Ragdoll : MonoBehaviour { }
 
 public class FootStep : MonoBehaviour
@@ -373,6 +392,7 @@ public class Character : MonoBehaviour
     {
         m_dead = true;
         m_deathEffects.Create(transform.position, transform.rotation, transform);
+        GetComponent<CharacterDrop>()?.OnDeath();
         if (!string.IsNullOrEmpty(m_defeatSetGlobalKey)) ZoneSystem.instance?.SetGlobalKey(m_defeatSetGlobalKey);
         ZNetScene.instance.Destroy(gameObject);
     }
