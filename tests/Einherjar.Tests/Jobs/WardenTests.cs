@@ -42,26 +42,28 @@ namespace Einherjar.Tests
         public void ArenaPropsArePlacedOnceAndTheWardenSmashesThem()
         {
             Vector3 home = Me.transform.position;
-            Barrows.Start();
-            ZDO entrance = Barrows.Place(), arena = Barrows.Arena(entrance);
-            long pair = arena.GetLong(GatePrefabs.KPair);
-            Barrows.Enter(entrance);
-            World.Frames(20, 0.1f);
-            Assert.Equal(new[] { ArenaProps.Pillar, ArenaProps.Urn }, ArenaProps.Of(pair).Select(z => ZNetScene.instance.GetPrefab(z.GetPrefab()).name).OrderBy(n => n));
+            try
+            {
+                Barrows.Start();
+                ZDO entrance = Barrows.Place(), arena = Barrows.Arena(entrance);
+                long pair = arena.GetLong(GatePrefabs.KPair);
+                Barrows.Enter(entrance);
+                World.Frames(20, 0.1f);
+                Assert.Equal(new[] { ArenaProps.Pillar, ArenaProps.Urn }, ArenaProps.Of(pair).Select(z => ZNetScene.instance.GetPrefab(z.GetPrefab()).name).OrderBy(n => n));
 
-            // Stand 15 m from the urn facing it: the Warden rises on it and its first blow breaks it.
-            ZDO urn = ArenaProps.Of(pair).Single(z => z.GetPrefab() == ArenaProps.Urn.GetStableHashCode());
-            Vector3 back = GatePrefabs.WorldPoint(arena, GatePrefabs.ArenaPlayerSpawn) - urn.GetPosition();
-            back.y = 0f;
-            Barrows.MoveTo(urn.GetPosition() + back.normalized * 15f);
-            Me.transform.rotation = Quaternion.LookRotation(-back);
-            World.Run("einherjar_warden");
-            World.Frames(150);
-            Assert.False(urn.IsValid());
-            Assert.Single(ArenaProps.Of(pair));
+                // Stand 15 m from the urn facing it: the Warden rises on it and its first blow breaks it.
+                ZDO urn = ArenaProps.Of(pair).Single(z => z.GetPrefab() == ArenaProps.Urn.GetStableHashCode());
+                Vector3 back = GatePrefabs.WorldPoint(arena, GatePrefabs.ArenaPlayerSpawn) - urn.GetPosition();
+                back.y = 0f;
+                Barrows.MoveTo(urn.GetPosition() + back.normalized * 15f);
+                Me.transform.rotation = Quaternion.LookRotation(-back);
+                World.Run("einherjar_warden");
+                World.Frames(150);
+                Assert.False(urn.IsValid());
+                Assert.Single(ArenaProps.Of(pair));
 
-            World.Run("einherjar_warden clear");
-            Barrows.Cleanup(home);
+            }
+            finally { Barrows.Cleanup(home); }
         }
 
         [Fact]
@@ -111,76 +113,82 @@ namespace Einherjar.Tests
             Vector3 home = Me.transform.position;
             float baseHp = Me.m_baseHP;
             string keys = Wallet.State.BossKeys;
-            Barrows.Start();
-            ZDO entrance = Barrows.Place(), arena = Barrows.Arena(entrance);
-            Barrows.Enter(entrance);
-            Vector3 spot = Me.transform.position;
-            Me.m_baseHP = 100000f;
-            Me.UpdateFood(0f, true);
-            Me.SetHealth(Me.GetMaxHealth());
-            Barrows.Summon(arena);
-            WardenBrain first = Barrows.Wardens().Single();
-            Character body = first.GetComponent<Character>();
-            Assert.Equal(WardenMusic.P1, body.m_bossEvent);
-
-            // Its brain moves and strikes; its effects reach every peer (here, this one).
-            string log = "";
-            for (int i = 0; i < 40 && Me.GetHealth() >= Me.GetMaxHealth(); i++) { log += World.Frames(25); Barrows.MoveTo(spot); }
-            Assert.Contains("Barrow Warden fight: P1 ", log);
-            Assert.True(Me.GetHealth() < Me.GetMaxHealth());
-            Assert.Contains(Object.FindObjectsByType<WardenLightFade>(FindObjectsSortMode.None), f => f.name.StartsWith("wfx_"));
-
-            // Three parries stagger it, and the next blow lands half again as hard.
-            float hp = body.GetHealth();
-            Barrows.Hit(body, 10f);
-            float plain = hp - body.GetHealth();
-            Me.EquipItem(Me.GetInventory().AddItem(Item("ShieldWood"), 1));
-            for (int i = 0; i < 3; i++)
+            try
             {
-                Vector3 to = body.transform.position - Me.transform.position;
-                to.y = 0f;
-                Me.transform.rotation = Quaternion.LookRotation(to);
-                ZInput.SetButton("Block", true);
-                World.Frames(1);
-                var blow = new HitData { m_point = Me.GetCenterPoint(), m_dir = -to.normalized, m_blockable = true };
-                blow.m_damage.m_blunt = 10f;
-                blow.SetAttacker(body);
-                Me.Damage(blow);
-                ZInput.SetButton("Block", false);
-                World.Frames(1);
+                Barrows.Start();
+                ZDO entrance = Barrows.Place(), arena = Barrows.Arena(entrance);
+                Barrows.Enter(entrance);
+                Vector3 spot = Me.transform.position;
+                Me.m_baseHP = 100000f;
+                Me.UpdateFood(0f, true);
+                Me.SetHealth(Me.GetMaxHealth());
+                Barrows.Summon(arena);
+                WardenBrain first = Barrows.Wardens().Single();
+                Character body = first.GetComponent<Character>();
+                Assert.Equal(WardenMusic.P1, body.m_bossEvent);
+
+                // Its brain moves and strikes; its effects reach every peer (here, this one).
+                string log = "";
+                for (int i = 0; i < 40 && Me.GetHealth() >= Me.GetMaxHealth(); i++) { log += World.Frames(25); Barrows.MoveTo(spot); }
+                Assert.Contains("Barrow Warden fight: P1 ", log);
+                Assert.True(Me.GetHealth() < Me.GetMaxHealth());
+                Assert.Contains(Object.FindObjectsByType<WardenLightFade>(FindObjectsSortMode.None), f => f.name.StartsWith("wfx_"));
+
+                // Three parries stagger it, and the next blow lands half again as hard.
+                float hp = body.GetHealth();
+                Barrows.Hit(body, 10f);
+                float plain = hp - body.GetHealth();
+                Me.EquipItem(Me.GetInventory().AddItem(Item("ShieldWood"), 1));
+                for (int i = 0; i < 3; i++)
+                {
+                    Vector3 to = body.transform.position - Me.transform.position;
+                    to.y = 0f;
+                    Me.transform.rotation = Quaternion.LookRotation(to);
+                    ZInput.SetButton("Block", true);
+                    World.Frames(1);
+                    var blow = new HitData { m_point = Me.GetCenterPoint(), m_dir = -to.normalized, m_blockable = true };
+                    blow.m_damage.m_blunt = 10f;
+                    blow.SetAttacker(body);
+                    Me.Damage(blow);
+                    ZInput.SetButton("Block", false);
+                    World.Frames(1);
+                }
+                hp = body.GetHealth();
+                Barrows.Hit(body, 10f);
+                Assert.Equal(plain * 1.5f, hp - body.GetHealth(), 3);
+
+                // Zero health in the first form: it rises again as the second, with its pair and hitters.
+                Barrows.Hit(body, 1e7f);
+                for (int i = 0; i < 8; i++) { World.Frames(50); Barrows.MoveTo(spot); }
+                Assert.True(first == null);
+                WardenBrain risen = Barrows.Wardens().Single();
+                Assert.True(risen.m_risen);
+                ZDO zdo = risen.GetComponent<ZNetView>().GetZDO();
+                Assert.Equal(arena.GetLong(GatePrefabs.KPair), zdo.GetLong(GatePrefabs.KPair));
+                Assert.Contains(Me.GetPlayerID().ToString(), zdo.GetString("Einherjar_Hitters"));
+
+                // The risen form's death: the defeat key, the unlock for its hitters, and the arena won.
+                for (int i = 0; i < 20 && risen.Invulnerable; i++) { World.Frames(25); Barrows.MoveTo(spot); }
+                Barrows.Hit(risen.GetComponent<Character>(), 1e7f);
+                for (int i = 0; i < 60 && Barrows.State(arena) != Einherjar.Core.FightState.Won; i++) { World.Frames(25, 0.04f); Barrows.MoveTo(spot); }
+                Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_barrowwarden"));
+                Assert.True(Wallet.HasBoss("defeated_barrowwarden"));
+                Assert.Equal(Einherjar.Core.FightState.Won, Barrows.State(arena));
+                Assert.Equal("The grave is empty", Barrows.Part<GraveAltar>(arena).GetHoverText());
+
             }
-            hp = body.GetHealth();
-            Barrows.Hit(body, 10f);
-            Assert.Equal(plain * 1.5f, hp - body.GetHealth(), 3);
-            Drop("ShieldWood");
-
-            // Zero health in the first form: it rises again as the second, with its pair and hitters.
-            Barrows.Hit(body, 1e7f);
-            for (int i = 0; i < 8; i++) { World.Frames(50); Barrows.MoveTo(spot); }
-            Assert.True(first == null);
-            WardenBrain risen = Barrows.Wardens().Single();
-            Assert.True(risen.m_risen);
-            ZDO zdo = risen.GetComponent<ZNetView>().GetZDO();
-            Assert.Equal(arena.GetLong(GatePrefabs.KPair), zdo.GetLong(GatePrefabs.KPair));
-            Assert.Contains(Me.GetPlayerID().ToString(), zdo.GetString("Einherjar_Hitters"));
-
-            // The risen form's death: the defeat key, the unlock for its hitters, and the arena won.
-            for (int i = 0; i < 20 && risen.Invulnerable; i++) { World.Frames(25); Barrows.MoveTo(spot); }
-            Barrows.Hit(risen.GetComponent<Character>(), 1e7f);
-            for (int i = 0; i < 60 && Barrows.State(arena) != Einherjar.Core.FightState.Won; i++) { World.Frames(25, 0.04f); Barrows.MoveTo(spot); }
-            Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_barrowwarden"));
-            Assert.True(Wallet.HasBoss("defeated_barrowwarden"));
-            Assert.Equal(Einherjar.Core.FightState.Won, Barrows.State(arena));
-            Assert.Equal("The grave is empty", Barrows.Part<GraveAltar>(arena).GetHoverText());
-
-            foreach (ItemDrop loot in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("Einherjar_")))
-                ZNetScene.instance.Destroy(loot.gameObject);
-            Wallet.State.BossKeys = keys;
-            Wallet.Save();
-            Me.m_baseHP = baseHp;
-            Me.UpdateFood(0f, true);
-            Me.SetHealth(Me.GetMaxHealth());
-            Barrows.Cleanup(home);
+            finally
+            {
+                foreach (ItemDrop loot in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("Einherjar_")))
+                    ZNetScene.instance.Destroy(loot.gameObject);
+                Drop("ShieldWood");
+                Wallet.State.BossKeys = keys;
+                Wallet.Save();
+                Me.m_baseHP = baseHp;
+                Me.UpdateFood(0f, true);
+                Me.SetHealth(Me.GetMaxHealth());
+                Barrows.Cleanup(home);
+            }
         }
 
         [Fact]
