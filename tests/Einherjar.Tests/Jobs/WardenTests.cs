@@ -67,7 +67,7 @@ namespace Einherjar.Tests
         }
 
         [Fact]
-        public void SoulAltarTurnsASoulIntoAGift()
+        public void SoulAltarTurnsSoulsIntoGiftsAndThePower()
         {
             GameObject altar = Object.Instantiate(ZNetScene.instance.GetPrefab("Einherjar_SoulAltar"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity);
             Interactable use = altar.GetComponentsInChildren<Hoverable>(true).Single(h => h.GetHoverName() == "Soul altar") as Interactable;
@@ -78,6 +78,18 @@ namespace Einherjar.Tests
             Assert.Empty(Held(Soul));
             Assert.Single(Held(Maul));
             Drop(Maul);
+
+            // Alt+Use turns to the next gift; the last one is the guardian power.
+            for (int i = 0; i < 4; i++) Assert.True(use.Interact(Me, false, true));
+            Assert.Contains("Unbroken Poise", ((Hoverable)use).GetHoverText());
+            Me.GetInventory().AddItem(Item(Soul), 1);
+            Assert.True(use.Interact(Me, false, false));
+            Assert.Equal(Power, Me.GetGuardianPowerName());
+            Assert.Empty(Held(Soul));
+
+            Assert.True(use.Interact(Me, false, true));
+            Me.SetGuardianPower("");
+            Me.m_customData.Remove("einherjar_power_" + Power);
             ZNetScene.instance.Destroy(altar);
         }
 
