@@ -96,10 +96,8 @@ namespace Einherjar.Tests
         [Fact]
         public void RewardsSetBonusAndGuardianPower()
         {
-            foreach (string name in new[] { Trophy, Soul, Maul })
+            foreach (string name in new[] { Trophy, Soul, Maul, Helm, Chest, Legs })
                 Assert.NotNull(Item(name));
-            Assert.Equal(new[] { Trophy, Soul },
-                ZNetScene.instance.GetPrefab("Einherjar_BarrowWarden_Risen").GetComponent<CharacterDrop>().m_drops.Select(d => d.m_prefab.name));
 
             // The three pieces worn together give the set bonus.
             string[] set = { Helm, Chest, Legs };
@@ -120,7 +118,7 @@ namespace Einherjar.Tests
         }
 
         [Fact]
-        public void TheWardenFightsParriesRisesAndFallsForGood()
+        public void TheWardenFightsParriesRisesAndFallsLeavingItsTrophyAndSoul()
         {
             Vector3 home = Me.transform.position;
             float baseHp = Me.m_baseHP;
@@ -187,6 +185,9 @@ namespace Einherjar.Tests
                 Assert.True(Wallet.HasBoss("defeated_barrowwarden"));
                 Assert.Equal(Einherjar.Core.FightState.Won, Barrows.State(arena));
                 Assert.Equal("The grave is empty", Barrows.Part<GraveAltar>(arena).GetHoverText());
+                string[] loot = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Select(d => d.name).ToArray();
+                Assert.Contains(Trophy + "(Clone)", loot);
+                Assert.Contains(Soul + "(Clone)", loot);
 
             }
             finally
