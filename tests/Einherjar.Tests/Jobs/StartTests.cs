@@ -48,7 +48,11 @@ namespace Einherjar.Tests
             {
                 income.Value = "10, 20, 30, 40, 50, 60, 70, 80";
                 Assert.Equal(10, EinherjarConfig.Settings.IncomePerHour[0]);
-                Assert.Contains("IncomePerHour = 10, 20, 30", File.ReadAllText(Path.Combine(World.Root, "config", "einherjar.cfg")));
+                string cfg = File.ReadAllText(Path.Combine(World.Root, "config", "einherjar.cfg"));
+                Assert.Contains("IncomePerHour = 10, 20, 30", cfg);
+                Assert.Contains("[2 - Balance (synced from server)]", cfg);
+                Assert.Contains("AttrMax = " + EinherjarConfig.Settings.AttrMax, cfg);
+                Assert.Contains("ShopKey = K", cfg);
                 Assert.Contains("incomePerHour[T]=" + EinherjarConfig.Settings.IncomePerHour[Wallet.Tier], World.Run("einherjar_debug"));
 
                 income.Value = "10, 20";
