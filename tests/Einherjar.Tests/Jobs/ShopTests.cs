@@ -23,6 +23,10 @@ namespace Einherjar.Tests.Jobs
         public static Transform Row(string text) =>
             Window.Find("ContentBox/Content").GetComponentsInChildren<Text>().First(t => t.text.Contains(text)).transform.parent;
 
+        /// <summary>The price or payout a row shows in its right-aligned column.</summary>
+        public static long Price(Transform row) =>
+            long.Parse(row.GetComponentsInChildren<Text>().First(t => t.alignment == TextAnchor.MiddleRight).text.Replace(",", ""));
+
         public static Button Button(string label, Transform under = null) =>
             (under ?? Window).GetComponentsInChildren<Button>().FirstOrDefault(b => b.GetComponentInChildren<Text>(true)?.text == label);
 
@@ -40,6 +44,25 @@ namespace Einherjar.Tests.Jobs
             if (!EchoShop.IsOpen) World.Frames(1, 0.02f, KeyCode.K);
             Click(tab);
         }
+
+        /// <summary>A blow no one survives, from the player unless it is the player who takes it.</summary>
+        public static string Kill(Character c)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1e7f;
+            if (c != Me) hit.SetAttacker(Me);
+            return World.Capture(() => c.Damage(hit));
+        }
+
+        /// <summary>The player dies and, ten seconds on, spawns again.</summary>
+        public static void Die()
+        {
+            Kill(Me);
+            World.Frames(11, 1f);
+        }
+
+        public static bool Banner(string text) =>
+            GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Any(t => t.text == text);
 
         public static int Count(string prefab) =>
             Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
@@ -118,14 +141,14 @@ namespace Einherjar.Tests.Jobs
         public void LevelUpStagesConfirmsAndRedistributes() => ShopKit.Keep(() =>
         {
             World.Run("einherjar_give 100000");
+            ShopKit.Open("Level Up");
             var st = Wallet.State;
             int vitality = st.Attrs[(int)Attr.Vitality];
-            long price = Leveling.StagedPrice(st, 1, Wallet.Tier, EinherjarConfig.Settings);
-            ShopKit.Open("Level Up");
+            long before = st.Echoes, price = Leveling.StagedPrice(st, 1, Wallet.Tier, EinherjarConfig.Settings);
             ShopKit.Click("+", ShopKit.Row("Vitality"));
             ShopKit.Click("Confirm");
             Assert.Equal(vitality + 1, Wallet.State.Attrs[(int)Attr.Vitality]);
-            Assert.Equal(100000 - price, Wallet.State.Echoes);
+            Assert.Equal(before - price, Wallet.State.Echoes);
 
             // Redistribute returns the placed point to the free pool.
             ShopKit.Click("Buy", ShopKit.Row("Redistribute"));
@@ -152,11 +175,13 @@ namespace Einherjar.Tests.Jobs
             int charges = Wallet.State.MaxCharges(s);
             double potency = Wallet.State.Potency(s);
             ShopKit.Open("Flask");
+            long before = Wallet.State.Echoes, price = ShopKit.Price(ShopKit.Row("Charge"));
             ShopKit.Click("Buy", ShopKit.Row("Charge"));
+            price += ShopKit.Price(ShopKit.Row("Potency"));
             ShopKit.Click("Buy", ShopKit.Row("Potency"));
             Assert.Equal(charges + 1, Wallet.State.MaxCharges(s));
             Assert.Equal(potency + s.PotencyStep, Wallet.State.Potency(s), 6);
-            Assert.Equal(100000 - 3300 - 5000, Wallet.State.Echoes);
+            Assert.Equal(before - price, Wallet.State.Echoes);
         });
 
         [Fact]
@@ -189,11 +214,11 @@ namespace Einherjar.Tests.Jobs
             try
             {
                 World.Run("einherjar_give 100000");
-                long cost = ReforgeItems.NextCost(club);
                 ShopKit.Open("Reforge");
+                long before = Wallet.State.Echoes, cost = ShopKit.Price(ShopKit.Row("Club"));
                 ShopKit.Click("Reforge", ShopKit.Row("Club"));
                 Assert.Equal(1, ReforgeItems.LevelOf(club));
-                Assert.Equal(100000 - cost, Wallet.State.Echoes);
+                Assert.Equal(before - cost, Wallet.State.Echoes);
                 Assert.Contains("+1", ShopKit.Texts());
             }
             finally { ShopKit.Remove("Club"); }
@@ -207,10 +232,11 @@ namespace Einherjar.Tests.Jobs
             ShopKit.Click("Materials");
             ShopKit.Click("x1");
             Assert.NotNull(ShopKit.Button("x5"));
-            var wood = Market.ShopCatalog.Find("Wood");
+            long before = Wallet.State.Echoes, price = ShopKit.Price(ShopKit.Row("5x</color> Wood"));
+            Assert.Equal(EchoMarket.Total(Market.ShopCatalog.Find("Wood").UnitPrice, 5), price);
             ShopKit.Click("Buy", ShopKit.Row("5x</color> Wood"));
             Assert.Equal(5, ShopKit.Count("Wood"));
-            Assert.Equal(100000 - EchoMarket.Total(wood.UnitPrice, 5), Wallet.State.Echoes);
+            Assert.Equal(before - price, Wallet.State.Echoes);
 
             // A search covers every category; an item of a later tier stays hidden.
             ShopKit.Window.GetComponentInChildren<InputField>().text = "club";
@@ -231,7 +257,7 @@ namespace Einherjar.Tests.Jobs
             ShopKit.Click("Weapons");
             ShopKit.Click("Buying");
             Transform row = ShopKit.Row("Club");
-            long pays = long.Parse(row.GetComponentsInChildren<Text>().First(t => t.alignment == TextAnchor.MiddleRight).text.Replace(",", ""));
+            long pays = ShopKit.Price(row);
             Assert.True(pays > 0);
             long before = Wallet.State.Echoes;
 
@@ -243,6 +269,107 @@ namespace Einherjar.Tests.Jobs
             Assert.Equal(0, ShopKit.Count("Club"));
             Assert.Equal(before + pays, Wallet.State.Echoes);
             ShopKit.Click("Selling");
+        });
+
+        [Fact]
+        public void GraveTabRecoversTheNewestGraveFromAfar() => ShopKit.Keep(() =>
+        {
+            World.Run("einherjar_give 50000");
+            long carried = Wallet.State.Echoes;
+            Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 10);
+            ShopKit.Die();
+            Assert.Equal(0, ShopKit.Count("Wood"));
+            World.Run("einherjar_give 20000");
+
+            ShopKit.Open("Grave");
+            Assert.Contains("Looking for your grave...", ShopKit.Texts());
+            World.Frames(2);
+            Assert.Contains($"1 item stacks and {carried:N0} Echoes", ShopKit.Texts());
+            long left = Wallet.State.Echoes, cost = ShopKit.Price(ShopKit.Row("Newest grave"));
+            string said = World.Capture(() => ShopKit.Click("Recover")) + World.Frames(3);
+            Assert.Equal(10, ShopKit.Count("Wood"));
+            Assert.Equal(left + carried - cost, Wallet.State.Echoes);
+            Assert.Contains("Grave recovered", said);
+            Assert.True(ShopKit.Banner("ECHOES RETRIEVED"));
+            Assert.Contains("You have no grave to recover.", ShopKit.Texts());
+            ShopKit.Remove("Wood");
+        });
+
+        [Fact]
+        public void MessagesTabComposesAndPlacesAMessage() => ShopKit.Keep(() =>
+        {
+            ShopKit.Open("Messages");
+            ShopKit.Click(">", ShopKit.Row("Word"));
+            string message = ShopKit.Texts().Split('\n').Single(t => t.StartsWith("\"")).Trim('"');
+            Assert.NotEqual("an enemy ahead", message);
+            ShopKit.Click("Place here");
+            Assert.False(EchoShop.IsOpen);
+            var placed = UnityEngine.Object.FindObjectsOfType<Messages.GroundMessage>()
+                .Single(m => m.GetComponent<ZNetView>().GetZDO().GetString(Messages.GroundMessage.TextKey, "") == message);
+            Assert.Equal(1, Messages.MessagePrefab.Count);
+            ZNetScene.instance.Destroy(placed.gameObject);
+        });
+
+        [Fact]
+        public void ShopCommandListsAndDumpsPricedItems()
+        {
+            var items = Market.ShopCatalog.Items;
+            Assert.Contains($"Echo shop: {items.Count} items", World.Run("einherjar_shop"));
+            var wood = Market.ShopCatalog.Find("Wood");
+            string line = $"SHOP\tWood\tMaterials\t{wood.Tier}\t\t{wood.UnitPrice:0}";
+            string dump = World.Run("einherjar_shop dump");
+            Assert.Contains(line, dump);
+            Assert.Equal(items.Count(e => e.Merchant == null), dump.Split('\n').Count(l => l.Contains("] SHOP\t") && !l.Contains("\thidden\t") && !l.Contains("\tguessed\t") && !l.Contains("\tunknown material\t")));
+            Assert.Contains(line, System.IO.File.ReadAllText(System.IO.Path.Combine(World.Root, "LogOutput.log")));
+        }
+
+        [Fact]
+        public void BossKilledByThePlayerRaisesTheirShopTierAndUnlocksItsGoods() => ShopKit.Keep(() =>
+        {
+            ShopKit.Open("Shop");
+            ShopKit.Window.GetComponentInChildren<InputField>().text = "belt";
+            Assert.Contains("No unlocked item matches.", ShopKit.Texts());
+            int tier = Wallet.ShopTier;
+
+            var boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), Me.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<Character>();
+            string said = ShopKit.Kill(boss) + World.Frames(3);
+            try
+            {
+                Assert.Contains("defeated_eikthyr", Wallet.State.BossKeys);
+                Assert.Equal(tier + 1, Wallet.ShopTier);
+                Assert.Contains("Echo Shop: tier " + (tier + 1) + " unlocked", said);
+                Assert.NotNull(ShopKit.Button("Buy", ShopKit.Row("Belt Strength")));
+                Assert.True(ShopKit.Banner("GREAT ENEMY FELLED"));
+            }
+            finally
+            {
+                ShopKit.Window.GetComponentInChildren<InputField>().text = "";
+                ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                ShopKit.Remove(Items.EchoShard.Prefab);
+            }
+        });
+
+        [Fact]
+        public void BossDownWhileItsHitterIsDeadUnlocksOnRespawn() => ShopKit.Keep(() =>
+        {
+            int tier = Wallet.ShopTier;
+            var boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), Me.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<Character>();
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1f;
+            hit.SetAttacker(Me);
+            boss.Damage(hit);
+            ShopKit.Kill(Me);
+            World.Frames(1);
+            try
+            {
+                string said = World.Capture(() => boss.Damage(new HitData { m_damage = { m_blunt = 1e7f } }));
+                Assert.Contains("Boss unlock: defeated_eikthyr", said);
+                Assert.DoesNotContain("defeated_eikthyr", Wallet.State.BossKeys);
+                World.Frames(11, 1f);
+                Assert.Contains("defeated_eikthyr", Wallet.State.BossKeys);
+                Assert.Equal(tier + 1, Wallet.ShopTier);
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
         });
     }
 }
