@@ -35,6 +35,7 @@ namespace Einherjar.Tests.Jobs
             World.Frames(1);
             Assert.False(panel.activeSelf);
 
+            Vector2 at = EinherjarConfig.HudPosition.Value;
             EinherjarConfig.HudAlwaysVisible.Value = true;
             EinherjarConfig.HudPosition.Value = new Vector2(-50f, 80f);
             try
@@ -46,7 +47,7 @@ namespace Einherjar.Tests.Jobs
             finally
             {
                 EinherjarConfig.HudAlwaysVisible.Value = false;
-                EinherjarConfig.HudPosition.Value = new Vector2(-24f, 64f);
+                EinherjarConfig.HudPosition.Value = at;
             }
         });
 

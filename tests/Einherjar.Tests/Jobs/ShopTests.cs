@@ -74,7 +74,8 @@ namespace Einherjar.Tests.Jobs
         }
 
         /// <summary>Runs the body, then closes the shop and puts the character's saved data (wallet,
-        /// EpicMMO) back as it was, loading the wallet again as a spawn does.</summary>
+        /// EpicMMO) back as it was, loading the wallet again as a spawn does. After a death the
+        /// start's player is pointed at the one that spawned again, so World.Player stays live.</summary>
         public static void Keep(Action body)
         {
             var saved = new Dictionary<string, string>(Me.m_customData);
@@ -86,6 +87,7 @@ namespace Einherjar.Tests.Jobs
                 foreach (var kv in saved) Me.m_customData[kv.Key] = kv.Value;
                 Wallet.Load(Me);
                 World.Frames(1);
+                if (World.Player != Me) typeof(Example.Boot).GetProperty("Player").SetValue(null, Me);
             }
         }
     }
@@ -252,13 +254,20 @@ namespace Einherjar.Tests.Jobs
         [Fact]
         public void SellingAWholeStackAsksSureFirst() => ShopKit.Keep(() =>
         {
-            Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Club"), 1);
+            // An upgraded club worn to half: paid its upgrade too, by the share of durability left.
+            var club = Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Club"), 1);
+            club.m_quality = 2;
+            club.m_durability = club.GetMaxDurability() / 2f;
+            var entry = Market.ShopCatalog.Find("Club");
+            Assert.True(entry.UpgradeValue[2] > 0);
+            long pays = EchoMarket.SellTotal(EchoMarket.SellUnit(entry.SellPrice, entry.UpgradeValue[2], 0.5, EinherjarConfig.Settings), 1);
+
             ShopKit.Open("Shop");
             ShopKit.Click("Weapons");
             ShopKit.Click("Buying");
             Transform row = ShopKit.Row("Club");
-            long pays = ShopKit.Price(row);
-            Assert.True(pays > 0);
+            Assert.Equal(pays, ShopKit.Price(row));
+            Assert.Contains("50% durability", ShopKit.Texts(row));
             long before = Wallet.State.Echoes;
 
             ShopKit.Click("Sell", row);
