@@ -75,7 +75,7 @@ namespace Einherjar.Tests.Jobs
 
         /// <summary>Runs the body, then closes the shop and puts the character's saved data (wallet,
         /// EpicMMO) back as it was, loading the wallet again as a spawn does, and takes away graves
-        /// it left. After a death the start's player is pointed at the one that spawned again, so World.Player stays live.</summary>
+        /// it left.</summary>
         public static void Keep(Action body)
         {
             var saved = new Dictionary<string, string>(Me.m_customData);
@@ -90,7 +90,6 @@ namespace Einherjar.Tests.Jobs
                 foreach (var kv in saved) Me.m_customData[kv.Key] = kv.Value;
                 Wallet.Load(Me);
                 World.Frames(1);
-                if (World.Player != Me) typeof(Example.Boot).GetProperty("Player").SetValue(null, Me);
             }
         }
     }
