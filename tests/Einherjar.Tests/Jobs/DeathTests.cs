@@ -13,12 +13,7 @@ namespace Einherjar.Tests
         private static Player Me => PlayKit.Me;
 
         /// <summary>A blow nothing survives; the body goes at the end of the frame.</summary>
-        internal static string Die()
-        {
-            var hit = new HitData { m_dir = Vector3.forward };
-            hit.m_damage.m_blunt = 1e7f;
-            return World.Capture(() => Me.Damage(hit)) + World.Frames(1);
-        }
+        internal static string Die() => PlayKit.Kill(Me) + World.Frames(1);
 
         /// <summary>Back on his feet, as the start left him.</summary>
         internal static Player Respawn()

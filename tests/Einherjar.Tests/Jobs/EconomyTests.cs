@@ -18,13 +18,14 @@ namespace Einherjar.Tests
         public static Character Spawn(string prefab, Vector3 at) =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
 
-        /// <summary>A blow from the player that no creature survives.</summary>
-        public static void Kill(Character c)
+        /// <summary>A blow no one survives, from the player unless it is the player who takes it;
+        /// returns what it printed.</summary>
+        public static string Kill(Character c)
         {
             var hit = new HitData { m_dir = Vector3.forward };
             hit.m_damage.m_blunt = 1e7f;
-            hit.SetAttacker(Me);
-            c.Damage(hit);
+            if (c != Me) hit.SetAttacker(Me);
+            return World.Capture(() => c.Damage(hit));
         }
 
         public static int Count(string prefab) =>

@@ -74,11 +74,11 @@ namespace Einherjar.Tests.Jobs
         [Fact]
         public void DeathShowsYouDiedInsteadOfTheGamesMessage() => ShopKit.Keep(() =>
         {
-            string said = ShopKit.Kill(ShopKit.Me);
-            Assert.True(ShopKit.Banner("YOU DIED"));
+            string said = PlayKit.Kill(PlayKit.Me);
+            Assert.True(PlayKit.Banner("YOU DIED"));
             Assert.DoesNotContain("You died", said);
             World.Frames(11, 1f);
-            Assert.False(ShopKit.Banner("YOU DIED"));
+            Assert.False(PlayKit.Banner("YOU DIED"));
 
             EinherjarConfig.Banners.Value = false;
             try { Assert.Contains("[Center] You died", World.Capture(() => MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "$msg_youdied"))); }

@@ -1,39 +1,10 @@
 using System.Linq;
 using Einherjar.UI;
-using Jotunn.Managers;
-using UnityEngine;
-using UnityEngine.UI;
+using Einherjar.Tests.Jobs;
 using Xunit;
 
 namespace Einherjar.Tests
 {
-    /// <summary>The Echo Shop as a player uses it: K opens and closes it, tabs and row buttons are clicked.</summary>
-    internal static class ShopKit
-    {
-        private static Transform Root => GUIManager.CustomGUIFront.transform.Find("EinherjarEchoShop");
-
-        public static void Open(string tab)
-        {
-            if (!EchoShop.IsOpen) World.Frames(1, 0.02f, KeyCode.K);
-            Click(Root.GetComponentsInChildren<Button>().First(b => b.name == "Tab" && b.GetComponentInChildren<Text>().text == tab));
-        }
-
-        public static void Close()
-        {
-            World.Frames(1, 0.02f, KeyCode.K);
-            Assert.False(EchoShop.IsOpen);
-        }
-
-        public static string Click(Button b) => World.Capture(b.onClick.Invoke) + World.Frames(1);
-
-        /// <summary>The texts of the row whose title holds the words: title, price.</summary>
-        public static Text[] Row(string title) => Root.GetComponentsInChildren<Text>()
-            .First(t => t.transform.parent.name == "Row" && t.text.Contains(title)).transform.parent
-            .GetComponentsInChildren<Text>().Where(t => t.transform.parent.name == "Row").ToArray();
-
-        public static Button Buy(string title) => Row(title)[0].transform.parent.GetComponentInChildren<Button>();
-    }
-
     [Collection("World")]
     public class ModTests
     {
@@ -89,7 +60,7 @@ namespace Einherjar.Tests
             Assert.Equal(exp + 120, Mmo.getTotalExp());
             Assert.False(st.LostXpBuyable);
             Assert.Equal(0, st.LostXp);
-            ShopKit.Close();
+            EchoShop.Close();
 
             st.Rebirths = rebirths;
             Mmo.terminalSetLevel(1);
@@ -106,11 +77,11 @@ namespace Einherjar.Tests
             var sword = PlayKit.Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("SwordIron"), 1);
             PlayKit.Me.EquipItem(sword);
             ShopKit.Open("Reforge");
-            long plain = long.Parse(ShopKit.Row("Sword Iron")[1].text, System.Globalization.NumberStyles.Number);
+            long plain = ShopKit.Price(ShopKit.Row("Sword Iron"));
             EpicLoot.MagicItems.MakeMagic(sword, EpicLoot.ItemRarity.Epic);
             ShopKit.Open("Reforge");
-            long magic = long.Parse(ShopKit.Row("Sword Iron")[1].text, System.Globalization.NumberStyles.Number);
-            ShopKit.Close();
+            long magic = ShopKit.Price(ShopKit.Row("Sword Iron"));
+            EchoShop.Close();
             Assert.InRange(magic, plain * 2.5 - 1, plain * 2.5 + 1);
             factors.Value = was;
             PlayKit.Me.UnequipItem(sword);

@@ -1,8 +1,10 @@
 using System.Linq;
 using Einherjar.Core;
 using Einherjar.Messages;
+using Einherjar.UI;
 using Einherjar.Uses;
 using UnityEngine;
+using Einherjar.Tests.Jobs;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -178,7 +180,7 @@ namespace Einherjar.Tests
             ShopKit.Open("Reforge");
             ShopKit.Click(ShopKit.Buy("Sword Iron"));
             ShopKit.Click(ShopKit.Buy("Armor Iron Chest"));
-            ShopKit.Close();
+            EchoShop.Close();
             float step = (float)Reforge.StatMultiplier(1, s);
             Assert.Equal(damage * step, sword.GetDamage().m_slash, 3);
             Assert.Equal(block * step, sword.GetBaseBlockPower(), 3);

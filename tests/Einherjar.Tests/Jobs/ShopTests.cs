@@ -14,7 +14,7 @@ namespace Einherjar.Tests.Jobs
     /// <summary>Driving the Echo Shop window as a player would: keys, tabs and buttons by their labels.</summary>
     internal static class ShopKit
     {
-        public static Player Me => Player.m_localPlayer;
+        private static Player Me => PlayKit.Me;
         public static Transform Window => GUIManager.CustomGUIFront.transform.Find("EinherjarEchoShop");
         public static string Texts(Transform under = null) =>
             string.Join("\n", (under ?? Window).GetComponentsInChildren<Text>().Select(t => t.text));
@@ -31,6 +31,11 @@ namespace Einherjar.Tests.Jobs
             (under ?? Window).GetComponentsInChildren<Button>().FirstOrDefault(b => b.GetComponentInChildren<Text>(true)?.text == label);
 
         /// <summary>Clicks a shown, enabled button by its label.</summary>
+        public static string Click(Button b) => World.Capture(b.onClick.Invoke) + World.Frames(1);
+
+        /// <summary>The main button of the row holding the text.</summary>
+        public static Button Buy(string text) => Row(text).GetComponentInChildren<Button>();
+
         public static void Click(string label, Transform under = null)
         {
             Button b = Button(label, under);
@@ -45,32 +50,11 @@ namespace Einherjar.Tests.Jobs
             Click(tab);
         }
 
-        /// <summary>A blow no one survives, from the player unless it is the player who takes it.</summary>
-        public static string Kill(Character c)
-        {
-            var hit = new HitData();
-            hit.m_damage.m_blunt = 1e7f;
-            if (c != Me) hit.SetAttacker(Me);
-            return World.Capture(() => c.Damage(hit));
-        }
-
         /// <summary>The player dies and, ten seconds on, spawns again.</summary>
         public static void Die()
         {
-            Kill(Me);
+            PlayKit.Kill(Me);
             World.Frames(11, 1f);
-        }
-
-        public static bool Banner(string text) =>
-            GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Any(t => t.text == text);
-
-        public static int Count(string prefab) =>
-            Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
-        public static void Remove(string prefab)
-        {
-            foreach (var i in Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).ToList())
-                Me.GetInventory().RemoveItem(i, i.m_stack);
         }
 
         /// <summary>Runs the body, then closes the shop and puts the character's saved data (wallet,
@@ -97,7 +81,7 @@ namespace Einherjar.Tests.Jobs
     [Collection("World")]
     public class ShopTests
     {
-        private static Player Me => ShopKit.Me;
+        private static Player Me => PlayKit.Me;
 
         [Fact]
         public void ShopKeyAndInventoryButtonOpenItAndEscapeKOrCloseShutIt()
@@ -137,7 +121,7 @@ namespace Einherjar.Tests.Jobs
             finally
             {
                 EchoShop.Close();
-                ShopKit.Remove("Club");
+                PlayKit.Remove("Club");
             }
         }
 
@@ -225,7 +209,7 @@ namespace Einherjar.Tests.Jobs
                 Assert.Equal(before - cost, Wallet.State.Echoes);
                 Assert.Contains("+1", ShopKit.Texts());
             }
-            finally { ShopKit.Remove("Club"); }
+            finally { PlayKit.Remove("Club"); }
         });
 
         [Fact]
@@ -238,20 +222,20 @@ namespace Einherjar.Tests.Jobs
             long before = Wallet.State.Echoes, price = ShopKit.Price(ShopKit.Row("5x</color> Wood"));
             Assert.Equal(EchoMarket.Total(Market.ShopCatalog.Find("Wood").UnitPrice, 5), price);
             ShopKit.Click("Buy", ShopKit.Row("5x</color> Wood"));
-            Assert.Equal(5, ShopKit.Count("Wood"));
+            Assert.Equal(5, PlayKit.Count("Wood"));
             Assert.Equal(before - price, Wallet.State.Echoes);
 
             // A search covers every category; an item of a later tier stays hidden.
             ShopKit.Window.GetComponentInChildren<InputField>().text = "club";
             ShopKit.Click("Buy", ShopKit.Row("Club"));
-            Assert.Equal(1, ShopKit.Count("Club"));
+            Assert.Equal(1, PlayKit.Count("Club"));
             ShopKit.Window.GetComponentInChildren<InputField>().text = "iron";
             Assert.Contains("No unlocked item matches.", ShopKit.Texts());
             ShopKit.Window.GetComponentInChildren<InputField>().text = "";
             ShopKit.Click("x5");
             ShopKit.Click("x20");
-            ShopKit.Remove("Wood");
-            ShopKit.Remove("Club");
+            PlayKit.Remove("Wood");
+            PlayKit.Remove("Club");
         });
 
         [Fact]
@@ -275,10 +259,10 @@ namespace Einherjar.Tests.Jobs
 
             ShopKit.Click("Sell", row);
             ShopKit.Click("Sure?", ShopKit.Row("Club"));
-            Assert.Equal(1, ShopKit.Count("Club"));          // a double-click sells nothing
+            Assert.Equal(1, PlayKit.Count("Club"));          // a double-click sells nothing
             World.Frames(20, 0.02f);
             ShopKit.Click("Sure?", ShopKit.Row("Club"));
-            Assert.Equal(0, ShopKit.Count("Club"));
+            Assert.Equal(0, PlayKit.Count("Club"));
             Assert.Equal(before + pays, Wallet.State.Echoes);
             ShopKit.Click("Selling");
         });
@@ -290,7 +274,7 @@ namespace Einherjar.Tests.Jobs
             long carried = Wallet.State.Echoes;
             Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 10);
             ShopKit.Die();
-            Assert.Equal(0, ShopKit.Count("Wood"));
+            Assert.Equal(0, PlayKit.Count("Wood"));
             World.Run("einherjar_give 20000");
 
             ShopKit.Open("Grave");
@@ -299,12 +283,12 @@ namespace Einherjar.Tests.Jobs
             Assert.Contains($"1 item stacks and {carried:N0} Echoes", ShopKit.Texts());
             long left = Wallet.State.Echoes, cost = ShopKit.Price(ShopKit.Row("Newest grave"));
             string said = World.Capture(() => ShopKit.Click("Recover")) + World.Frames(3);
-            Assert.Equal(10, ShopKit.Count("Wood"));
+            Assert.Equal(10, PlayKit.Count("Wood"));
             Assert.Equal(left + carried - cost, Wallet.State.Echoes);
             Assert.Contains("Grave recovered", said);
-            Assert.True(ShopKit.Banner("ECHOES RETRIEVED"));
+            Assert.True(PlayKit.Banner("ECHOES RETRIEVED"));
             Assert.Contains("You have no grave to recover.", ShopKit.Texts());
-            ShopKit.Remove("Wood");
+            PlayKit.Remove("Wood");
         });
 
         [Fact]
@@ -343,20 +327,20 @@ namespace Einherjar.Tests.Jobs
             int tier = Wallet.ShopTier;
 
             var boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), Me.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<Character>();
-            string said = ShopKit.Kill(boss) + World.Frames(3);
+            string said = PlayKit.Kill(boss) + World.Frames(3);
             try
             {
                 Assert.Contains("defeated_eikthyr", Wallet.State.BossKeys);
                 Assert.Equal(tier + 1, Wallet.ShopTier);
                 Assert.Contains("Echo Shop: tier " + (tier + 1) + " unlocked", said);
                 Assert.NotNull(ShopKit.Button("Buy", ShopKit.Row("Belt Strength")));
-                Assert.True(ShopKit.Banner("GREAT ENEMY FELLED"));
+                Assert.True(PlayKit.Banner("GREAT ENEMY FELLED"));
             }
             finally
             {
                 ShopKit.Window.GetComponentInChildren<InputField>().text = "";
                 ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
-                ShopKit.Remove(Items.EchoShard.Prefab);
+                PlayKit.Remove(Items.EchoShard.Prefab);
             }
         });
 
@@ -369,7 +353,7 @@ namespace Einherjar.Tests.Jobs
             hit.m_damage.m_blunt = 1f;
             hit.SetAttacker(Me);
             boss.Damage(hit);
-            ShopKit.Kill(Me);
+            PlayKit.Kill(Me);
             World.Frames(1);
             try
             {
