@@ -186,7 +186,7 @@ namespace UnityEngine
             if (t.IsValueType || v is string) return v;
             if (m_map.TryGetValue(v, out object done)) return done;
             object n;
-            if (v is Events.UnityEventBase e) n = e.CloneFor(this);
+            if (v is Events.UnityEventBase e) n = e.Fresh();
             else if (v is Array a)
             {
                 var na = (Array)a.Clone();

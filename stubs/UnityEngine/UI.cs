@@ -1,8 +1,7 @@
 // Stand-in for Unity's UI: RectTransform (real anchor/pivot/offset math), Canvas, CanvasGroup,
 // UnityEvent, the EventSystem, the uGUI components (Graphic, Image, Text, Selectable, Button,
 // InputField, Outline, CanvasScaler) and TextMeshPro's TMP_Text. Nothing is drawn and no pointer
-// exists: the host clicks a button with onClick.Invoke(). AddPersistentListener is host-only (the
-// editor's serialized listeners).
+// exists: the host clicks a button with onClick.Invoke().
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -102,47 +101,28 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    /// <summary>Persistent calls (the editor's, named by method) and runtime listeners. Instantiate
-    /// copies only the persistent ones, retargeted to the clone.</summary>
+    /// <summary>Runtime listeners. Nothing here is made in an editor, so an event has no persistent
+    /// calls, and Instantiate gives the clone a fresh event, as Unity drops runtime listeners.</summary>
     public abstract class UnityEventBase
     {
-        private readonly List<Delegate> m_persistent = new List<Delegate>();
         private protected readonly List<Delegate> m_calls = new List<Delegate>();
 
-        public int GetPersistentEventCount() => m_persistent.Count;
-        public string GetPersistentMethodName(int index) => m_persistent[index].Method.Name;
-        private protected void AddPersistent(Delegate call) => m_persistent.Add(call);
+        public int GetPersistentEventCount() => 0;
+        public string GetPersistentMethodName(int index) => throw new ArgumentOutOfRangeException(nameof(index));
 
-        private protected IEnumerable<Delegate> Calls()
-        {
-            foreach (Delegate d in m_persistent.ToArray()) yield return d;
-            foreach (Delegate d in m_calls.ToArray()) yield return d;
-        }
-
-        internal UnityEventBase CloneFor(Cloner cloner)
-        {
-            var e = (UnityEventBase)Activator.CreateInstance(GetType(), true);
-            foreach (Delegate d in m_persistent)
-            {
-                object target = cloner.Map(d.Target);
-                e.m_persistent.Add(ReferenceEquals(target, d.Target) ? d : Delegate.CreateDelegate(d.GetType(), target, d.Method));
-            }
-            return e;
-        }
+        internal UnityEventBase Fresh() => (UnityEventBase)Activator.CreateInstance(GetType(), true);
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        /// <summary>Host-only: adds a persistent call, as the editor does; its method name is the call's.</summary>
-        public void AddPersistentListener(UnityAction call) => AddPersistent(call);
-        public void Invoke() { foreach (Delegate d in Calls()) ((UnityAction)d)(); }
+        public void Invoke() { foreach (Delegate d in m_calls.ToArray()) ((UnityAction)d)(); }
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void Invoke(T0 arg0) { foreach (Delegate d in Calls()) ((UnityAction<T0>)d)(arg0); }
+        public void Invoke(T0 arg0) { foreach (Delegate d in m_calls.ToArray()) ((UnityAction<T0>)d)(arg0); }
     }
 }
 
@@ -151,10 +131,9 @@ namespace UnityEngine.EventSystems
     /// <summary>The current one is the last enabled; it tracks the selected object.</summary>
     public class EventSystem : MonoBehaviour
     {
-        private GameObject m_selected;
         public static EventSystem current { get; private set; }
-        public GameObject currentSelectedGameObject => m_selected;
-        public void SetSelectedGameObject(GameObject selected) => m_selected = selected;
+        // With no pointer or keyboard navigation, nothing is ever selected.
+        public GameObject currentSelectedGameObject => null;
         private void OnEnable() => current = this;
         private void OnDisable() { if (current == this) current = null; }
     }
@@ -226,7 +205,8 @@ namespace UnityEngine.UI
         public class OnChangeEvent : UnityEvent<string> { }
         private string m_text = "";
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public bool isFocused => EventSystems.EventSystem.current != null && EventSystems.EventSystem.current.currentSelectedGameObject == gameObject;
+        // Nothing is ever selected here, so no field has the focus.
+        public bool isFocused => false;
 
         public string text
         {
