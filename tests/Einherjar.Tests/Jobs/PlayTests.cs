@@ -72,6 +72,10 @@ namespace Einherjar.Tests
             me.SetSleeping(true);
             me.SetSleeping(false);
             Assert.Equal(max, Wallet.State.FlaskLeft);
+
+            Wallet.State.FlaskLeft = 0;
+            Assert.Contains("The Echo Flask is empty", World.Frames(1, 0.02f, KeyCode.F));
+            Wallet.State.FlaskLeft = max;
         }
 
         [Fact]
@@ -82,9 +86,14 @@ namespace Einherjar.Tests
             Wallet.State.FlaskLeft = 0;
             Me.m_nview.GetZDO().Set("emote", "sit");
             Assert.Contains("You cannot rest with enemies nearby", World.Frames(12, 0.25f));
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1f;
+            hit.SetAttacker(foe);
+            Me.Damage(hit);
             ZNetScene.instance.Destroy(foe.gameObject);
+            Assert.Contains("You cannot rest while in combat", World.Frames(24, 0.25f));
             Assert.Equal(0, Wallet.State.FlaskLeft);
-            Assert.Contains("You rest by the fire. Echo Flask refilled", World.Frames(40, 0.25f));
+            Assert.Contains("You rest by the fire. Echo Flask refilled", World.Frames(80, 0.25f));
             Assert.Equal(Wallet.State.MaxCharges(PlayKit.S), Wallet.State.FlaskLeft);
             Assert.True(FireRest.AtFire);
             Me.m_nview.GetZDO().Set("emote", "");
@@ -125,8 +134,21 @@ namespace Einherjar.Tests
             Assert.True(Vector3.Dot(Me.transform.position - from, facing * Vector3.forward) < -1f);
             Assert.True(Vector3.Angle(facing * Vector3.forward, Me.transform.forward) < 1f);
 
-            var chest = Give("ArmorFlametalChest", true);
             var legs = Give("ArmorIronLegs", true);
+            var iron = Give("ArmorIronChest", true);
+            World.Frames(60, 0.2f);
+            Assert.Equal(LoadClass.Heavy, Einherjar.EchoLevel.LoadTracker.CurrentClass(Me));
+            stamina = Me.GetStamina();
+            from = Me.transform.position;
+            ZInput.SetButton("Forward", true);
+            TapRun();
+            ZInput.SetButton("Forward", false);
+            Assert.True(Me.InDodge());
+            Assert.Equal(stamina - 10f * (float)PlayKit.S.HeavyRollStamina, Me.GetStamina(), 3);
+            World.Frames(60);
+            Assert.True(Vector3.Dot(Me.transform.position - from, facing * Vector3.forward) > 1f);
+            Drop(iron);
+            var chest = Give("ArmorFlametalChest", true);
             World.Frames(60, 0.2f);
             Assert.Contains("Overloaded: too heavy to roll", TapRun());
             Assert.False(Me.InDodge());
@@ -209,6 +231,12 @@ namespace Einherjar.Tests
             }
             Assert.Equal(40f - 12f / (float)s.EnemyToughness, grey.GetHealth(), 3);
             Assert.Equal(500f - 12f / (float)s.BossToughness, boss.GetHealth(), 3);
+            float health = Me.GetHealth();
+            var blow = new HitData();
+            blow.m_damage.m_blunt = 12f;
+            Me.Damage(blow);
+            Assert.Equal(health - 12f, Me.GetHealth(), 3);
+            Me.Heal(12f);
             ZNetScene.instance.Destroy(grey.gameObject);
             ZNetScene.instance.Destroy(boss.gameObject);
             World.Frames(1);
@@ -246,6 +274,16 @@ namespace Einherjar.Tests
             ZNetScene.instance.Destroy(theirs.gameObject);
             World.Frames(1);
             Assert.True(mine == null);
+
+            int max = PlayKit.S.MaxMessages;
+            for (int i = 0; i <= max; i++) Assert.True(MessagePrefab.Place("Note " + i));
+            World.Frames(1);
+            var left = Object.FindObjectsOfType<GroundMessage>();
+            Assert.Equal(max, MessagePrefab.Count);
+            Assert.DoesNotContain(left, m => m.GetHoverText().Contains("Note 0"));
+            Assert.Contains(left, m => m.GetHoverText().Contains("Note " + max));
+            foreach (var m in left) m.Interact(Me, false, true);
+            World.Frames(1);
             DeathTests.SetEchoes(start);
         }
     }
