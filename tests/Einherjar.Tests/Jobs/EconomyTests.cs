@@ -20,12 +20,15 @@ namespace Einherjar.Tests
 
         /// <summary>A blow no one survives, from the player unless it is the player who takes it;
         /// returns what it printed.</summary>
-        public static string Kill(Character c)
+        public static string Kill(Character c) => World.Capture(() => Strike(c, 1e7f, c != Me ? Me : null));
+
+        /// <summary>A blunt blow, from the given attacker if any.</summary>
+        public static void Strike(Character c, float blunt, Character from = null)
         {
             var hit = new HitData { m_dir = Vector3.forward };
-            hit.m_damage.m_blunt = 1e7f;
-            if (c != Me) hit.SetAttacker(Me);
-            return World.Capture(() => c.Damage(hit));
+            hit.m_damage.m_blunt = blunt;
+            if (from != null) hit.SetAttacker(from);
+            c.Damage(hit);
         }
 
         public static int Count(string prefab) =>

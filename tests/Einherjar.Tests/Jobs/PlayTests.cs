@@ -1,5 +1,6 @@
 using System.Linq;
 using Einherjar.Core;
+using Einherjar.EchoLevel;
 using Einherjar.Messages;
 using Einherjar.UI;
 using Einherjar.Uses;
@@ -52,9 +53,7 @@ namespace Einherjar.Tests
             var st = Wallet.State;
             int max = st.MaxCharges(PlayKit.S);
             float full = Me.GetMaxHealth();
-            var hit = new HitData();
-            hit.m_damage.m_blunt = full - 1f;
-            Me.Damage(hit);
+            PlayKit.Strike(Me, full - 1f);
             Assert.Contains($"Echo Flask ({max - 1} left)", World.Frames(1, 0.02f, KeyCode.F));
             float heal = full * (float)st.Potency(PlayKit.S);
             World.Frames(30);
@@ -86,10 +85,7 @@ namespace Einherjar.Tests
             Wallet.State.FlaskLeft = 0;
             Me.m_nview.GetZDO().Set("emote", "sit");
             Assert.Contains("You cannot rest with enemies nearby", World.Frames(12, 0.25f));
-            var hit = new HitData();
-            hit.m_damage.m_blunt = 1f;
-            hit.SetAttacker(foe);
-            Me.Damage(hit);
+            PlayKit.Strike(Me, 1f, foe);
             ZNetScene.instance.Destroy(foe.gameObject);
             Assert.Contains("You cannot rest while in combat", World.Frames(24, 0.25f));
             Assert.Equal(0, Wallet.State.FlaskLeft);
@@ -137,7 +133,7 @@ namespace Einherjar.Tests
             var legs = Give("ArmorIronLegs", true);
             var iron = Give("ArmorIronChest", true);
             World.Frames(60, 0.2f);
-            Assert.Equal(LoadClass.Heavy, Einherjar.EchoLevel.LoadTracker.CurrentClass(Me));
+            Assert.Equal(LoadClass.Heavy, LoadTracker.CurrentClass(Me));
             stamina = Me.GetStamina();
             from = Me.transform.position;
             ZInput.SetButton("Forward", true);
@@ -222,19 +218,12 @@ namespace Einherjar.Tests
             var s = PlayKit.S;
             Character grey = PlayKit.Spawn("Greydwarf", Me.transform.position + Vector3.forward * 3f);
             Character boss = PlayKit.Spawn("Eikthyr", Me.transform.position + Vector3.forward * 6f);
-            foreach (Character c in new[] { grey, boss })
-            {
-                var hit = new HitData { m_dir = Vector3.forward };
-                hit.m_damage.m_blunt = 12f;
-                hit.SetAttacker(Me);
-                c.Damage(hit);
-            }
+            PlayKit.Strike(grey, 12f, Me);
+            PlayKit.Strike(boss, 12f, Me);
             Assert.Equal(40f - 12f / (float)s.EnemyToughness, grey.GetHealth(), 3);
             Assert.Equal(500f - 12f / (float)s.BossToughness, boss.GetHealth(), 3);
             float health = Me.GetHealth();
-            var blow = new HitData();
-            blow.m_damage.m_blunt = 12f;
-            Me.Damage(blow);
+            PlayKit.Strike(Me, 12f);
             Assert.Equal(health - 12f, Me.GetHealth(), 3);
             Me.Heal(12f);
             ZNetScene.instance.Destroy(grey.gameObject);

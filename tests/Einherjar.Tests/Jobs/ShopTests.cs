@@ -348,16 +348,13 @@ namespace Einherjar.Tests.Jobs
         public void BossDownWhileItsHitterIsDeadUnlocksOnRespawn() => ShopKit.Keep(() =>
         {
             int tier = Wallet.ShopTier;
-            var boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), Me.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<Character>();
-            var hit = new HitData();
-            hit.m_damage.m_blunt = 1f;
-            hit.SetAttacker(Me);
-            boss.Damage(hit);
+            var boss = PlayKit.Spawn("Eikthyr", Me.transform.position + Vector3.forward * 5f);
+            PlayKit.Strike(boss, 1f, Me);
             PlayKit.Kill(Me);
             World.Frames(1);
             try
             {
-                string said = World.Capture(() => boss.Damage(new HitData { m_damage = { m_blunt = 1e7f } }));
+                string said = World.Capture(() => PlayKit.Strike(boss, 1e7f));
                 Assert.Contains("Boss unlock: defeated_eikthyr", said);
                 Assert.DoesNotContain("defeated_eikthyr", Wallet.State.BossKeys);
                 World.Frames(11, 1f);
