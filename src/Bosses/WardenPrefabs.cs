@@ -73,6 +73,8 @@ public static class WardenPrefabs
         h.m_health = risen ? WardenTuning.HealthP2 : WardenTuning.HealthP1;
         h.m_boss = true;
         h.m_bossEvent = WardenMusic.EventFor(risen);
+        // The brain plays the Warden's own death; none of the troll's is kept.
+        h.m_deathEffects = new EffectList();
         // The first form never dies: it rises again as the second (WardenBrain.Revive).
         if (risen)
         {

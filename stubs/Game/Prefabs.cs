@@ -11,7 +11,7 @@ using ItemType = ItemDrop.ItemData.ItemType;
 
 internal static class Prefabs
 {
-    // Effects: sounds (sfx_) get a ZSFX and an AudioSource; all remove themselves after a while.
+    // Effects: sounds (sfx_) get a ZSFX and an AudioSource; all but the loops (_loop) remove themselves after a while.
     private const string Effects =
         "vfx_ghost_spawn vfx_ghost_hit vfx_ghost_death vfx_RockHit vfx_RockDestroyed_large vfx_GP_Activation vfx_Potion_health_medium " +
         "fx_DvergerMage_Nova_ring fx_goblinbrute_groundslam fx_eikthyr_stomp fx_eikthyr_forwardshockwave fx_goblinking_meteor_hit " +
@@ -283,7 +283,7 @@ GoblinShaman_Hildir 800 atk=70
     {
         GameObject fx = Prefab(name, false);
         if (name.StartsWith("sfx_")) { fx.AddComponent<ZSFX>(); fx.AddComponent<AudioSource>(); }
-        fx.AddComponent<TimedDestruction>();
+        if (!name.EndsWith("_loop")) fx.AddComponent<TimedDestruction>();
     }
 
     private static void MakeRagdoll(string name)

@@ -179,11 +179,15 @@ namespace Einherjar.Tests
 
                 // The risen form's death: the defeat key, the unlock for its hitters, and the arena won.
                 for (int i = 0; i < 20 && risen.Invulnerable; i++) { World.Frames(25); Barrows.MoveTo(spot); }
+                // Its fire loop burns on its body as long as it stands.
+                World.Frames(300);
+                Assert.NotNull(risen.transform.Find("Visual/fx_fireloop"));
                 Barrows.Hit(risen.GetComponent<Character>(), 1e7f);
                 for (int i = 0; i < 60 && Barrows.State(arena) != Einherjar.Core.FightState.Won; i++) { World.Frames(25, 0.04f); Barrows.MoveTo(spot); }
                 Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_barrowwarden"));
                 Assert.True(Wallet.HasBoss("defeated_barrowwarden"));
                 Assert.Equal(Einherjar.Core.FightState.Won, Barrows.State(arena));
+                Assert.DoesNotContain(Object.FindObjectsByType<ZSFX>(FindObjectsSortMode.None), s => s.name.StartsWith("sfx_troll_death"));
                 Assert.Equal("The grave is empty", Barrows.Part<GraveAltar>(arena).GetHoverText());
                 string[] loot = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Select(d => d.name).ToArray();
                 Assert.Contains(Trophy + "(Clone)", loot);
