@@ -205,8 +205,8 @@ namespace Einherjar.UI
                 // The hotkey may be bound to Escape; ignore the press that
                 // opened the shop on its own frame.
                 var hotkey = Time.frameCount != _openedFrame && !Typing() && EinherjarConfig.ShopKey.Value.IsDown();
-                // Escape always closes, whatever the hotkey is bound to.
-                if (player == null || player.IsDead() || Input.GetKeyDown(KeyCode.Escape) || hotkey)
+                // Escape always closes, whatever the hotkey is bound to, but not on the opening frame.
+                if (player == null || player.IsDead() || (Time.frameCount != _openedFrame && Input.GetKeyDown(KeyCode.Escape)) || hotkey)
                 {
                     Close();
                     return;

@@ -32,11 +32,11 @@ public static class RecoverTab
 
             GraveRemote.GraveInfo? grave = GraveRemote.Info;
             // The cached info may belong to an older grave. Each page build asks again until the
-            // answer for this id is there.
+            // answer for this id is there; a host answers at once and has redrawn the page already.
             if (grave == null || grave.Id != id)
             {
                 GraveRemote.Ask(id);
-                Note(content, "Looking for your grave...");
+                if (GraveRemote.Info == null || GraveRemote.Info.Id != id) Note(content, "Looking for your grave...");
                 return;
             }
             if (!grave.Exists)

@@ -103,6 +103,18 @@ namespace Einherjar.Tests.Jobs
             Assert.False(InventoryGui.IsVisible());
             ShopKit.Click("Close");
             Assert.False(EchoShop.IsOpen);
+
+            // Bound to Escape, the key opens the shop and the next press shuts it.
+            EinherjarConfig.ShopKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Escape);
+            try
+            {
+                World.Frames(1, 0.02f, KeyCode.Escape);
+                Assert.True(EchoShop.IsOpen);
+                World.Frames(1, 0.02f, KeyCode.Escape);
+                Assert.False(EchoShop.IsOpen);
+                Assert.False(Menu.IsVisible());
+            }
+            finally { EinherjarConfig.ShopKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.K); }
         }
 
         [Fact]
@@ -278,9 +290,9 @@ namespace Einherjar.Tests.Jobs
             World.Run("einherjar_give 20000");
 
             ShopKit.Open("Grave");
-            Assert.Contains("Looking for your grave...", ShopKit.Texts());
             World.Frames(2);
             Assert.Contains($"1 item stacks and {carried:N0} Echoes", ShopKit.Texts());
+            Assert.DoesNotContain("Looking for your grave...", ShopKit.Texts());
             long left = Wallet.State.Echoes, cost = ShopKit.Price(ShopKit.Row("Newest grave"));
             string said = World.Capture(() => ShopKit.Click("Recover")) + World.Frames(3);
             Assert.Equal(10, PlayKit.Count("Wood"));
