@@ -36,7 +36,7 @@ public static class RecoverTab
             if (grave == null || grave.Id != id)
             {
                 GraveRemote.Ask(id);
-                if (GraveRemote.Info == null || GraveRemote.Info.Id != id) Note(content, "Looking for your grave...");
+                if (GraveRemote.Info?.Id != id) Note(content, "Looking for your grave...");
                 return;
             }
             if (!grave.Exists)

@@ -105,6 +105,7 @@ namespace Einherjar.Tests.Jobs
             Assert.False(EchoShop.IsOpen);
 
             // Bound to Escape, the key opens the shop and the next press shuts it.
+            var key = EinherjarConfig.ShopKey.Value;
             EinherjarConfig.ShopKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Escape);
             try
             {
@@ -114,7 +115,7 @@ namespace Einherjar.Tests.Jobs
                 Assert.False(EchoShop.IsOpen);
                 Assert.False(Menu.IsVisible());
             }
-            finally { EinherjarConfig.ShopKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.K); }
+            finally { EinherjarConfig.ShopKey.Value = key; }
         }
 
         [Fact]

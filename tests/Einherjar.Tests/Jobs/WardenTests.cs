@@ -177,11 +177,12 @@ namespace Einherjar.Tests
                 Assert.Equal(arena.GetLong(GatePrefabs.KPair), zdo.GetLong(GatePrefabs.KPair));
                 Assert.Contains(Me.GetPlayerID().ToString(), zdo.GetString("Einherjar_Hitters"));
 
-                // The risen form's death: the defeat key, the unlock for its hitters, and the arena won.
-                for (int i = 0; i < 20 && risen.Invulnerable; i++) { World.Frames(25); Barrows.MoveTo(spot); }
                 // Its fire loop burns on its body as long as it stands.
+                for (int i = 0; i < 20 && risen.Invulnerable; i++) { World.Frames(25); Barrows.MoveTo(spot); }
                 World.Frames(300);
                 Assert.NotNull(risen.transform.Find("Visual/fx_fireloop"));
+
+                // The risen form's death: the defeat key, the unlock for its hitters, the arena won, and no troll's death.
                 Barrows.Hit(risen.GetComponent<Character>(), 1e7f);
                 for (int i = 0; i < 60 && Barrows.State(arena) != Einherjar.Core.FightState.Won; i++) { World.Frames(25, 0.04f); Barrows.MoveTo(spot); }
                 Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_barrowwarden"));
