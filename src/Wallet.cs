@@ -63,6 +63,8 @@ namespace Einherjar
             Changed?.Invoke();
             // Boss unlocks that arrived before the wallet was ready.
             Market.BossUnlockSync.ApplyPending();
+            // A grave pulled while no player stood to take it.
+            Tombstones.GraveRemote.TakeUnclaimed();
         }
 
         /// <summary>Replace the state from a snapshot (for example a backup) and save it.</summary>

@@ -22,6 +22,11 @@ public class SwayBones : MonoBehaviour
     {
         public Transform Bone;
         public Quaternion RestLocal;
+        /// <summary>
+        /// The local rotation this component last gave the bone; a bone that still holds it was
+        /// not posed by the animation this frame.
+        /// </summary>
+        public Quaternion Swayed;
         public Vector3 TipLocal; // child bone, or carried on from the parent on a last one
         public float Length;
         /// <summary>
@@ -73,7 +78,7 @@ public class SwayBones : MonoBehaviour
 
     void Reset()
     {
-        foreach (Seg s in m_segs) { s.Bone.localRotation = s.RestLocal; s.Cur = s.Prev = s.Bone.TransformPoint(s.TipLocal); }
+        foreach (Seg s in m_segs) { s.Bone.localRotation = s.Swayed = s.RestLocal; s.Cur = s.Prev = s.Bone.TransformPoint(s.TipLocal); }
         m_lastRoot = transform.position;
         m_ready = m_segs.Count > 0;
     }
@@ -97,7 +102,8 @@ public class SwayBones : MonoBehaviour
         float d = Mathf.Pow(1f - Damping, dt * 60f);
         foreach (Seg s in m_segs)
         {
-            s.Bone.localRotation = s.RestLocal; // dangle from the animation each frame
+            // Dangles from the animated pose; a bone the animation leaves alone dangles from its rest.
+            if (s.Bone.localRotation == s.Swayed) s.Bone.localRotation = s.RestLocal;
             Vector3 pos = s.Bone.position;
             Vector3 restTip = s.Bone.TransformPoint(s.TipLocal);
             Vector3 p = s.Cur + (s.Cur - s.Prev) * d + Vector3.down * (Gravity * dt * dt);
@@ -110,6 +116,7 @@ public class SwayBones : MonoBehaviour
             p = pos + now.normalized * s.Length;
             s.Prev = s.Cur; s.Cur = p;
             s.Bone.rotation = Quaternion.FromToRotation(rest, p - pos) * s.Bone.rotation;
+            s.Swayed = s.Bone.localRotation;
         }
     }
 }

@@ -347,10 +347,10 @@ namespace Einherjar.Bosses
                 var mb = mesh.bounds;
                 if (grip)
                 {
-                    // The grip direction points from the local origin to the vanilla bounds
-                    // centre, falling back to up when that centre lies within 0.01 of the origin.
+                    // The grip directions point from the local origin to each bounds centre,
+                    // falling back to up when that centre lies within 0.01 of the origin.
                     var vd = vb.center.sqrMagnitude > 0.0001f ? vb.center.normalized : Vector3.up;
-                    var md = mb.center.normalized;
+                    var md = mb.center.sqrMagnitude > 0.0001f ? mb.center.normalized : Vector3.up;
                     float vf = Far(vb, vd), mf = Far(mb, md);
                     host.transform.localRotation = Quaternion.FromToRotation(md, vd);
                     // Scales so the furthest corners match: a vanilla reach of 1.2 and a model

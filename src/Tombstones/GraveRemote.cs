@@ -22,6 +22,11 @@ namespace Einherjar.Tombstones
         /// gone.
         /// </summary>
         private static long _paidForPull;
+        /// <summary>
+        /// A pull's answer that came while no local player stood to take the grave the server has
+        /// already destroyed; it is taken when the wallet next loads.
+        /// </summary>
+        private static byte[] _unclaimed;
 
         public class GraveInfo
         {
@@ -164,10 +169,15 @@ namespace Einherjar.Tombstones
             Pulling = false;
             var p = Player.m_localPlayer;
             EinherjarState s = Wallet.State;
+            // With no player to take it, the grave the server destroyed waits for the next spawn.
+            if (g.Exists && p == null)
+            {
+                _unclaimed = pkg.GetArray();
+                return;
+            }
 
-            // If the grave is gone or there is no player, the Echoes charged for the pull are
-            // refunded.
-            if (!g.Exists || p == null)
+            // If the grave is gone, the Echoes charged for the pull are refunded.
+            if (!g.Exists)
             {
                 s.Echoes += _paidForPull;
                 _paidForPull = 0;
@@ -208,15 +218,25 @@ namespace Einherjar.Tombstones
             Einherjar.UI.EchoShop.Refresh();
         }
 
+        /// <summary>Takes a pulled grave whose answer came while no local player was there.</summary>
+        public static void TakeUnclaimed()
+        {
+            if (_unclaimed == null || Player.m_localPlayer == null) return;
+            var pkg = new ZPackage(_unclaimed);
+            _unclaimed = null;
+            OnPulled(0, pkg);
+        }
+
         [HarmonyPatch(typeof(Game), "Start")]
         private static class Register
         {
             private static void Postfix()
             {
                 // Reset on every game start, so a pull left pending from an earlier session cannot
-                // block new ones.
+                // block new ones, nor its grave reach another character.
                 Pulling = false;
                 _paidForPull = 0;
+                _unclaimed = null;
                 ZRoutedRpc.instance.Register<ZDOID, long>(QueryRpc, OnQuery);
                 ZRoutedRpc.instance.Register<ZDOID, long>(PullRpc, OnPull);
                 ZRoutedRpc.instance.Register<ZPackage>(InfoRpc, (_, pkg) => { Info = Read(pkg); Einherjar.UI.EchoShop.Refresh(); });

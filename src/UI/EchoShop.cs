@@ -36,6 +36,8 @@ namespace Einherjar.UI
         /// first close, since frameCount never goes negative.
         /// </summary>
         public static bool BlocksMenu => IsOpen || Time.frameCount <= _closedFrame + 1;
+        /// <summary>True on the frame the shop closed.</summary>
+        internal static bool JustClosed => Time.frameCount == _closedFrame;
 
         /// <summary>Fires when the shop closes for any reason: the Close button,
         /// Escape, our hotkey, or the player being gone or dead. Add/remove
@@ -490,8 +492,8 @@ namespace Einherjar.UI
     {
         private void Update()
         {
-            // An open shop is closed by its Driver, not here.
-            if (EchoShop.IsOpen || !EinherjarConfig.ShopKey.Value.IsDown())
+            // An open shop is closed by its Driver, not here, and one closed on this frame stays shut.
+            if (EchoShop.IsOpen || EchoShop.JustClosed || !EinherjarConfig.ShopKey.Value.IsDown())
             {
                 return;
             }

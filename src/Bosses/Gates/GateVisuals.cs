@@ -57,6 +57,12 @@ namespace Einherjar.Bosses.Gates
             }
         }
 
+        // The fog's own material copy goes with the gate.
+        private void OnDestroy()
+        {
+            if (m_fog != null) Destroy(m_fog);
+        }
+
         private Renderer FindFog()
         {
             // Passing true also searches inactive children; the first renderer named FogGate is

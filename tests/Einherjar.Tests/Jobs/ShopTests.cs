@@ -92,6 +92,9 @@ namespace Einherjar.Tests.Jobs
             Assert.False(EchoShop.IsOpen);
             Assert.False(Menu.IsVisible());
 
+            // The hotkey may run after the shop's own Update: the press that shuts the shop does not open it again.
+            UnityEngine.Object.DestroyImmediate(Plugin.Instance.GetComponent<ShopHotkey>());
+            Plugin.Instance.gameObject.AddComponent<ShopHotkey>();
             World.Frames(1, 0.02f, KeyCode.K);
             Assert.True(EchoShop.IsOpen);
             World.Frames(1, 0.02f, KeyCode.K);
@@ -280,6 +283,9 @@ namespace Einherjar.Tests.Jobs
             ShopKit.Click("Selling");
         });
 
+        /// <summary>The player is gone when the pull's answer arrives.</summary>
+        private static void Absent() => Player.m_localPlayer = null;
+
         [Fact]
         public void GraveTabRecoversTheNewestGraveFromAfar() => ShopKit.Keep(() =>
         {
@@ -301,6 +307,21 @@ namespace Einherjar.Tests.Jobs
             Assert.Contains("Grave recovered", said);
             Assert.True(PlayKit.Banner("ECHOES RETRIEVED"));
             Assert.Contains("You have no grave to recover.", ShopKit.Texts());
+            PlayKit.Remove("Wood");
+
+            // A pull answered while no player stands to take it is taken at the next spawn.
+            Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 10);
+            ShopKit.Die();
+            World.Run("einherjar_give 20000");
+            ShopKit.Open("Grave");
+            Player me = Me;
+            var harmony = new HarmonyLib.Harmony("einherjar.tests.absent");
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Tombstones.GraveRemote), "OnPulled"), new HarmonyLib.HarmonyMethod(typeof(ShopTests), nameof(Absent)));
+            try { ShopKit.Click("Recover"); }
+            finally { harmony.UnpatchAll(harmony.Id); Player.m_localPlayer = me; }
+            Assert.Equal(0, PlayKit.Count("Wood"));
+            Me.OnSpawned(false);
+            Assert.Equal(10, PlayKit.Count("Wood"));
             PlayKit.Remove("Wood");
         });
 

@@ -19,6 +19,13 @@ namespace Einherjar.Tests
         private static GameObject Item(string name) => ObjectDB.instance.GetItemPrefab(name);
         private static ItemDrop.ItemData[] Held(string prefab) => Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).ToArray();
 
+        /// <summary>Poses its bone each frame, as an animator does before LateUpdate.</summary>
+        private class Pose : MonoBehaviour
+        {
+            public Quaternion To;
+            private void Update() => transform.localRotation = To;
+        }
+
         private static void Drop(string prefab)
         {
             foreach (ItemDrop.ItemData i in Held(prefab)) { Me.UnequipItem(i); Me.GetInventory().RemoveItem(i, i.m_stack); }
@@ -33,6 +40,13 @@ namespace Einherjar.Tests
             WardenBrain[] wardens = Barrows.Wardens();
             Assert.Equal(new[] { false, true }, wardens.Select(w => w.m_risen).OrderBy(r => r));
             Assert.All(wardens, w => Assert.True(Vector2.Distance(new Vector2(w.transform.position.x, w.transform.position.z), new Vector2(front.x, front.z)) < 0.5f));
+
+            // The cape sways about the pose the animation gives it each frame, not its first pose.
+            Transform cape = wardens[0].transform.Find("Visual/chest/sway.cape1");
+            var pose = cape.gameObject.AddComponent<Pose>();
+            pose.To = Quaternion.Euler(60f, 0f, 0f);
+            World.Frames(60, 1f / 60f);
+            Assert.True(Vector3.Angle(cape.localRotation * Vector3.up, pose.To * Vector3.up) < 10f);
 
             Assert.Contains("Removed 2 Barrow Warden(s).", World.Run("einherjar_warden clear"));
             Assert.Empty(Barrows.Wardens());
