@@ -221,7 +221,7 @@ namespace Einherjar.Tombstones
         /// <summary>Takes a pulled grave whose answer came while no local player was there.</summary>
         public static void TakeUnclaimed()
         {
-            if (_unclaimed == null || Player.m_localPlayer == null) return;
+            if (_unclaimed == null) return;
             var pkg = new ZPackage(_unclaimed);
             _unclaimed = null;
             OnPulled(0, pkg);
