@@ -601,7 +601,7 @@ namespace Einherjar.Bosses
         void UpdateMove(float dt)
         {
             // f is the current frame of the move, read before this frame's time is added.
-            float f = m_t * 30f;
+            float f = m_t * Fps;
             // A one-time delayed swing, rolled at frame 30 of slam or frame 12 of a first-phase
             // sweep3. With a 30% chance, or 45% below half health, the move slows to 0.15 speed
             // for 0.45–0.75 s. At that speed, 0.6 s advances only 0.09 s of the move (about 2.7
@@ -615,7 +615,7 @@ namespace Einherjar.Bosses
             m_t += dt * m_speed;
             // Planted by default: a telegraph that drifts with inertia reads as the thing moving you.
             m_ai.StopMoving();
-            float f2 = m_t * 30f;
+            float f2 = m_t * Fps;
             int firstHit = m_clip.Hits.Length > 0 ? m_clip.Hits[0] : 0;
             // The boss stops tracking 10 frames (7 in the second phase) before the first hit, so
             // the strike can be sidestepped. A move without hits gets a negative limit and never
@@ -632,7 +632,7 @@ namespace Einherjar.Bosses
                 // frames, or 1 s, so a 12 m leap moves at 12 m/s.
                 float from = m_risen ? 14f : 20f, to = firstHit;
                 if (f2 < from && m_target != null) m_leapDist = Mathf.Clamp(Vector3.Distance(m_target.transform.position, transform.position) - 3f, 4f, 22f);
-                if (f2 >= from && f2 < to) m_ch.AddRootMotion(transform.forward * (m_leapDist / ((to - from) / 30f) * dt));
+                if (f2 >= from && f2 < to) m_ch.AddRootMotion(transform.forward * (m_leapDist / ((to - from) / Fps) * dt));
             }
             else if (m_move == "grab" && f2 < 24)
                 m_ch.AddRootMotion(transform.forward * (1.25f * dt));
@@ -884,10 +884,10 @@ namespace Einherjar.Bosses
         /// </summary>
         IEnumerator EmergeDust()
         {
-            yield return new WaitForSeconds(14 / 30f);
+            yield return new WaitForSeconds(14 / Fps);
             Fx("fx_goblinbrute_groundslam", Ground(transform.position + transform.forward * 1.2f));
             Snd("impact");
-            yield return new WaitForSeconds(26 / 30f);
+            yield return new WaitForSeconds(26 / Fps);
             Fx("fx_goblinbrute_groundslam", Ground(transform.position));
             Snd("grunt");
         }
@@ -1098,7 +1098,7 @@ namespace Einherjar.Bosses
                 BeginRaw("stagger");
                 // The riposte window lasts as long as the stagger: 66/30 = 2.2 s in the first
                 // phase, 56/30 ≈ 1.87 s in the second.
-                m_riposteUntil = Time.time + m_clip.Stop / 30f;
+                m_riposteUntil = Time.time + m_clip.Stop / Fps;
                 Fx(m_risen ? "wfx_soul_hit" : "wfx_dust_hit", m_chest != null ? m_chest.position : transform.position + Vector3.up * 2.5f);
                 return true;
             }
