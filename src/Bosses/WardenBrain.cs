@@ -458,7 +458,7 @@ namespace Einherjar.Bosses
             if (!zdo.GetBool("warden_scaled"))
             {
                 int n = System.Math.Max(1, Player.GetAllPlayers().Count(p => Vector3.Distance(p.transform.position, transform.position) < 60f));
-                float hp = m_ch.m_health * (1f + 0.4f * (n - 1));
+                float hp = m_ch.m_health * (1f + WardenTuning.PlayerHealthScale * (n - 1));
                 m_ch.SetMaxHealth(hp); m_ch.SetHealth(hp);
                 zdo.Set("warden_scaled", true);
                 if (m_risen) BeginRaw("rise"); else BeginRaw("emerge");
@@ -477,7 +477,7 @@ namespace Einherjar.Bosses
             if (Time.time < m_scanAt) return;
             m_scanAt = Time.time + 0.5f;
             var players = Player.GetAllPlayers().Where(p => p != null && !p.IsDead()
-                && Vector3.Distance(p.transform.position, transform.position) < 40f).ToList();
+                && Vector3.Distance(p.transform.position, transform.position) < WardenTuning.AggroRange).ToList();
             // With nobody in range, the target is cleared and the AI stands down; Tick then keeps
             // the boss still.
             if (players.Count == 0) { m_target = null; m_ai.SetAlerted(false); return; }
@@ -982,9 +982,9 @@ namespace Einherjar.Bosses
                 || (move == "grab" && idx == 1);
             if (!heavy && !m_struck) return;
             if (move == "breath" || move == "roar" || move == "emerge" || move == "coreburst") return;
-            m_speed = 0.03f;
+            m_speed = WardenTuning.HitStopSpeed;
             m_zanim.SetSpeed(m_speed);
-            m_holdUntil = Time.time + (heavy ? 0.1f : 0.07f);
+            m_holdUntil = Time.time + (heavy ? WardenTuning.HitStopGround : WardenTuning.HitStopConnect);
         }
 
         /// <summary>
@@ -1043,9 +1043,9 @@ namespace Einherjar.Bosses
         {
             float dm = 1f;
             float poise = 1f;
-            if (Time.time < m_riposteUntil) { dm *= 1.5f; m_riposteUntil = 0f; }
+            if (Time.time < m_riposteUntil) { dm *= WardenTuning.RiposteBonus; m_riposteUntil = 0f; }
             if (m_risen && m_chest != null
-                && Vector3.Distance(hit.m_point, m_chest.position + transform.forward * 0.6f) < 1.1f) { dm *= 1.5f; poise = 1.5f; }
+                && Vector3.Distance(hit.m_point, m_chest.position + transform.forward * 0.6f) < 1.1f) { dm *= WardenTuning.CoreBonus; poise = WardenTuning.CoreBonus; }
             if (dm != 1f) hit.m_damage.Modify(dm);
 
             float dmg = hit.GetTotalDamage();
@@ -1071,12 +1071,12 @@ namespace Einherjar.Bosses
         void RPC_Parried(long sender)
         {
             if (!m_nv.IsOwner() || m_reviving || m_dying) return;
-            float need = m_risen ? 60f : 70f;
+            float need = m_risen ? WardenTuning.PoiseP2 : WardenTuning.PoiseP1;
             // Moving the window start forward while it is still open keeps poise already gathered
             // from expiring. Each parry adds 40% of the threshold (28 or 24), so three parries in
             // one window cause a stagger.
-            if (Time.time - m_poiseStart <= 8f) m_poiseStart = Time.time;
-            AddPoise(need * 0.4f);
+            if (Time.time - m_poiseStart <= WardenTuning.PoiseWindow) m_poiseStart = Time.time;
+            AddPoise(need * WardenTuning.ParryPoise);
         }
 
         /// <summary>
@@ -1087,13 +1087,13 @@ namespace Einherjar.Bosses
         {
             if (Time.time < m_poiseImmuneUntil || m_move == "stagger" || m_move == "roar" || m_move == "emerge") return true;
             // The window lasts 8 s from its start, not from the last hit.
-            if (Time.time - m_poiseStart > 8f) { m_poise = 0; m_poiseStart = Time.time; }
+            if (Time.time - m_poiseStart > WardenTuning.PoiseWindow) { m_poise = 0; m_poiseStart = Time.time; }
             m_poise += amount;
-            float need = m_risen ? 60f : 70f;
+            float need = m_risen ? WardenTuning.PoiseP2 : WardenTuning.PoiseP1;
             if (m_poise >= need)
             {
                 m_poise = 0;
-                m_poiseImmuneUntil = Time.time + 12f;
+                m_poiseImmuneUntil = Time.time + WardenTuning.PoiseImmune;
                 m_zanim.SetTrigger("stagger");
                 BeginRaw("stagger");
                 // The riposte window lasts as long as the stagger: 66/30 = 2.2 s in the first

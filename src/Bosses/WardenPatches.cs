@@ -82,7 +82,7 @@ internal static class WardenParryPatch
         // Wardens.
         if (WardenRewards.HasPower(__instance))
         {
-            __instance.AddStamina(15f);
+            __instance.AddStamina(WardenRewards.ParryStamina);
         }
 
         if (attacker.GetComponent<WardenBrain>() == null)
