@@ -754,7 +754,7 @@ namespace Einherjar.Bosses
             var pos = transform.position;
             var fwd = transform.forward;
             var maul = m_maul != null ? m_maul.position : pos + fwd * 3f;
-            float fire = m_risen ? 10f : 0f;
+            float spirit = m_risen ? 10f : 0f;
 
             if (move == "slam" || move == "leap" || move == "stomp" || move == "coreburst")
                 Fx(m_risen ? "warden2_impact" : "warden_impact", Ground(move == "slam" ? maul : pos));
@@ -773,7 +773,7 @@ namespace Einherjar.Bosses
             switch (move)
             {
                 case "slam":
-                    Strike(p => InCircle(p, maul, 2.4f), Dmg(45, fire), 60, true);
+                    Strike(p => InCircle(p, maul, 2.4f), Dmg(45, spirit), 60, true);
                     Fx("fx_goblinbrute_groundslam", Ground(maul));
                     if (m_risen) Fx("wfx_soul_hit", Ground(maul) + Vector3.up * 0.4f);
                     // Below half health, a slam also sends three eruptions along the ground
@@ -782,7 +782,7 @@ namespace Einherjar.Bosses
                         StartCoroutine(Eruptions(maul, Flat(m_target.transform.position - maul).normalized));
                     break;
                 case "sweep1": case "sweep2": case "sweep3":
-                    Strike(p => InSector(p, m_risen ? 6f : 5.5f, 165f), Dmg(move == "sweep3" ? 30 : 22, fire), 45, true);
+                    Strike(p => InSector(p, m_risen ? 6f : 5.5f, 165f), Dmg(move == "sweep3" ? 30 : 22, spirit), 45, true);
                     Fx(m_risen ? "wfx_soul_hit" : "wfx_dust_hit", maul);
                     break;
                 case "hipcheck":
@@ -795,14 +795,14 @@ namespace Einherjar.Bosses
                     var land = pos + fwd * 2f;
                     // The landing deals 50 within 3.8 m. The ring from 3.8 to 8 m hurts only
                     // players on the ground, so a jump avoids it.
-                    Strike(p => InCircle(p, land, 3.8f), Dmg(50, fire), 70, true);
+                    Strike(p => InCircle(p, land, 3.8f), Dmg(50, spirit), 70, true);
                     Strike(p => InCircle(p, land, 8f, 3.8f) && p.IsOnGround(), Dmg(12, m_risen ? 6 : 0), 35, true);
                     Fx("fx_goblinbrute_groundslam", Ground(land));
                     Fx(m_risen ? "wfx_soul_burst" : "wfx_dust_ring", m_risen ? Ground(land) + Vector3.up * 2.2f : Ground(land));
                     break;
                 }
                 case "stomp":
-                    Strike(p => InCircle(p, pos, 4.8f), Dmg(25, fire), 55, true);
+                    Strike(p => InCircle(p, pos, 4.8f), Dmg(25, spirit), 55, true);
                     Fx("fx_goblinbrute_groundslam", Ground(pos));
                     if (m_risen) Fx("wfx_soul_roar", Ground(pos));
                     break;
@@ -822,7 +822,7 @@ namespace Einherjar.Bosses
                 case "breath":
                     // Five ticks of 13 spirit (18 in the second phase) in a 10 m, 50° cone. Its
                     // sound and breath effect play only on the first tick.
-                    Strike(p => InSector(p, 10f, 50f), Dmg(0, fire > 0 ? 18 : 13), 5, true);
+                    Strike(p => InSector(p, 10f, 50f), Dmg(0, spirit > 0 ? 18 : 13), 5, true);
                     if (idx == 0) Snd("wail");
                     if (idx == 0) Fx("wfx_soul_breath", m_head != null ? m_head.position + fwd * 0.6f : pos + Vector3.up * 3.5f, Quaternion.LookRotation(fwd));
                     break;
@@ -845,14 +845,14 @@ namespace Einherjar.Bosses
                     else if (idx == 1 && m_caught != null && !m_caught.IsDead())
                     {
                         // A local copy fixes the victim for the lambda and the effect positions.
-                        var care = m_caught;
-                        Strike(p => p == care, Dmg(45, 15), 100, false);
-                        Snd("impact"); Fx("fx_goblinbrute_groundslam", Ground(care.transform.position));
-                        Fx("wfx_soul_hit", care.transform.position + Vector3.up);
+                        var victim = m_caught;
+                        Strike(p => p == victim, Dmg(45, 15), 100, false);
+                        Snd("impact"); Fx("fx_goblinbrute_groundslam", Ground(victim.transform.position));
+                        Fx("wfx_soul_hit", victim.transform.position + Vector3.up);
                     }
                     break;
                 case "thrust":
-                    Strike(p => InSector(p, 6.8f, 40f), Dmg(35, fire), 75, true);
+                    Strike(p => InSector(p, 6.8f, 40f), Dmg(35, spirit), 75, true);
                     Fx(m_risen ? "wfx_soul_hit" : "wfx_dust_hit", maul);
                     Fx("fx_goblinbrute_groundslam", Ground(maul));
                     break;
@@ -865,7 +865,7 @@ namespace Einherjar.Bosses
                         // vertically.
                         return to.magnitude < 6.5f && Vector3.Angle(side, to) <= 50f
                             && Mathf.Abs(p.transform.position.y - pos.y) < 3.5f; },
-                        Dmg(22, fire), 45, true);
+                        Dmg(22, spirit), 45, true);
                     Fx("wfx_soul_hit", maul);
                     break;
                 }
@@ -963,9 +963,9 @@ namespace Einherjar.Bosses
         /// </summary>
         void HazardStrike(System.Func<Player, bool> inShape, HitData.DamageTypes dmg, float push)
         {
-            bool s1 = m_struck, s2 = m_moveStruck;
+            bool struck = m_struck, moveStruck = m_moveStruck;
             Strike(inShape, dmg, push, false);
-            m_struck = s1; m_moveStruck = s2;
+            m_struck = struck; m_moveStruck = moveStruck;
         }
 
         static HitData.DamageTypes Dmg(float blunt, float spirit) =>
