@@ -484,9 +484,8 @@ namespace Einherjar.Bosses
             m_ai.SetAlerted(true);
             if (m_target == null || !players.Contains(m_target) || Time.time > m_retargetAt)
             {
-                Player best = players.OrderByDescending(p => m_threat.TryGetValue(p.GetZDOID(), out float v) ? v : 0f)
+                m_target = players.OrderByDescending(p => m_threat.TryGetValue(p.GetZDOID(), out float v) ? v : 0f)
                     .ThenBy(p => Vector3.Distance(p.transform.position, transform.position)).First();
-                m_target = best;
                 m_retargetAt = Time.time + Random.Range(6f, 10f);
                 // Halving every threat entry on each retarget lets recent damage outweigh older
                 // damage.
