@@ -102,7 +102,7 @@ internal static class SoulAltar
         {
             // Hide every renderer but the fire's, keeping the first hidden
             // material for the new mesh.
-            UnityEngine.Material silver = null;
+            UnityEngine.Material brazierMat = null;
             // These are the fire's enabled objects at each quality level, and renderers under them
             // stay visible. Without a Fireplace this is empty and every renderer is hidden.
             var spares = fp == null ? new Transform[0] : new[] { fp.m_enabledObject, fp.m_enabledObjectHigh, fp.m_enabledObjectLow }
@@ -113,7 +113,7 @@ internal static class SoulAltar
                 {
                     // ??= keeps only the first hidden renderer's material, which is passed on with
                     // the model's own material.
-                    silver ??= r.sharedMaterial;
+                    brazierMat ??= r.sharedMaterial;
                     r.enabled = false;
                 }
             }
@@ -126,7 +126,7 @@ internal static class SoulAltar
             bowl.transform.SetParent(prefab.transform, false);
             bowl.layer = prefab.layer;
             bowl.AddComponent<MeshFilter>().sharedMesh = mine.sharedMesh;
-            bowl.AddComponent<MeshRenderer>().sharedMaterial = WardenRewards.Material(silver,
+            bowl.AddComponent<MeshRenderer>().sharedMaterial = WardenRewards.Material(brazierMat,
                 mine.GetComponent<MeshRenderer>().sharedMaterial);
             // The mesh collider takes the place of the disabled solid colliders and matches the
             // visible shape.
@@ -157,15 +157,15 @@ internal static class SoulAltar
         // This runs after the lift, so moved and unmoved lights get the same color.
         foreach (Light l in prefab.GetComponentsInChildren<Light>(true))
             l.color = new Color(0.45f, 0.8f, 1f);
-        GameObject fx = new GameObject("SoulOffer");
-        fx.transform.SetParent(prefab.transform, false);
-        fx.layer = prefab.layer;
+        GameObject useBox = new GameObject("SoulOffer");
+        useBox.transform.SetParent(prefab.transform, false);
+        useBox.layer = prefab.layer;
         // Centred 0.62 up with height 1.24, the box spans from the base to 1.24, covering the
         // altar so hover and use reach SoulAltarUse.
-        fx.transform.localPosition = new Vector3(0, 0.62f, 0);
+        useBox.transform.localPosition = new Vector3(0, 0.62f, 0);
         // Box for hover and use.
-        fx.AddComponent<BoxCollider>().size = new Vector3(1.4f, 1.24f, 1.4f);
-        fx.AddComponent<SoulAltarUse>();
+        useBox.AddComponent<BoxCollider>().size = new Vector3(1.4f, 1.24f, 1.4f);
+        useBox.AddComponent<SoulAltarUse>();
         // The components are added before AddPiece so the registered prefab carries them.
         PieceManager.Instance.AddPiece(piece);
         var pc = prefab.GetComponent<Piece>();

@@ -198,7 +198,7 @@ public class WardenMotion : MonoBehaviour
         // ground 0.3 m below the left foot and 0.1 m above the right gives offsets of -0.3 and 0.1
         // and a pelvis drop of -0.3. The left offset equals the drop, so that leg is not
         // re-solved, while the right is solved to its animated spot plus 0.1 m.
-        Vector3[] hips = m_legs.Select(l => l.Foot.position + Vector3.up * l.Offset).ToArray();
+        Vector3[] targets = m_legs.Select(l => l.Foot.position + Vector3.up * l.Offset).ToArray();
         m_pelvis.position += Vector3.up * m_pelvisDrop;
 
         // Only legs whose offset differs from the hip drop are re-solved.
@@ -206,7 +206,7 @@ public class WardenMotion : MonoBehaviour
         {
             if (Mathf.Abs(m_legs[i].Offset - m_pelvisDrop) > 0.005f)
             {
-                Solve(m_legs[i], hips[i]);
+                Solve(m_legs[i], targets[i]);
             }
         }
     }
