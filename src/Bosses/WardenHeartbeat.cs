@@ -109,14 +109,14 @@ public class WardenHeartbeat : MonoBehaviour
         float low = m_char != null ? Mathf.Clamp01(1f - m_char.GetHealthPercentage()) : 0f;
         // At half health, low^0.85 is about 0.55, giving a gap of about 0.79 s.
         float gap = Mathf.Lerp(1.15f, 0.5f, Mathf.Pow(low, 0.85f)); // faster as health falls
-        AudioSource s2 = m_src[m_next];
+        AudioSource voice = m_src[m_next];
         // A voice is reused every third beat, so at the fastest 0.5 s gap it is reused at least
         // 1.5 s later.
         m_next = (m_next + 1) % m_src.Length;
         // At zero health the pitch is 1.08 and the volume is 1.0.
-        s2.pitch = 1f + 0.08f * low;
-        s2.volume = 0.85f + 0.15f * low;
-        s2.PlayScheduled(m_nextBeat);
+        voice.pitch = 1f + 0.08f * low;
+        voice.volume = 0.85f + 0.15f * low;
+        voice.PlayScheduled(m_nextBeat);
         // Recorded as the scheduled start rather than the current time, so the glow lines up with
         // what is heard.
         m_lastBeat = m_nextBeat;

@@ -41,7 +41,7 @@ namespace Einherjar.Bosses
         public static void Create(AssetBundle bundle)
         {
             // Bundle assets are looked up by a "BarrowReward_" prefix plus a short key.
-            GameObject Model(string a) => bundle.LoadAsset<GameObject>("BarrowReward_" + a);
+            GameObject Model(string key) => bundle.LoadAsset<GameObject>("BarrowReward_" + key);
 
             // Has no recipe, so Item disables its config; it stays null if the base prefab is
             // missing.
@@ -97,9 +97,9 @@ namespace Einherjar.Bosses
                 secondary.m_staggerMultiplier *= 1.5f;
                 secondary.m_attackRange *= 1.4f;
                 secondary.m_attackRayWidth *= 1.4f;
-                GameObject novaGem =
+                GameObject novaRing =
                     PrefabManager.Instance.GetPrefab("fx_DvergerMage_Nova_ring");
-                if (novaGem != null)
+                if (novaRing != null)
                 {
                     // Appends the nova ring to any existing trigger effects, starting from an
                     // empty array when the list is null.
@@ -108,7 +108,7 @@ namespace Einherjar.Bosses
                         m_effectPrefabs = (secondary.m_triggerEffect?.m_effectPrefabs ?? new EffectList.EffectData[0])
                             .Concat(new[]
                             {
-                                new EffectList.EffectData { m_prefab = novaGem, m_enabled = true },
+                                new EffectList.EffectData { m_prefab = novaRing, m_enabled = true },
                             }).ToArray()
                     };
                 }

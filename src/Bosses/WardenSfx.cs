@@ -286,11 +286,11 @@ public static class WardenSfx
                 // No copy of the heartbeat prefab is instantiated here. Only its first
                 // AudioSource, including inactive children, is handed to WardenHeartbeat as
                 // Template.
-                GameObject h2 = new("sfx_heartbeat");
-                h2.transform.SetParent(vis.transform, false);
-                h2.transform.localPosition = new Vector3(0f, 2.7f, 0.6f);
-                WardenHeartbeat watch = h2.AddComponent<WardenHeartbeat>();
-                watch.Template = beat.GetComponentInChildren<AudioSource>(true);
+                GameObject heart = new("sfx_heartbeat");
+                heart.transform.SetParent(vis.transform, false);
+                heart.transform.localPosition = new Vector3(0f, 2.7f, 0.6f);
+                WardenHeartbeat heartbeat = heart.AddComponent<WardenHeartbeat>();
+                heartbeat.Template = beat.GetComponentInChildren<AudioSource>(true);
             }
         }
 
