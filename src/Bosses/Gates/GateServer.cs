@@ -289,9 +289,9 @@ namespace Einherjar.Bosses.Gates
                 return true;
             }, unchecked((int)DateTime.UtcNow.Ticks), 4000);
 
-            var spot = new System.Random();
+            var random = new System.Random();
             foreach (var p in spots)
-                SpawnAt(new Vector3(p.X, wg.GetHeight(p.X, p.Z), p.Z), (float)spot.NextDouble() * 360f, boss.Id);
+                SpawnAt(new Vector3(p.X, wg.GetHeight(p.X, p.Z), p.Z), (float)random.NextDouble() * 360f, boss.Id);
             if (spots.Count > 0)
                 Plugin.Log.LogInfo($"Boss gates: placed {spots.Count} barrow(s) for {boss.Id}: {string.Join(", ", spots.Select(s => $"({s.X:0}, {s.Z:0})"))}");
             if (spots.Count < missing)
@@ -379,9 +379,9 @@ namespace Einherjar.Bosses.Gates
 
         private static int DestroyBosses(long pair)
         {
-            var others = BossesOf(pair);
-            foreach (var b in others) Destroy(b);
-            return others.Count;
+            var bosses = BossesOf(pair);
+            foreach (var b in bosses) Destroy(b);
+            return bosses.Count;
         }
 
         /// <summary>Moves graves and echo marks out of the arena, then removes the pair with its bosses and props.</summary>
