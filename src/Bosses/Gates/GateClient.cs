@@ -295,10 +295,10 @@ namespace Einherjar.Bosses.Gates
                 // Exit target is the linked entrance position plus the EntranceExit offset turned
                 // by its rotation; with no link it falls back to this door's position 5000 units
                 // lower, with its own rotation.
-                var oz = linkZdo != null ? linkZdo.GetPosition()
+                var origin = linkZdo != null ? linkZdo.GetPosition()
                                           : here.GetPosition() - Vector3.up * 5000f;
                 var orot = linkZdo != null ? linkZdo.GetRotation() : here.GetRotation();
-                pos = oz + orot * GatePrefabs.EntranceExit;
+                pos = origin + orot * GatePrefabs.EntranceExit;
                 rot = Quaternion.LookRotation(orot * GatePrefabs.ExitDir);
                 // Step outward along the exit direction until the spot is free.
                 Vector3 outward = orot * GatePrefabs.ExitDir;
