@@ -149,9 +149,9 @@ namespace Einherjar.Bosses.Gates
             // The fight state is read at most every 0.5 seconds.
             if (now < m_next) return;
             m_next = now + 0.5f;
-            bool sealed_ = Sealed();
-            if (sealed_ == m_sealed) return;
-            m_sealed = sealed_;
+            bool isSealed = Sealed();
+            if (isSealed == m_sealed) return;
+            m_sealed = isSealed;
             // While sealed, the glow is the base emission times 3.2; when open, it returns to the
             // base.
             m_fog.SetColor("_EmissionColor", m_sealed ? m_baseEmission * 3.2f : m_baseEmission);
