@@ -127,16 +127,16 @@ public static class ArenaProps
         // Set before any ZDO is created, so a second call for this arena returns early.
         arena.Set(KProps, true);
         long pair = arena.GetLong("einherjar_pair");
-        foreach ((List<(Vector3 l, float h)> spots, int prefab) in new[] { (UrnSpots, Urn.GetStableHashCode()), (PillarSpots, Pillar.GetStableHashCode()) })
+        foreach ((List<(Vector3 local, float yaw)> spots, int prefab) in new[] { (UrnSpots, Urn.GetStableHashCode()), (PillarSpots, Pillar.GetStableHashCode()) })
         {
-            foreach ((Vector3 l, float h) in spots)
+            foreach ((Vector3 local, float yaw) in spots)
             {
-                ZDO z = ZDOMan.instance.CreateNewZDO(GatePrefabs.WorldPoint(arena, l), prefab);
+                ZDO z = ZDOMan.instance.CreateNewZDO(GatePrefabs.WorldPoint(arena, local), prefab);
                 z.Persistent = true;
                 z.Type = ZDO.ObjectType.Default;
                 z.SetPrefab(prefab);
                 // Yaw is relative to the arena's rotation, so the layout turns with the arena.
-                z.SetRotation(arena.GetRotation() * Quaternion.Euler(0f, h, 0f));
+                z.SetRotation(arena.GetRotation() * Quaternion.Euler(0f, yaw, 0f));
                 z.Set("einherjar_pair", pair);
             }
         }
