@@ -6,7 +6,6 @@
  * only once. Of finds them again by that tag, and Smash breaks any urn or pillar within a radius
  * with a single overwhelming hit.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Entities;

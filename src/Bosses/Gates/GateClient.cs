@@ -11,16 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Einherjar.Bosses.Gates
 {

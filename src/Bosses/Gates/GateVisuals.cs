@@ -8,9 +8,6 @@
  * when the player can pay.
  */
 using Einherjar.Core;
-using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace Einherjar.Bosses.Gates
