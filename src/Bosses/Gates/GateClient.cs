@@ -287,7 +287,7 @@ namespace Einherjar.Bosses.Gates
                 // by its rotation; with no link it falls back to this door's position 5000 units
                 // lower, with its own rotation.
                 var origin = linkZdo != null ? linkZdo.GetPosition()
-                                          : here.GetPosition() - Vector3.up * 5000f;
+                                          : here.GetPosition() - Vector3.up * Einherjar.Core.BossGates.ArenaLift;
                 var orot = linkZdo != null ? linkZdo.GetRotation() : here.GetRotation();
                 pos = origin + orot * GatePrefabs.EntranceExit;
                 rot = Quaternion.LookRotation(orot * GatePrefabs.ExitDir);

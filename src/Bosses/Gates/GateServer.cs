@@ -325,7 +325,7 @@ namespace Einherjar.Bosses.Gates
             var rot = Quaternion.Euler(0f, yawDeg, 0f);
             var entrance = Create(GatePrefabs.EntranceHash, pos, rot);
             // The arena sits 5000 m above its entrance.
-            var arena = Create(GatePrefabs.ArenaHash, pos + Vector3.up * 5000f, rot);
+            var arena = Create(GatePrefabs.ArenaHash, pos + Vector3.up * Einherjar.Core.BossGates.ArenaLift, rot);
             // Both halves get the boss id and each other's id, so either can be found from the
             // other.
             entrance.Set("einherjar_boss", bossId);
@@ -393,7 +393,7 @@ namespace Einherjar.Bosses.Gates
             // Graves and echo marks in the arena go to the entrance's exit.
             Vector3 outside = entrance != null
                 ? GatePrefabs.WorldPoint(entrance, GatePrefabs.EntranceExit)
-                : spot - Vector3.up * 5000f;
+                : spot - Vector3.up * Einherjar.Core.BossGates.ArenaLift;
             // The exit is put on solid ground if found, else on generator height, and lifted 0.3
             // m.
             if (ZoneSystem.instance.GetSolidHeight(outside, out float h, 1000))
