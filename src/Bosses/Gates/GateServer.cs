@@ -289,9 +289,9 @@ namespace Einherjar.Bosses.Gates
                 return true;
             }, unchecked((int)DateTime.UtcNow.Ticks), 4000);
 
-            var spot = new System.Random();
+            var random = new System.Random();
             foreach (var p in spots)
-                SpawnAt(new Vector3(p.X, wg.GetHeight(p.X, p.Z), p.Z), (float)spot.NextDouble() * 360f, boss.Id);
+                SpawnAt(new Vector3(p.X, wg.GetHeight(p.X, p.Z), p.Z), (float)random.NextDouble() * 360f, boss.Id);
             if (spots.Count > 0)
                 Plugin.Log.LogInfo($"Boss gates: placed {spots.Count} barrow(s) for {boss.Id}: {string.Join(", ", spots.Select(s => $"({s.X:0}, {s.Z:0})"))}");
             if (spots.Count < missing)
@@ -325,7 +325,7 @@ namespace Einherjar.Bosses.Gates
             var rot = Quaternion.Euler(0f, yawDeg, 0f);
             var entrance = Create(GatePrefabs.EntranceHash, pos, rot);
             // The arena sits 5000 m above its entrance.
-            var arena = Create(GatePrefabs.ArenaHash, pos + Vector3.up * 5000f, rot);
+            var arena = Create(GatePrefabs.ArenaHash, pos + Vector3.up * Einherjar.Core.BossGates.ArenaLift, rot);
             // Both halves get the boss id and each other's id, so either can be found from the
             // other.
             entrance.Set("einherjar_boss", bossId);
@@ -379,9 +379,9 @@ namespace Einherjar.Bosses.Gates
 
         private static int DestroyBosses(long pair)
         {
-            var others = BossesOf(pair);
-            foreach (var b in others) Destroy(b);
-            return others.Count;
+            var bosses = BossesOf(pair);
+            foreach (var b in bosses) Destroy(b);
+            return bosses.Count;
         }
 
         /// <summary>Moves graves and echo marks out of the arena, then removes the pair with its bosses and props.</summary>
@@ -393,7 +393,7 @@ namespace Einherjar.Bosses.Gates
             // Graves and echo marks in the arena go to the entrance's exit.
             Vector3 outside = entrance != null
                 ? GatePrefabs.WorldPoint(entrance, GatePrefabs.EntranceExit)
-                : spot - Vector3.up * 5000f;
+                : spot - Vector3.up * Einherjar.Core.BossGates.ArenaLift;
             // The exit is put on solid ground if found, else on generator height, and lifted 0.3
             // m.
             if (ZoneSystem.instance.GetSolidHeight(outside, out float h, 1000))

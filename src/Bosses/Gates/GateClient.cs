@@ -11,16 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Einherjar.Bosses.Gates
 {
@@ -295,10 +286,10 @@ namespace Einherjar.Bosses.Gates
                 // Exit target is the linked entrance position plus the EntranceExit offset turned
                 // by its rotation; with no link it falls back to this door's position 5000 units
                 // lower, with its own rotation.
-                var oz = linkZdo != null ? linkZdo.GetPosition()
-                                          : here.GetPosition() - Vector3.up * 5000f;
+                var origin = linkZdo != null ? linkZdo.GetPosition()
+                                          : here.GetPosition() - Vector3.up * Einherjar.Core.BossGates.ArenaLift;
                 var orot = linkZdo != null ? linkZdo.GetRotation() : here.GetRotation();
-                pos = oz + orot * GatePrefabs.EntranceExit;
+                pos = origin + orot * GatePrefabs.EntranceExit;
                 rot = Quaternion.LookRotation(orot * GatePrefabs.ExitDir);
                 // Step outward along the exit direction until the spot is free.
                 Vector3 outward = orot * GatePrefabs.ExitDir;
