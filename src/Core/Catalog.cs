@@ -159,7 +159,7 @@ namespace Einherjar.Core
             if (error != null || raw == null) return f;
             // Material tiers are clamped to 0..7 without a warning: 9 is stored as 7.
             foreach (var kv in raw.Materials ?? new Dictionary<string, int>())
-                if (!string.IsNullOrEmpty(kv.Key)) f.Materials[kv.Key] = System.Math.Max(0, System.Math.Min(7, kv.Value));
+                if (!string.IsNullOrEmpty(kv.Key)) f.Materials[kv.Key] = System.Math.Max(0, System.Math.Min(WeaponScaling.MaxTier, kv.Value));
             // Blank names are skipped and the others trimmed.
             foreach (var prefab in raw.Blocked ?? new List<string>()) if (!string.IsNullOrWhiteSpace(prefab)) f.Blocked.Add(prefab.Trim());
             foreach (var kv in raw.Minutes ?? new Dictionary<string, string>())
@@ -180,8 +180,8 @@ namespace Einherjar.Core
                 if (string.IsNullOrEmpty(kv.Key)) continue;
                 // An out-of-range tier is still stored after clamping: -2 becomes 0, along with a
                 // warning.
-                if (kv.Value < 0 || kv.Value > 7) warnings.Add("tier '" + kv.Key + "': " + kv.Value + " is outside 0..7; clamped");
-                f.Tiers[kv.Key] = System.Math.Max(0, System.Math.Min(7, kv.Value));
+                if (kv.Value < 0 || kv.Value > WeaponScaling.MaxTier) warnings.Add("tier '" + kv.Key + "': " + kv.Value + " is outside 0..7; clamped");
+                f.Tiers[kv.Key] = System.Math.Max(0, System.Math.Min(WeaponScaling.MaxTier, kv.Value));
             }
             return f;
         }
@@ -257,12 +257,12 @@ namespace Einherjar.Core
                         // fields.
                         rule.Letter = null;
                     }
-                    if (rule.Tier.HasValue && (rule.Tier < 0 || rule.Tier > 7))
+                    if (rule.Tier.HasValue && (rule.Tier < 0 || rule.Tier > WeaponScaling.MaxTier))
                     {
                         warnings.Add("override '" + kv.Key + "': tier " + rule.Tier
                             + " is outside 0..7; clamped");
                         // Example: tier 9 is stored as 7, with a warning.
-                        rule.Tier = System.Math.Max(0, System.Math.Min(7, rule.Tier.Value));
+                        rule.Tier = System.Math.Max(0, System.Math.Min(WeaponScaling.MaxTier, rule.Tier.Value));
                     }
                     overrides[kv.Key] = rule;
                 }
