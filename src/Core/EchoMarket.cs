@@ -12,9 +12,9 @@ namespace Einherjar.Core
         /// <summary>Echo price of one unit: the material value times ShopMarkup, or ShopGuessH at the tier when the value is only guessed; never below ShopMinH at the tier.</summary>
         public static double UnitPrice(double materialValue, int tier, bool guessed, BalanceSettings s)
         {
-            double floor = Hours(s.ShopMinH, tier, s);
+            double floor = PriceOfHours(s.ShopMinH, tier, s);
             // A guessed value ignores materialValue and charges ShopGuessH at the tier.
-            if (guessed) return Math.Max(floor, Hours(s.ShopGuessH, tier, s));
+            if (guessed) return Math.Max(floor, PriceOfHours(s.ShopGuessH, tier, s));
             // The material value is already in Echoes and is only marked up. A negative value
             // counts as 0, so the floor applies. For example, a value of 40 gives 80, above the
             // tier-0 floor of 0.002 * 100 * 100 = 20.
@@ -31,7 +31,7 @@ namespace Einherjar.Core
         }
 
         /// <summary>Echo price of a span of work at a tier: the hours at the tier's income, times the Echo scale.</summary>
-        public static double Hours(double hours, int tier, BalanceSettings s)
+        public static double PriceOfHours(double hours, int tier, BalanceSettings s)
         {
             return hours * s.IncomePerHour[Balance.ClampTier(tier, s)] * s.EchoScale;
         }

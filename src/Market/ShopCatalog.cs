@@ -207,7 +207,7 @@ namespace Einherjar.Market
                 // Hour-priced items are timed instead of valued by craft cost; a guessed stackable
                 // item is priced per step of a fifth of its stack.
                 double unit = shop.Hours.TryGetValue(prefab, out double baseHours)
-                    ? EchoMarket.Hours(baseHours, tier.Value, _settings)
+                    ? EchoMarket.PriceOfHours(baseHours, tier.Value, _settings)
                     : EchoMarket.UnitPrice(val.CraftValue(prefab), tier.Value, guessed, _settings) /
                       (guessed && sh.m_maxStackSize > 1 ? Mathf.Max(1, sh.m_maxStackSize / 5) : 1);
 
