@@ -255,7 +255,7 @@ namespace Einherjar.Core
         // And after real fighting has happened at all.
         public double RestCombatSeconds = 15;
 
-        // --- Guide shards ---
+        // --- Echo shards ---
         public double ShardH = 0.1;                    // hours per shard
         public double ShardStarChance = 0.15;
         public int ShardBossCount = 3;
