@@ -694,7 +694,7 @@ namespace Einherjar.Core
             return 1;
         }
 
-        private static double C(EinherjarState st, Attr a, BalanceSettings s)
+        private static double AttrCurve(EinherjarState st, Attr a, BalanceSettings s)
         {
             return Curve(st.Attrs[(int)a], s);
         }
@@ -702,19 +702,19 @@ namespace Einherjar.Core
         /// <summary>Vitality's bonus max health.</summary>
         public static double BonusHp(EinherjarState st, BalanceSettings s)
         {
-            return s.VitalityHp * C(st, Attr.Vitality, s);
+            return s.VitalityHp * AttrCurve(st, Attr.Vitality, s);
         }
 
         /// <summary>Fortitude's bonus stamina.</summary>
         public static double BonusStamina(EinherjarState st, BalanceSettings s)
         {
-            return s.FortitudeStamina * C(st, Attr.Fortitude, s);
+            return s.FortitudeStamina * AttrCurve(st, Attr.Fortitude, s);
         }
 
         /// <summary>Fortitude's bonus carry weight.</summary>
         public static double BonusCarry(EinherjarState st, BalanceSettings s)
         {
-            return s.FortitudeCarry * C(st, Attr.Fortitude, s);
+            return s.FortitudeCarry * AttrCurve(st, Attr.Fortitude, s);
         }
 
         /// <summary>
