@@ -1032,7 +1032,7 @@ namespace Einherjar.Core
                 return -1L;
             }
             // The floor: even a cheap item costs at least ReforgeMinH hours of income at its tier.
-            double worst = s.ReforgeMinH * s.IncomePerHour[Balance.ClampTier(itemTier, s)] * s.EchoScale;
+            double floor = s.ReforgeMinH * s.IncomePerHour[Balance.ClampTier(itemTier, s)] * s.EchoScale;
             // Rarities outside the table, or a missing table, use factor 1.
             double rarityF = rarity >= 0 && s.ReforgeRarityFactor != null && rarity < s.ReforgeRarityFactor.Length
                                  ? s.ReforgeRarityFactor[rarity]
@@ -1041,7 +1041,7 @@ namespace Einherjar.Core
             // and rarity factor 1 give 100 × 0.5 × 2.25 = 112.5, rounded to 113. Level 0 has
             // growth 1.
             return (long)Math.Round(
-                            Math.Max(valueQ1, worst) * s.ReforgeFactor * Math.Pow(s.ReforgeGrowth, Math.Max(0, level))
+                            Math.Max(valueQ1, floor) * s.ReforgeFactor * Math.Pow(s.ReforgeGrowth, Math.Max(0, level))
                             * rarityF, MidpointRounding.AwayFromZero);
         }
     }
