@@ -295,7 +295,7 @@ namespace Einherjar.Core
         {
             // Uses the same attribute curve as the attribute bonuses. The cap therefore runs from
             // LoadBase at AttrStart up to LoadBase + LoadGrowth at AttrMax.
-            return s.LoadBase + s.LoadGrowth * Leveling.Curve(st.Attrs[1], s);
+            return s.LoadBase + s.LoadGrowth * Leveling.Curve(st.Attrs[(int)Attr.Fortitude], s);
         }
 
         /// <summary>Armor's load contribution, weighted by the class its movement modifier falls in.</summary>
