@@ -295,7 +295,7 @@ namespace Einherjar.Core
         {
             // Uses the same attribute curve as the attribute bonuses. The cap therefore runs from
             // LoadBase at AttrStart up to LoadBase + LoadGrowth at AttrMax.
-            return s.LoadBase + s.LoadGrowth * Leveling.Curve(st.Attrs[1], s);
+            return s.LoadBase + s.LoadGrowth * Leveling.Curve(st.Attrs[(int)Attr.Fortitude], s);
         }
 
         /// <summary>Armor's load contribution, weighted by the class its movement modifier falls in.</summary>
@@ -694,7 +694,7 @@ namespace Einherjar.Core
             return 1;
         }
 
-        private static double C(EinherjarState st, Attr a, BalanceSettings s)
+        private static double AttrCurve(EinherjarState st, Attr a, BalanceSettings s)
         {
             return Curve(st.Attrs[(int)a], s);
         }
@@ -702,19 +702,19 @@ namespace Einherjar.Core
         /// <summary>Vitality's bonus max health.</summary>
         public static double BonusHp(EinherjarState st, BalanceSettings s)
         {
-            return s.VitalityHp * C(st, Attr.Vitality, s);
+            return s.VitalityHp * AttrCurve(st, Attr.Vitality, s);
         }
 
         /// <summary>Fortitude's bonus stamina.</summary>
         public static double BonusStamina(EinherjarState st, BalanceSettings s)
         {
-            return s.FortitudeStamina * C(st, Attr.Fortitude, s);
+            return s.FortitudeStamina * AttrCurve(st, Attr.Fortitude, s);
         }
 
         /// <summary>Fortitude's bonus carry weight.</summary>
         public static double BonusCarry(EinherjarState st, BalanceSettings s)
         {
-            return s.FortitudeCarry * C(st, Attr.Fortitude, s);
+            return s.FortitudeCarry * AttrCurve(st, Attr.Fortitude, s);
         }
 
         /// <summary>
@@ -1032,7 +1032,7 @@ namespace Einherjar.Core
                 return -1L;
             }
             // The floor: even a cheap item costs at least ReforgeMinH hours of income at its tier.
-            double worst = s.ReforgeMinH * s.IncomePerHour[Balance.ClampTier(itemTier, s)] * s.EchoScale;
+            double floor = s.ReforgeMinH * s.IncomePerHour[Balance.ClampTier(itemTier, s)] * s.EchoScale;
             // Rarities outside the table, or a missing table, use factor 1.
             double rarityF = rarity >= 0 && s.ReforgeRarityFactor != null && rarity < s.ReforgeRarityFactor.Length
                                  ? s.ReforgeRarityFactor[rarity]
@@ -1041,7 +1041,7 @@ namespace Einherjar.Core
             // and rarity factor 1 give 100 × 0.5 × 2.25 = 112.5, rounded to 113. Level 0 has
             // growth 1.
             return (long)Math.Round(
-                            Math.Max(valueQ1, worst) * s.ReforgeFactor * Math.Pow(s.ReforgeGrowth, Math.Max(0, level))
+                            Math.Max(valueQ1, floor) * s.ReforgeFactor * Math.Pow(s.ReforgeGrowth, Math.Max(0, level))
                             * rarityF, MidpointRounding.AwayFromZero);
         }
     }
