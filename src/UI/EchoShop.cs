@@ -306,7 +306,7 @@ namespace Einherjar.UI
                 }
                 foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
                 {
-                    if (!Ours(mb))
+                    if (!IsKept(mb))
                     {
                         // DestroyImmediate, not Destroy, so the foreign components are already
                         // gone when the Button and texts are looked up below in this same frame.
@@ -350,7 +350,7 @@ namespace Einherjar.UI
 
             /// <summary>Is this component one to keep: from Unity UI, the game's
             /// GUI utilities, TextMeshPro or the Unity core?</summary>
-            private static bool Ours(MonoBehaviour mb)
+            private static bool IsKept(MonoBehaviour mb)
             {
                 var type = mb.GetType();
                 return type.Assembly == typeof(Button).Assembly
@@ -381,11 +381,11 @@ namespace Einherjar.UI
                 rt.anchorMax = Vector2.one;
                 rt.offsetMin = rt.offsetMax = Vector2.zero;
 
-                var image2 = child.GetComponent<Image>();
-                image2.sprite = sprite;
-                image2.preserveAspect = true;
-                image2.raycastTarget = true; // the container bears no graphic of its own
-                button.targetGraphic = image2;
+                var icon = child.GetComponent<Image>();
+                icon.sprite = sprite;
+                icon.preserveAspect = true;
+                icon.raycastTarget = true; // the container bears no graphic of its own
+                button.targetGraphic = icon;
             }
 
             /// <summary>Place the button one step after the run of buttons that
@@ -465,14 +465,14 @@ namespace Einherjar.UI
                 // At least last, row0[i] and ours are in the list here, so the divisor is never
                 // zero. With a first slot at 0, a last slot at 240 and five slots, each slot is 60
                 // apart.
-                var run = (spanEnd - first) / (row0.Count - 1);
+                var spacing = (spanEnd - first) / (row0.Count - 1);
                 for (var j = 0; j < row0.Count; j++)
                 {
                     // Vanilla buttons keep their own height; only ours is set to the source row's
                     // y.
-                    row0[j].position = new Vector3(first + j * run, j == i ? y : row0[j].position.y, row0[j].position.z);
+                    row0[j].position = new Vector3(first + j * spacing, j == i ? y : row0[j].position.y, row0[j].position.z);
                 }
-                rt.position = new Vector3(first + i * run, y, last.position.z);
+                rt.position = new Vector3(first + i * spacing, y, last.position.z);
             }
 
             /// <summary>No vanilla button to borrow: a free-floating text
