@@ -18,7 +18,7 @@ namespace Einherjar.UI.Tabs
         /// Holds the pending points per attribute, indexed by (int)Attr. Nothing is spent until
         /// Confirm.
         /// </summary>
-        private static readonly int[] Staged = new int[5];
+        private static readonly int[] Staged = new int[Leveling.Count];
 
         public static void Register()
         {
@@ -137,25 +137,25 @@ namespace Einherjar.UI.Tabs
         private static void Build(RectTransform content)
         {
             BalanceSettings s = EinherjarConfig.Settings;
-            EinherjarState S = Wallet.State;
+            EinherjarState state = Wallet.State;
             int tier = Wallet.Tier;
 
-            int level = Leveling.EchoLevel(S, s);
+            int level = Leveling.EchoLevel(state, s);
             int staged = StagedTotal();
-            long price = Leveling.StagedPrice(S, staged, tier, s);
+            long price = Leveling.StagedPrice(state, staged, tier, s);
             // price is the cost of everything staged; next is the extra cost of one more point.
-            long next = Leveling.StagedPrice(S, staged + 1, tier, s) - price;
+            long next = Leveling.StagedPrice(state, staged + 1, tier, s) - price;
             // Free points absorb staging first, and over counts the staged points beyond them, one
             // level each. For example, 2 free and 5 staged leaves 0 free and over 3, so level 10
             // shows → 13.
-            int freePoints = Math.Max(0, S.FreePoints - staged);
+            int freePoints = Math.Max(0, state.FreePoints - staged);
 
             const float W = 700f;
-            int over = Math.Max(0, staged - S.FreePoints);
-            string cost = over > 0
+            int over = Math.Max(0, staged - state.FreePoints);
+            string levelText = over > 0
                 ? $"{level} → <color={Theme.UpHex}>{level + over}</color>"
                 : $"{level}";
-            Theme.Label(content, $"Echo Level  {cost}",
+            Theme.Label(content, $"Echo Level  {levelText}",
                 16f, 10f, 360f, 30f, 20, Theme.Gold);
             Theme.Label(content,
                 freePoints > 0
@@ -166,25 +166,25 @@ namespace Einherjar.UI.Tabs
 
             // Each attribute row stages a point with +, reverses it with -, and
             // shows what another point is worth against the weapon being held.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Leveling.Count; i++)
             {
                 Attr a = (Attr)i;
                 // idx is copied so each lambda captures its own attribute rather than the shared
                 // loop variable.
                 int idx = i;
-                int cur = S.Attrs[i], goal = cur + Staged[i];
+                int cur = state.Attrs[i], goal = cur + Staged[i];
 
                 RectTransform row = Theme.Row(content, i, 8f, RowTop + i * Step, W - 16f, RowH);
                 Theme.Label(row, a.ToString(), 12f, 0, 116f, RowH, 17, Theme.Gold);
                 Theme.Label(row, Effect(a, cur, goal, s), 130f, 0, 296f, RowH, 14, Theme.Text);
-                string level2 = Staged[i] > 0
+                string points = Staged[i] > 0
                     ? $"{cur} → <color={Theme.UpHex}>{goal}</color>"
                     : $"{cur}";
-                Theme.Label(row, level2, 430f, 0, 120f, RowH, 18, Theme.Text, TextAnchor.MiddleRight);
+                Theme.Label(row, points, 430f, 0, 120f, RowH, 18, Theme.Text, TextAnchor.MiddleRight);
 
                 // + requires the balance to cover the total with one more point added, so staging
                 // never runs past what can be paid.
-                bool up = goal < s.AttrMax && S.Echoes >= price + next;
+                bool up = goal < s.AttrMax && state.Echoes >= price + next;
                 Btn(row, "-", 566f, 4f, 50f, Staged[idx] > 0, () => Staged[idx]--);
                 Btn(row, "+", 622f, 4f, 50f, up, () => Staged[idx]++);
             }
@@ -196,7 +196,7 @@ namespace Einherjar.UI.Tabs
             Theme.Hairline(content, 16f, y, W - 32f, Theme.LineSoft);
             y += 8f;
 
-            bool broke = staged > 0 && price > S.Echoes;
+            bool broke = staged > 0 && price > state.Echoes;
             // Any LevelUpAtFire value other than 1 turns the fire gate off.
             bool fireOk = s.LevelUpAtFire != 1 || FireRest.AtFire;
             // The standing progress face - unless the server demands a Fire Rest
@@ -219,14 +219,14 @@ namespace Einherjar.UI.Tabs
             Btn(content, "Confirm", 574f, y + 2f, 106f, staged > 0 && !broke && fireOk, Confirm);
 
             // Respec returns all placed points.
-            long respecCost = Leveling.AttrRespecCost(S, tier, s);
+            long respecCost = Leveling.AttrRespecCost(state, tier, s);
             // With nothing placed there is nothing to return, so the row shows "-" and the price
             // is never flagged.
-            bool canRespec = Leveling.Placed(S, s) > 0;
-            bool respecNow = canRespec && S.Echoes >= respecCost;
+            bool canRespec = Leveling.Placed(state, s) > 0;
+            bool respecNow = canRespec && state.Echoes >= respecCost;
             ShopRows.RawRow(content, y + 48f,
                 ShopRows.Title("Redistribute", "re-assign all points"),
-                $"{respecCost:N0}", canRespec && S.Echoes < respecCost,
+                $"{respecCost:N0}", canRespec && state.Echoes < respecCost,
                 canRespec ? "Buy" : "-", respecNow, Respec);
         }
 
