@@ -172,7 +172,7 @@ namespace Einherjar.UI.Tabs
             Theme.Place((RectTransform)hover.transform, 8f, 0f, 288f, RowH);
             // A fully transparent Image gives the hover object an area that receives the pointer
             // over the icon and name without drawing anything.
-            hover.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
+            hover.GetComponent<Image>().color = Theme.Clear;
             UITooltip tip = hover.GetComponent<UITooltip>();
             tip.m_tooltipPrefab = proto;
             tip.Set(title, text);
@@ -248,25 +248,25 @@ namespace Einherjar.UI.Tabs
 
         private static void Buy(ShopEntry e, int amount, long price)
         {
-            Player m = Player.m_localPlayer;
-            if (m == null) return;
-            Inventory inv = m.GetInventory();
+            Player player = Player.m_localPlayer;
+            if (player == null) return;
+            Inventory inv = player.GetInventory();
             // Space is checked before charging, so a full inventory never costs Echoes.
             if (!inv.CanAddItem(e.Go, amount))
             {
-                m.Message(MessageHud.MessageType.Center, "Your inventory is full");
+                player.Message(MessageHud.MessageType.Center, "Your inventory is full");
                 return;
             }
             if (!Shop.Charge(Wallet.State, price))
             {
-                m.Message(MessageHud.MessageType.Center, "Not enough Echoes");
+                player.Message(MessageHud.MessageType.Center, "Not enough Echoes");
                 return;
             }
             // The item is added only after Shop.Charge reports success, then the wallet is saved
             // and the rows redrawn to show the new balance and owned count.
             inv.AddItem(e.Go, amount);
             Wallet.Save();
-            m.Message(MessageHud.MessageType.TopLeft,
+            player.Message(MessageHud.MessageType.TopLeft,
                 "Bought " + (amount > 1 ? amount + "x " : "") + e.Name + " for " + price.ToString("N0") + " Echoes");
             FillRows();
         }
@@ -330,15 +330,15 @@ namespace Einherjar.UI.Tabs
 
         private static void Sell(SellOffer o, int amount, string name)
         {
-            Player m = Player.m_localPlayer;
-            if (m == null) return;
+            Player player = Player.m_localPlayer;
+            if (player == null) return;
             // Any sale that would empty the stack needs confirmation, including a single item sold
             // at x1.
-            bool selling_all = amount >= o.Item.m_stack;
+            bool sellingAll = amount >= o.Item.m_stack;
             // A confirmation counts only for the same stack object and only within ConfirmSeconds
             // of arming.
             bool confirmed = _confirmItem == o.Item && Time.time - _confirmAt <= ConfirmSeconds;
-            if (selling_all && !confirmed)
+            if (sellingAll && !confirmed)
             {
                 // The first click arms the confirmation and redraws so the button reads "Sure?"; a
                 // second click within three seconds goes on to sell.
@@ -349,15 +349,15 @@ namespace Einherjar.UI.Tabs
             }
             // EchoMarket.ConfirmAccepted must also accept the timing; if it does not, the
             // confirmation stays armed and nothing is sold.
-            if (selling_all && !EchoMarket.ConfirmAccepted(_confirmAt, Time.time)) return;
+            if (sellingAll && !EchoMarket.ConfirmAccepted(_confirmAt, Time.time)) return;
             _confirmItem = null;
             // Clamped again so All, int.MaxValue, becomes the stack size.
             int count = Math.Min(amount, o.Item.m_stack);
-            long paid = SellOffers.Sell(m, o, count);
+            long paid = SellOffers.Sell(player, o, count);
             // The message only appears when SellOffers.Sell reports a positive payout; the rows
             // are redrawn either way.
             if (paid > 0)
-                m.Message(MessageHud.MessageType.TopLeft, "Sold " + (count > 1 ? count + "x " : "") + name + " for " + paid.ToString("N0") + " Echoes");
+                player.Message(MessageHud.MessageType.TopLeft, "Sold " + (count > 1 ? count + "x " : "") + name + " for " + paid.ToString("N0") + " Echoes");
             FillRows();
         }
     }
