@@ -10,8 +10,8 @@ namespace Einherjar.UI
     public class Banner : MonoBehaviour
     {
         public static readonly Color Death = new Color(0.72f, 0.08f, 0.06f);
-        public static readonly Color Gold = new Color(1f, 0.82f, 0.45f);
-        public static readonly Color Echo = new Color(0.78f, 0.9f, 1f);
+        public static readonly Color Gold = Theme.Gold;
+        public static readonly Color Echo = Theme.Echo;
 
         const float FadeIn = 0.8f, Grow = 0.08f;
 

@@ -75,7 +75,7 @@ namespace Einherjar.UI
             if (show)
             {
                 ((RectTransform)_panel.transform).anchoredPosition = EinherjarConfig.HudPosition.Value;
-                _echoes.text = $"{Wallet.State.Echoes:N0}  <size=13><color=#9a9080>ECHOES</color></size>";
+                _echoes.text = $"{Wallet.State.Echoes:N0}  <size=13><color={Theme.DimHex}>ECHOES</color></size>";
             }
 
             // The bar shows only while the XP system answers.

@@ -214,7 +214,7 @@ namespace Einherjar.UI
                     return;
                 }
                 // N0 groups thousands by the current culture, e.g. 12345 as 12,345 under en-US.
-                _echoes.text = $"{Wallet.State.Echoes:N0}  <size=13><color=#9a9080>ECHOES</color></size>";
+                _echoes.text = $"{Wallet.State.Echoes:N0}  <size=13><color={Theme.DimHex}>ECHOES</color></size>";
             }
         }
 

@@ -57,7 +57,7 @@ namespace Einherjar.UI.Tabs
             string word = GroundMessages.Conjunctions[GroundMessages.Clamp(_conjunction, GroundMessages.Conjunctions.Length)];
             Picker(content, row++, "Joined by",
                 () => _conjunction--, () => _conjunction++,
-                word == "" ? "<color=#9a9080>(one part only)</color>"
+                word == "" ? $"<color={Theme.DimHex}>(one part only)</color>"
                            : word == "," ? "\",\"" : word);
             // A hidden second part keeps its picks, so they come back when a joining word is
             // chosen again.

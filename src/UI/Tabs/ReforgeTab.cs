@@ -49,7 +49,7 @@ public static class ReforgeTab
                 string titleText = next < 0
                     ? $"{Theme.Gilded("+" + level)}  {name}   <size=14>{percent}</size>"
                     : $"{Theme.Gilded("+" + level)}  {name}   <size=14>{percent}" +
-                      $" → <color=#9fdcff>" +
+                      $" → <color={Theme.UpHex}>" +
                       $"+{(Reforge.StatMultiplier(level + 1, balance) - 1) * 100:0}%</color></size>";
                 bool atCap = next < 0;
                 bool afford = !atCap && Wallet.State.Echoes >= next;

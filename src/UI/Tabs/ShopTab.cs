@@ -228,7 +228,7 @@ namespace Einherjar.UI.Tabs
                 RectTransform row = Theme.Row(_rows, i, 8f, RowsTop + i * RowStep, 684f, RowH);
                 AddTooltip(row.transform, entry);
                 Theme.Icon(row, entry.Icon, 12f, 2f, 26f);
-                string countPrefix = count > 1 ? "<color=#ffd173>" + count + "x</color> " : "";
+                string countPrefix = count > 1 ? Theme.Gilded(count + "x") + " " : "";
                 Theme.Label(row, countPrefix + entry.Name, NameX, 0f, NameW, RowH, 16, afford ? Theme.Text : Theme.Dim);
 
                 // Tiers outside the name table are clamped, so a negative tier reads Meadows and a
@@ -310,8 +310,8 @@ namespace Einherjar.UI.Tabs
                 try { body = item.GetTooltip(); } catch { body = ""; }
                 AddTooltip(row.transform, name, body);
                 Theme.Icon(row, item.GetIcon(), 12f, 2f, 26f);
-                string countPrefix = count > 1 ? "<color=#ffd173>" + count + "x</color> " : "";
-                string star = item.m_quality > 1 ? " <color=#9fdcff>★" + item.m_quality + "</color>" : "";
+                string countPrefix = count > 1 ? Theme.Gilded(count + "x") + " " : "";
+                string star = item.m_quality > 1 ? " <color=" + Theme.UpHex + ">★" + item.m_quality + "</color>" : "";
                 Theme.Label(row, countPrefix + name + star, NameX, 0f, NameW, RowH, 16, worthIt ? Theme.Text : Theme.Dim);
                 float max = item.m_shared.m_useDurability ? item.GetMaxDurability() : 0f;
                 // Items without durability count as 100%; e.g. 45 of 60 gives floor(75.0) = 75 and

@@ -32,10 +32,10 @@ namespace Einherjar.UI.Tabs
             y += 12f;
         }
 
-        private static string Gold(string s) => "<color=#ffd173>" + s + "</color>";
+        private static string Gold(string s) => Theme.Gilded(s);
 
         // The bonus shown beside a stat, when it comes to at least one point.
-        private static string Plus(double v) => v >= 0.5 ? " <color=#9fdcff>(+" + v.ToString("0") + ")</color>" : "";
+        private static string Plus(double v) => v >= 0.5 ? " <color=" + Theme.UpHex + ">(+" + v.ToString("0") + ")</color>" : "";
 
         public static string Describe(RollFactors r)
         {
@@ -63,7 +63,7 @@ namespace Einherjar.UI.Tabs
                 return Gold(hand) + "  " + name + "  <size=14>no requirement</size>";
             int has = Wallet.State.Attrs[(int)e.Attribute];
             string met = e.Met
-                ? "<color=#9fdcff>needs " + e.Requirement + "</color>"
+                ? "<color=" + Theme.UpHex + ">needs " + e.Requirement + "</color>"
                 : "<color=#ff6060>needs " + e.Requirement + "</color>";
             // When the evaluation reports the requirement met though the attribute alone falls
             // short, the line adds "(two-handed)".
