@@ -150,7 +150,7 @@ namespace Einherjar.UI.Tabs
             // shows → 13.
             int freePoints = Math.Max(0, state.FreePoints - staged);
 
-            const float W = 700f;
+            const float W = EchoShop.ContentWidth;
             int over = Math.Max(0, staged - state.FreePoints);
             string levelText = over > 0
                 ? $"{level} → <color={Theme.UpHex}>{level + over}</color>"

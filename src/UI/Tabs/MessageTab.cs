@@ -38,7 +38,7 @@ namespace Einherjar.UI.Tabs
 
         private static void Build(RectTransform content)
         {
-            const float w = 700f;
+            const float w = EchoShop.ContentWidth;
             Theme.Heading(content, "Leave a message", 10f, w);
 
             if (!Messages.MessagePrefab.Available)

@@ -11,7 +11,7 @@ public static class RebirthTab
     {
         EchoShop.AddTab("Rebirth", content =>
         {
-            Theme.Heading(content, "Rebirth", 10, 700);
+            Theme.Heading(content, "Rebirth", 10, EchoShop.ContentWidth);
             IXpSystem? xp = Plugin.Xp;
             // Without an XP system that can reset, only the buyback row is offered, in the first
             // slot, and the note sits at the second slot's height below it.

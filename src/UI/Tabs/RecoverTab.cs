@@ -11,7 +11,7 @@ public static class RecoverTab
     {
         EchoShop.AddTab("Grave", content =>
         {
-            Theme.Heading(content, "Grave", 10, 700);
+            Theme.Heading(content, "Grave", 10, EchoShop.ContentWidth);
             Einherjar.Core.EinherjarState state = Wallet.State;
 
             // Only the newest grave can be pulled, so this is the only thing

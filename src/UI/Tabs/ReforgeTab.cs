@@ -23,7 +23,7 @@ public static class ReforgeTab
                     .Take(7)
                     .ToList();
 
-            Theme.Heading(content, "Reforge equipped gear", 10, 700);
+            Theme.Heading(content, "Reforge equipped gear", 10, EchoShop.ContentWidth);
             if (worn.Count == 0)
             {
                 Theme.Label(content, "Equip a weapon, shield or armor to Reforge it.",

@@ -118,7 +118,7 @@ namespace Einherjar.UI.Tabs
             Theme.Label(content, "OWNED", OwnedX + 8f, 94f, OwnedW, 22f, hs, Theme.Dim, TextAnchor.MiddleCenter, true);
             Theme.Label(content, _selling ? "PAYS" : "PRICE", PriceX + 8f, 94f, PriceW, 22f, hs, Theme.Dim, TextAnchor.MiddleRight, true);
             Theme.Hairline(content, 8f, 116f, 684f, Theme.LineSoft);
-            _rows = Theme.Area(content, "Rows", 0f, 0f, 700f, 420f);
+            _rows = Theme.Area(content, "Rows", 0f, 0f, EchoShop.ContentWidth, EchoShop.ContentHeight);
             FillRows();
         }
 
@@ -211,7 +211,7 @@ namespace Einherjar.UI.Tabs
                 // active.
                 string empty = _affordOnly ? "Nothing here you can afford yet."
                     : (string.IsNullOrWhiteSpace(_query) ? "Nothing here yet. Defeat bosses to unlock more." : "No unlocked item matches.");
-                Theme.Label(_rows, empty, 0f, 184f, 700f, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
+                Theme.Label(_rows, empty, 0f, 184f, EchoShop.ContentWidth, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
                 return;
             }
             // Without a local player the inventory is null and every owned count shows as a dash.
@@ -290,7 +290,7 @@ namespace Einherjar.UI.Tabs
             _pageText.text = (_page + 1) + " / " + pages;
             if (offers.Count == 0)
             {
-                Theme.Label(_rows, searching ? "Nothing you carry matches." : "Nothing here to sell.", 0f, 184f, 700f, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
+                Theme.Label(_rows, searching ? "Nothing you carry matches." : "Nothing here to sell.", 0f, 184f, EchoShop.ContentWidth, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
                 return;
             }
             List<SellOffer> rows = offers.Skip(_page * PerPage).Take(PerPage).ToList();

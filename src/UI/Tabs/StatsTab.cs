@@ -78,7 +78,7 @@ namespace Einherjar.UI.Tabs
         private static void Build(RectTransform content)
         {
             Player player = Player.m_localPlayer;
-            Theme.Heading(content, "Character", 10f, 700);
+            Theme.Heading(content, "Character", 10f, EchoShop.ContentWidth);
             if (player == null || !Wallet.Ready)
             {
                 Label(content, "No character loaded.", Top);

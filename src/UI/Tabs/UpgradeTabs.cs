@@ -17,7 +17,7 @@ namespace Einherjar.UI.Tabs
             {
                 BalanceSettings s = EinherjarConfig.Settings;
                 EinherjarState st = Wallet.State;
-                Theme.Heading(content, "Echo Flask", 10f, 700);
+                Theme.Heading(content, "Echo Flask", 10f, EchoShop.ContentWidth);
                 int charges = st.MaxCharges(s);
                 double potency = st.Potency(s);
                 // At the cap, "next" equals the current count, e.g. 5 charges with a maximum of 5
