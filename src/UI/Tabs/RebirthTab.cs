@@ -35,8 +35,7 @@ public static class RebirthTab
                     // pay itself right back.
                     Wallet.State.LostXp = 0;
                     Wallet.State.LostXpBuyable = false;
-                    Player p = Player.m_localPlayer;
-                    p?.Message(MessageHud.MessageType.Center, "Reborn");
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Reborn");
                     return true;
                 },
                 $"Lv {balance.RebirthMinLevel}");
@@ -44,8 +43,7 @@ public static class RebirthTab
                 () =>
                 {
                     xp.ResetPoints();
-                    Player p = Player.m_localPlayer;
-                    p?.Message(MessageHud.MessageType.Center, "Points refunded");
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Points refunded");
                     return true;
                 });
             // Buyback takes slot 2 here but slot 0 when rebirth and respec are hidden.
