@@ -11,7 +11,7 @@ public static class RebirthTab
     {
         EchoShop.AddTab("Rebirth", content =>
         {
-            Theme.Heading(content, "Rebirth", 10, 700);
+            Theme.Heading(content, "Rebirth", 10, EchoShop.ContentWidth);
             IXpSystem? xp = Plugin.Xp;
             // Without an XP system that can reset, only the buyback row is offered, in the first
             // slot, and the note sits at the second slot's height below it.
@@ -35,8 +35,7 @@ public static class RebirthTab
                     // pay itself right back.
                     Wallet.State.LostXp = 0;
                     Wallet.State.LostXpBuyable = false;
-                    Player p = Player.m_localPlayer;
-                    p?.Message(MessageHud.MessageType.Center, "Reborn");
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Reborn");
                     return true;
                 },
                 $"Lv {balance.RebirthMinLevel}");
@@ -44,8 +43,7 @@ public static class RebirthTab
                 () =>
                 {
                     xp.ResetPoints();
-                    Player p = Player.m_localPlayer;
-                    p?.Message(MessageHud.MessageType.Center, "Points refunded");
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Points refunded");
                     return true;
                 });
             // Buyback takes slot 2 here but slot 0 when rebirth and respec are hidden.

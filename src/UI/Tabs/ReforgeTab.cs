@@ -23,7 +23,7 @@ public static class ReforgeTab
                     .Take(7)
                     .ToList();
 
-            Theme.Heading(content, "Reforge equipped gear", 10, 700);
+            Theme.Heading(content, "Reforge equipped gear", 10, EchoShop.ContentWidth);
             if (worn.Count == 0)
             {
                 Theme.Label(content, "Equip a weapon, shield or armor to Reforge it.",
@@ -49,7 +49,7 @@ public static class ReforgeTab
                 string titleText = next < 0
                     ? $"{Theme.Gilded("+" + level)}  {name}   <size=14>{percent}</size>"
                     : $"{Theme.Gilded("+" + level)}  {name}   <size=14>{percent}" +
-                      $" → <color=#9fdcff>" +
+                      $" → <color={Theme.UpHex}>" +
                       $"+{(Reforge.StatMultiplier(level + 1, balance) - 1) * 100:0}%</color></size>";
                 bool atCap = next < 0;
                 bool afford = !atCap && Wallet.State.Echoes >= next;

@@ -118,7 +118,7 @@ namespace Einherjar.UI.Tabs
             Theme.Label(content, "OWNED", OwnedX + 8f, 94f, OwnedW, 22f, hs, Theme.Dim, TextAnchor.MiddleCenter, true);
             Theme.Label(content, _selling ? "PAYS" : "PRICE", PriceX + 8f, 94f, PriceW, 22f, hs, Theme.Dim, TextAnchor.MiddleRight, true);
             Theme.Hairline(content, 8f, 116f, 684f, Theme.LineSoft);
-            _rows = Theme.Area(content, "Rows", 0f, 0f, 700f, 420f);
+            _rows = Theme.Area(content, "Rows", 0f, 0f, EchoShop.ContentWidth, EchoShop.ContentHeight);
             FillRows();
         }
 
@@ -172,7 +172,7 @@ namespace Einherjar.UI.Tabs
             Theme.Place((RectTransform)hover.transform, 8f, 0f, 288f, RowH);
             // A fully transparent Image gives the hover object an area that receives the pointer
             // over the icon and name without drawing anything.
-            hover.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
+            hover.GetComponent<Image>().color = Theme.Clear;
             UITooltip tip = hover.GetComponent<UITooltip>();
             tip.m_tooltipPrefab = proto;
             tip.Set(title, text);
@@ -211,7 +211,7 @@ namespace Einherjar.UI.Tabs
                 // active.
                 string empty = _affordOnly ? "Nothing here you can afford yet."
                     : (string.IsNullOrWhiteSpace(_query) ? "Nothing here yet. Defeat bosses to unlock more." : "No unlocked item matches.");
-                Theme.Label(_rows, empty, 0f, 184f, 700f, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
+                Theme.Label(_rows, empty, 0f, 184f, EchoShop.ContentWidth, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
                 return;
             }
             // Without a local player the inventory is null and every owned count shows as a dash.
@@ -228,7 +228,7 @@ namespace Einherjar.UI.Tabs
                 RectTransform row = Theme.Row(_rows, i, 8f, RowsTop + i * RowStep, 684f, RowH);
                 AddTooltip(row.transform, entry);
                 Theme.Icon(row, entry.Icon, 12f, 2f, 26f);
-                string countPrefix = count > 1 ? "<color=#ffd173>" + count + "x</color> " : "";
+                string countPrefix = count > 1 ? Theme.Gilded(count + "x") + " " : "";
                 Theme.Label(row, countPrefix + entry.Name, NameX, 0f, NameW, RowH, 16, afford ? Theme.Text : Theme.Dim);
 
                 // Tiers outside the name table are clamped, so a negative tier reads Meadows and a
@@ -248,25 +248,25 @@ namespace Einherjar.UI.Tabs
 
         private static void Buy(ShopEntry e, int amount, long price)
         {
-            Player m = Player.m_localPlayer;
-            if (m == null) return;
-            Inventory inv = m.GetInventory();
+            Player player = Player.m_localPlayer;
+            if (player == null) return;
+            Inventory inv = player.GetInventory();
             // Space is checked before charging, so a full inventory never costs Echoes.
             if (!inv.CanAddItem(e.Go, amount))
             {
-                m.Message(MessageHud.MessageType.Center, "Your inventory is full");
+                player.Message(MessageHud.MessageType.Center, "Your inventory is full");
                 return;
             }
             if (!Shop.Charge(Wallet.State, price))
             {
-                m.Message(MessageHud.MessageType.Center, "Not enough Echoes");
+                player.Message(MessageHud.MessageType.Center, "Not enough Echoes");
                 return;
             }
             // The item is added only after Shop.Charge reports success, then the wallet is saved
             // and the rows redrawn to show the new balance and owned count.
             inv.AddItem(e.Go, amount);
             Wallet.Save();
-            m.Message(MessageHud.MessageType.TopLeft,
+            player.Message(MessageHud.MessageType.TopLeft,
                 "Bought " + (amount > 1 ? amount + "x " : "") + e.Name + " for " + price.ToString("N0") + " Echoes");
             FillRows();
         }
@@ -290,7 +290,7 @@ namespace Einherjar.UI.Tabs
             _pageText.text = (_page + 1) + " / " + pages;
             if (offers.Count == 0)
             {
-                Theme.Label(_rows, searching ? "Nothing you carry matches." : "Nothing here to sell.", 0f, 184f, 700f, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
+                Theme.Label(_rows, searching ? "Nothing you carry matches." : "Nothing here to sell.", 0f, 184f, EchoShop.ContentWidth, 40f, 18, Theme.Dim, TextAnchor.MiddleCenter);
                 return;
             }
             List<SellOffer> rows = offers.Skip(_page * PerPage).Take(PerPage).ToList();
@@ -310,8 +310,8 @@ namespace Einherjar.UI.Tabs
                 try { body = item.GetTooltip(); } catch { body = ""; }
                 AddTooltip(row.transform, name, body);
                 Theme.Icon(row, item.GetIcon(), 12f, 2f, 26f);
-                string countPrefix = count > 1 ? "<color=#ffd173>" + count + "x</color> " : "";
-                string star = item.m_quality > 1 ? " <color=#9fdcff>★" + item.m_quality + "</color>" : "";
+                string countPrefix = count > 1 ? Theme.Gilded(count + "x") + " " : "";
+                string star = item.m_quality > 1 ? " <color=" + Theme.UpHex + ">★" + item.m_quality + "</color>" : "";
                 Theme.Label(row, countPrefix + name + star, NameX, 0f, NameW, RowH, 16, worthIt ? Theme.Text : Theme.Dim);
                 float max = item.m_shared.m_useDurability ? item.GetMaxDurability() : 0f;
                 // Items without durability count as 100%; e.g. 45 of 60 gives floor(75.0) = 75 and
@@ -330,15 +330,15 @@ namespace Einherjar.UI.Tabs
 
         private static void Sell(SellOffer o, int amount, string name)
         {
-            Player m = Player.m_localPlayer;
-            if (m == null) return;
+            Player player = Player.m_localPlayer;
+            if (player == null) return;
             // Any sale that would empty the stack needs confirmation, including a single item sold
             // at x1.
-            bool selling_all = amount >= o.Item.m_stack;
+            bool sellingAll = amount >= o.Item.m_stack;
             // A confirmation counts only for the same stack object and only within ConfirmSeconds
             // of arming.
             bool confirmed = _confirmItem == o.Item && Time.time - _confirmAt <= ConfirmSeconds;
-            if (selling_all && !confirmed)
+            if (sellingAll && !confirmed)
             {
                 // The first click arms the confirmation and redraws so the button reads "Sure?"; a
                 // second click within three seconds goes on to sell.
@@ -349,15 +349,15 @@ namespace Einherjar.UI.Tabs
             }
             // EchoMarket.ConfirmAccepted must also accept the timing; if it does not, the
             // confirmation stays armed and nothing is sold.
-            if (selling_all && !EchoMarket.ConfirmAccepted(_confirmAt, Time.time)) return;
+            if (sellingAll && !EchoMarket.ConfirmAccepted(_confirmAt, Time.time)) return;
             _confirmItem = null;
             // Clamped again so All, int.MaxValue, becomes the stack size.
             int count = Math.Min(amount, o.Item.m_stack);
-            long paid = SellOffers.Sell(m, o, count);
+            long paid = SellOffers.Sell(player, o, count);
             // The message only appears when SellOffers.Sell reports a positive payout; the rows
             // are redrawn either way.
             if (paid > 0)
-                m.Message(MessageHud.MessageType.TopLeft, "Sold " + (count > 1 ? count + "x " : "") + name + " for " + paid.ToString("N0") + " Echoes");
+                player.Message(MessageHud.MessageType.TopLeft, "Sold " + (count > 1 ? count + "x " : "") + name + " for " + paid.ToString("N0") + " Echoes");
             FillRows();
         }
     }
