@@ -113,9 +113,9 @@ namespace Einherjar.EchoLevel
             var max = Max();
             double replaced = 0;
             var ownLoad = ItemLoad(item);
-            bool alreadyWorn = ((Humanoid)p).IsItemEquiped(item)
-                               || ReferenceEquals(item, ((Humanoid)p).m_hiddenRightItem)
-                               || ReferenceEquals(item, ((Humanoid)p).m_hiddenLeftItem);
+            bool alreadyWorn = p.IsItemEquiped(item)
+                               || ReferenceEquals(item, p.m_hiddenRightItem)
+                               || ReferenceEquals(item, p.m_hiddenLeftItem);
             if (alreadyWorn)
             {
                 // Putting back (or re-setting) an item already on you: it's
@@ -138,16 +138,16 @@ namespace Einherjar.EchoLevel
         {
             // The live hand item is preferred, with the hidden one as fallback, so a hidden weapon
             // still counts as displaced.
-            var ri = ((Humanoid)p).m_rightItem ?? ((Humanoid)p).m_hiddenRightItem;
-            var li = ((Humanoid)p).m_leftItem ?? ((Humanoid)p).m_hiddenLeftItem;
+            var ri = p.m_rightItem ?? p.m_hiddenRightItem;
+            var li = p.m_leftItem ?? p.m_hiddenLeftItem;
             switch (item.m_shared.m_itemType)
             {
-                case ItemDrop.ItemData.ItemType.Helmet: return One(((Humanoid)p).m_helmetItem);
-                case ItemDrop.ItemData.ItemType.Chest: return One(((Humanoid)p).m_chestItem);
-                case ItemDrop.ItemData.ItemType.Legs: return One(((Humanoid)p).m_legItem);
-                case ItemDrop.ItemData.ItemType.Shoulder: return One(((Humanoid)p).m_shoulderItem);
-                case ItemDrop.ItemData.ItemType.Utility: return One(((Humanoid)p).m_utilityItem);
-                case ItemDrop.ItemData.ItemType.Trinket: return One(((Humanoid)p).m_trinketItem);
+                case ItemDrop.ItemData.ItemType.Helmet: return One(p.m_helmetItem);
+                case ItemDrop.ItemData.ItemType.Chest: return One(p.m_chestItem);
+                case ItemDrop.ItemData.ItemType.Legs: return One(p.m_legItem);
+                case ItemDrop.ItemData.ItemType.Shoulder: return One(p.m_shoulderItem);
+                case ItemDrop.ItemData.ItemType.Utility: return One(p.m_utilityItem);
+                case ItemDrop.ItemData.ItemType.Trinket: return One(p.m_trinketItem);
                 case ItemDrop.ItemData.ItemType.Bow:                // displaces both
                 case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
                 case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
@@ -188,12 +188,12 @@ namespace Einherjar.EchoLevel
             // Tracks items already yielded, so an item that is both equipped and in a hidden slot
             // counts once.
             var seen = new HashSet<ItemDrop.ItemData>();
-            foreach (var item in ((Humanoid)p).GetInventory().GetEquippedItems())
+            foreach (var item in p.GetInventory().GetEquippedItems())
                 if (item != null && seen.Add(item)) yield return item;
             // A hidden hand item counts only while it is still in the inventory. Once dropped or
             // moved away, it stops adding load.
-            foreach (var hid in new[] { ((Humanoid)p).m_hiddenRightItem, ((Humanoid)p).m_hiddenLeftItem })
-                if (hid != null && ((Humanoid)p).GetInventory().ContainsItem(hid) && seen.Add(hid)) yield return hid;
+            foreach (var hid in new[] { p.m_hiddenRightItem, p.m_hiddenLeftItem })
+                if (hid != null && p.GetInventory().ContainsItem(hid) && seen.Add(hid)) yield return hid;
         }
     }
 }
