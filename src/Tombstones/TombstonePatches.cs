@@ -139,8 +139,8 @@ namespace Einherjar.Tombstones
                     DeathDrop d = Pending.Value;
                     Pending = null;
                     ZDO z = __instance.m_nview.GetZDO();
-                    z.Set("einherjar_echoes", (long)d.Echoes);
-                    z.Set("einherjar_xp", (long)d.Xp);
+                    z.Set("einherjar_echoes", d.Echoes);
+                    z.Set("einherjar_xp", d.Xp);
                     // The current rebirth count is stamped on the grave so SameLife can tell
                     // whether its XP still applies.
                     z.Set("einherjar_life", s.Rebirths);
