@@ -42,7 +42,7 @@ namespace Einherjar.Tombstones
 
         public static System.Collections.Generic.IReadOnlyList<Ingredient> RecipeOf(string prefab)
         {
-            var unused = Valuation;   // keep the table fresh for the caller
+            _ = Valuation;   // keep the table fresh for the caller
             List<Ingredient> r;
             return prefab != null && _recipes.TryGetValue(prefab, out r) ? r : null;
         }
