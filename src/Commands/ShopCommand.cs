@@ -54,9 +54,9 @@ public class ShopCommand : ConsoleCommand
         {
             Plugin.Log.LogInfo($"SHOP\t{i.Prefab}\t{i.Category}\t{i.Tier}\t{(i.Guessed ? "guess" : "")}\t{i.UnitPrice:0}");
         }
-        foreach (string space in ShopCatalog.Hidden)
+        foreach (string prefab in ShopCatalog.Hidden)
         {
-            Plugin.Log.LogInfo("SHOP\t" + space + "\thidden\t" + (ShopCatalog.HiddenWhy.TryGetValue(space, out string why) ? why : ""));
+            Plugin.Log.LogInfo("SHOP\t" + prefab + "\thidden\t" + (ShopCatalog.HiddenWhy.TryGetValue(prefab, out string why) ? why : ""));
         }
         foreach (string m in ShopCatalog.UnknownMaterials)
         {
