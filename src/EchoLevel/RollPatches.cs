@@ -257,7 +257,7 @@ namespace Einherjar.EchoLevel
         private static readonly System.Action<Player, Vector3> _dodge =
             AccessTools.MethodDelegate<System.Action<Player, Vector3>>(
                 AccessTools.Method(typeof(Player), nameof(Player.Dodge)));
-        private static RollTapResult _r;
+        private static RollTapResult _tapResult;
         private static bool _wasInDodge;
         private static float _lastSample;
         private static float _endedAt = -10f;   // >1s so no throttle suppression at start
@@ -270,7 +270,7 @@ namespace Einherjar.EchoLevel
             {
                 // Cleared on every call so the postfix never acts on a stale result or one from
                 // another player.
-                _r = default;
+                _tapResult = default;
                 if (!ReferenceEquals(__instance, Player.m_localPlayer)) return;
 
                 // Diagnostics first: the blocked/!Enabled paths return early and
@@ -286,19 +286,19 @@ namespace Einherjar.EchoLevel
                     return;
                 }
 
-                _r = _tap.Step(ZInput.GetButton("Run"), Time.fixedDeltaTime,
+                _tapResult = _tap.Step(ZInput.GetButton("Run"), Time.fixedDeltaTime,
                                EinherjarConfig.RollTapSeconds.Value);
                 // Sprint needs stamina and either movement input (length above 0.05) or auto-run.
-                run = _r.Sprint && __instance.GetStamina() > 0f
+                run = _tapResult.Sprint && __instance.GetStamina() > 0f
                       && (movedir.sqrMagnitude > 0.0025f || __instance.m_autoRun);
             }
 
             [HarmonyPriority(Priority.Last)]
             private static void Postfix(Player __instance)
             {
-                if (!_r.Tap || !ReferenceEquals(__instance, Player.m_localPlayer)) return;
+                if (!_tapResult.Tap || !ReferenceEquals(__instance, Player.m_localPlayer)) return;
                 // Consumed here so one tap gives exactly one dodge.
-                _r = default;
+                _tapResult = default;
 
                 // Roll along the movement direction; without one, backstep.
                 Vector3 along = __instance.m_moveDir;
