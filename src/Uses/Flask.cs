@@ -45,7 +45,7 @@ namespace Einherjar.Uses
         public static bool Pressed(KeyboardShortcut k)
         {
             // KeyCode 0 is None, so an unbound shortcut never fires.
-            if (k.MainKey == 0 || !Input.GetKeyDown(k.MainKey)) return false;
+            if (k.MainKey == KeyCode.None || !Input.GetKeyDown(k.MainKey)) return false;
             // GetKeyDown fires only on the main key's own press edge; every modifier must
             // additionally be physically HELD at that moment.
             foreach (KeyCode m in k.Modifiers) if (!Input.GetKey(m)) return false;
