@@ -8,8 +8,8 @@ namespace Einherjar.Mark
         public static ZDOID Parse(string text)
         {
             var parts = (text ?? "").Split(':');
-            return parts.Length == 2 && long.TryParse(parts[0], out var user) && uint.TryParse(parts[1], out var seed)
-                ? new ZDOID(user, seed)
+            return parts.Length == 2 && long.TryParse(parts[0], out var user) && uint.TryParse(parts[1], out var id)
+                ? new ZDOID(user, id)
                 : ZDOID.None;
         }
     }
