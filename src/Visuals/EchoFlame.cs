@@ -60,8 +60,8 @@ namespace Einherjar.Visuals
             _next = Time.time + 0.5f;
             // Without a valid network view, the grave counts as holding no Echoes, so the flame
             // goes dark.
-            bool ours = _nview != null && _nview.IsValid() && _nview.GetZDO().GetLong("einherjar_echoes", 0L) > 0;
-            if (ours && _flame == null)
+            bool holdsEchoes = _nview != null && _nview.IsValid() && _nview.GetZDO().GetLong("einherjar_echoes", 0L) > 0;
+            if (holdsEchoes && _flame == null)
             {
                 // Created at most once per grave. If no source exists this returns null and is
                 // tried again on the next poll, which only reads the cached null.
@@ -70,7 +70,7 @@ namespace Einherjar.Visuals
             }
             // The flame is toggled rather than destroyed, so it is reused if Echoes return to the
             // grave.
-            if (_flame != null && _flame.activeSelf != ours) _flame.SetActive(ours);
+            if (_flame != null && _flame.activeSelf != holdsEchoes) _flame.SetActive(holdsEchoes);
         }
 
         [HarmonyLib.HarmonyPatch(typeof(TombStone), "Awake")]
