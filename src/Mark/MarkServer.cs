@@ -35,11 +35,11 @@ namespace Einherjar.Mark
             static void Postfix()
             {
                 // Every peer registers these, so the handlers check IsServer themselves.
-                ZRoutedRpc.instance.Register<ZDOID>(DestroyRpc, new Action<long, ZDOID>(OnDestroy));
-                ZRoutedRpc.instance.Register<string>(ClearRpc, new Action<long, string>(OnClear));
+                ZRoutedRpc.instance.Register<ZDOID>(DestroyRpc, OnDestroy);
+                ZRoutedRpc.instance.Register<string>(ClearRpc, OnClear);
                 // Reply to the admin with the count of removed marks.
-                ZRoutedRpc.instance.Register<int>(ClearResultRpc, new Action<long, int>(delegate(long _, int n) {
-                    Console.instance?.Print(string.Format("Einherjar: removed {0} Echo mark(s).", n)); }));
+                ZRoutedRpc.instance.Register<int>(ClearResultRpc, delegate(long _, int n) {
+                    Console.instance?.Print(string.Format("Einherjar: removed {0} Echo mark(s).", n)); });
             }
         }
 
